@@ -1,0 +1,120 @@
+// Stand-in for the Unity engine: AnimationCurve, Keyframe and Gradient, holding their keys and evaluating plainly.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    [Serializable]
+    public partial struct Keyframe
+    {
+        public float time, value, inTangent, outTangent;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
+        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+    }
+
+    [Serializable]
+    public partial class AnimationCurve
+    {
+        public Keyframe[] keys = Array.Empty<Keyframe>();
+        public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])(keys ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
+        public int length => keys.Length;
+        public Keyframe this[int index] => keys[index];
+        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
+        public int AddKey(Keyframe key)
+        {
+            var l = new List<Keyframe>(keys) { key };
+            l.Sort((a, b) => a.time.CompareTo(b.time));
+            keys = l.ToArray();
+            return l.IndexOf(key);
+        }
+        // Hermite between keys by their tangents; the end values hold outside the keys.
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            if (time <= keys[0].time) return keys[0].value;
+            for (int i = 0; i + 1 < keys.Length; i++)
+            {
+                var a = keys[i]; var b = keys[i + 1];
+                if (time > b.time) continue;
+                float dt = b.time - a.time;
+                if (dt <= 0f) return b.value;
+                float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
+                return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * dt * a.outTangent + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+            }
+            return keys[keys.Length - 1].value;
+        }
+        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
+        {
+            float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
+            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
+        }
+        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
+            => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
+        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
+            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
+    }
+
+    [Serializable]
+    public partial struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+        public GradientColorKey(Color col, float time) { color = col; this.time = time; }
+    }
+
+    [Serializable]
+    public partial struct GradientAlphaKey
+    {
+        public float alpha, time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+
+    public enum GradientMode { Blend, Fixed }
+
+    [Serializable]
+    public partial class Gradient
+    {
+        public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
+        public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
+        public GradientMode mode;
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = (GradientColorKey[])colorKeys.Clone();
+            this.alphaKeys = (GradientAlphaKey[])alphaKeys.Clone();
+            Array.Sort(this.colorKeys, (a, b) => a.time.CompareTo(b.time));
+            Array.Sort(this.alphaKeys, (a, b) => a.time.CompareTo(b.time));
+        }
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white; float alpha = 1f;
+            if (colorKeys.Length > 0)
+            {
+                c = colorKeys[colorKeys.Length - 1].color;
+                if (time <= colorKeys[0].time) c = colorKeys[0].color;
+                else
+                    for (int i = 0; i + 1 < colorKeys.Length; i++)
+                        if (time <= colorKeys[i + 1].time)
+                        {
+                            var a = colorKeys[i]; var b = colorKeys[i + 1];
+                            c = mode == GradientMode.Fixed ? b.color : Color.Lerp(a.color, b.color, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
+                            break;
+                        }
+            }
+            if (alphaKeys.Length > 0)
+            {
+                alpha = alphaKeys[alphaKeys.Length - 1].alpha;
+                if (time <= alphaKeys[0].time) alpha = alphaKeys[0].alpha;
+                else
+                    for (int i = 0; i + 1 < alphaKeys.Length; i++)
+                        if (time <= alphaKeys[i + 1].time)
+                        {
+                            var a = alphaKeys[i]; var b = alphaKeys[i + 1];
+                            alpha = mode == GradientMode.Fixed ? b.alpha : Mathf.Lerp(a.alpha, b.alpha, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
+                            break;
+                        }
+            }
+            c.a = alpha;
+            return c;
+        }
+    }
+}
