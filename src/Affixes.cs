@@ -5,7 +5,7 @@ namespace SeidrEnchanting
     using System.Globalization;
     using UnityEngine;
 
-    public static class Affixes
+    public static partial class Affixes
     {
         /// <summary>
         /// Fixes the width of the saved slot string. Lowering it drops saved slots past the new
@@ -1170,6 +1170,7 @@ namespace SeidrEnchanting
             defs.Add(Stat("long_march", AffixPool.Backpack, "Долгий марш", "Long March", W(AffixStat.StaminaRegenPct, 0.45f), W(AffixStat.MoveSpeedPct, 0.2f)));
             defs.Add(Stat("steady_load", AffixPool.Backpack, "Устойчивый груз", "Steady Load", W(AffixStat.KnockbackResistPct, 0.45f), W(AffixStat.StaggerResistPct, 0.3f)));
             defs.Add(Stat("pack_hoard", AffixPool.Backpack, "Скарб", "Hoard", W(AffixStat.CarryWeight, 1.2f), W(AffixStat.StaminaRegenPct, 0.3f)));
+            AddCatalogExtras(defs);
 
             // Only a def whose Kinds equals a single school counts towards synergy. The Slash |
             // Pierce, Pierce | Blunt and Melee entries below therefore never count. Weapon defs

@@ -398,6 +398,7 @@ namespace SeidrEnchanting {
         private static readonly Dictionary<string, string> AffixLooks =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) {
             { "hellfire_burn", Fire }, { "triumphant_strike", Fire }, { "catalyst_wet", Fire },
+            { "chain_combustion", Fire }, { "seismic_slam", Fire }, { "leech_touch", Blood },
             { "ember_blade", Fire }, { "ember_arrow", Fire }, { "retribution_blast", Fire },
             { "frostbite_strike", Frost }, { "absolute_zero_aura", Frost }, { "ymirs_warmth", Frost },
             { "deep_breath_water", Frost }, { "rime_edge", Frost }, { "ice_shell", Frost },
