@@ -23,12 +23,15 @@ namespace SeidrEnchanting
         Weapon = 1,
         Armor = 2,
         Shield = 3,
-        Skip = 4
+        Skip = 4,
+        Cloak = 5,
+        Ring = 6,
+        Backpack = 7
     }
 
     /// <summary>
-    /// Success, SafeFail, Downgrade and Destroyed are results of an attempt; NoItem, NoScroll,
-    /// MaxLevel and TierTooLow are the other values.
+    /// Success, SafeFail, Downgrade, Destroyed and BlessedFail are results of an attempt; NoItem,
+    /// NoScroll, MaxLevel and TierTooLow are the other values.
     /// </summary>
     public enum EnchantOutcome
     {
@@ -39,7 +42,8 @@ namespace SeidrEnchanting
         NoItem = 4,
         NoScroll = 5,
         MaxLevel = 6,
-        TierTooLow = 7
+        TierTooLow = 7,
+        BlessedFail = 8
     }
 
     /// <summary>
@@ -52,7 +56,10 @@ namespace SeidrEnchanting
         None = 0,
         Weapon = 1 << 0,
         Armor = 1 << 1,
-        Shield = 1 << 2
+        Shield = 1 << 2,
+        Cloak = 1 << 3,
+        Ring = 1 << 4,
+        Backpack = 1 << 5
     }
 
     /// <summary>
@@ -102,7 +109,13 @@ namespace SeidrEnchanting
         WaterBreath = 38,
         RainProof = 39,
         NightBuff = 40,
-        DayBuff = 41
+        DayBuff = 41,
+        Volley = 42,
+        Cleave = 43,
+        WarpStep = 44,
+        BloodSurge = 45,
+        Retribution = 46,
+        IceShell = 47
     }
 
     /// <summary>
@@ -157,7 +170,8 @@ namespace SeidrEnchanting
         FoodRegenPct = 43,
         RestedBonusPct = 44,
         ExplosionResistPct = 45,
-        SneakDamagePct = 46
+        SneakDamagePct = 46,
+        CarryWeight = 47
     }
 
     /// <summary>
