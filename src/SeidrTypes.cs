@@ -175,6 +175,35 @@ namespace SeidrEnchanting
     }
 
     /// <summary>
+    /// A bit flag set of weapon schools; Melee and All are the usual combinations.
+    /// </summary>
+    [System.Flags]
+    public enum WeaponKind
+    {
+        None = 0,
+        Slash = 1 << 0,
+        Pierce = 1 << 1,
+        Blunt = 1 << 2,
+        Missile = 1 << 3,
+        Magic = 1 << 4,
+        Melee = Slash | Pierce | Blunt,
+        All = Melee | Missile | Magic
+    }
+
+    /// <summary>
+    /// Rarity weight arrays are read by (int)rarity, so the values run 0 to 5 without gaps.
+    /// </summary>
+    public enum AffixRarity
+    {
+        Common = 0,
+        Uncommon = 1,
+        Rare = 2,
+        Epic = 3,
+        Legendary = 4,
+        Mythic = 5
+    }
+
+    /// <summary>
     /// None = 0 is the default value; the other entries are weapon kinds.
     /// </summary>
     internal enum DonorKind
