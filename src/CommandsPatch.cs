@@ -24,8 +24,8 @@ namespace SeidrEnchanting
                     Player player = Player.m_localPlayer;
                     if (player == null) { Print(T("Нет локального игрока.", "No local player.")); return; }
 
-                    // With no subcommand, only the usage lines are printed.
-                    if (args.Length < 2)
+                    // With no subcommand or with help, only the usage lines are printed.
+                    if (args.Length < 2 || args[1].Equals("help", System.StringComparison.OrdinalIgnoreCase))
                     {
                         Print("seidr scroll <E|D|C|B|A|S|S+|all> [count]");
                         Print(T("seidr blessed <E|D|C|B|A|S|S+|all> [count] — благословлённые свитки", "seidr blessed <E|D|C|B|A|S|S+|all> [count] - blessed scrolls"));

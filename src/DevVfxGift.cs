@@ -121,7 +121,7 @@ namespace SeidrEnchanting
                 if (prefab == null || !IsModWeapon(prefab.name)) { continue; }
                 ItemDrop drop = prefab.GetComponent<ItemDrop>();
                 if (drop == null || drop.m_itemData == null) { continue; }
-                if (DonorWeaponKinds.KindOf(drop.m_itemData) == DonorWeaponKind.None) { continue; }
+                if (DonorWeaponKinds.KindOf(drop.m_itemData) == DonorKind.None) { continue; }
                 // m_dropPrefab is set on the prefab's own item data so ItemTiers can resolve the
                 // tier from the prefab. The finally block puts the old value back even if TryGet
                 // throws, so the ObjectDB entry is left unchanged.
@@ -165,7 +165,7 @@ namespace SeidrEnchanting
                 if (prefab == null) { continue; }
                 ItemDrop drop = prefab.GetComponent<ItemDrop>();
                 if (drop == null || drop.m_itemData == null) { continue; }
-                if (DonorWeaponKinds.KindOf(drop.m_itemData) == DonorWeaponKind.None) { continue; }
+                if (DonorWeaponKinds.KindOf(drop.m_itemData) == DonorKind.None) { continue; }
                 ItemDrop.ItemData tierProbe = drop.m_itemData;
                 GameObject savedDrop = tierProbe.m_dropPrefab;
                 ScrollTier probeTier;

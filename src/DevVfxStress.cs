@@ -102,7 +102,7 @@ namespace SeidrEnchanting
                 // Level 20 with a tier V bloodlust affix in slot 0 gives Attach a fully enchanted
                 // item to build effects for.
                 SeidrData data = new SeidrData { Level = 20 };
-                data.Slots[0] = new Affix("bloodlust", AffixTier.V, 20f);
+                data.Slots[0] = new Affix("bloodlust", 5, 20f);
                 data.Save(copy);
 
                 // Stays -1 in the report when Attach created no SeidrDonorVfx node under attach.

@@ -525,7 +525,7 @@ public static class EnchantService
         {
             return 0;
         }
-        var data = SeidrData.Load(item, persistSlotWidth: false);
+        var data = SeidrData.Load(item, allowImport: false);
         int affixCount = 0, tierSum = 0;
         for (var i = 0; i < data.Slots.Length; i++)
         {
