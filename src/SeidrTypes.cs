@@ -23,12 +23,15 @@ namespace SeidrEnchanting
         Weapon = 1,
         Armor = 2,
         Shield = 3,
-        Skip = 4
+        Skip = 4,
+        Cloak = 5,
+        Ring = 6,
+        Backpack = 7
     }
 
     /// <summary>
-    /// Success, SafeFail, Downgrade and Destroyed are results of an attempt; NoItem, NoScroll,
-    /// MaxLevel and TierTooLow are the other values.
+    /// Success, SafeFail, Downgrade, Destroyed and BlessedFail are results of an attempt; NoItem,
+    /// NoScroll, MaxLevel and TierTooLow are the other values.
     /// </summary>
     public enum EnchantOutcome
     {
@@ -39,7 +42,8 @@ namespace SeidrEnchanting
         NoItem = 4,
         NoScroll = 5,
         MaxLevel = 6,
-        TierTooLow = 7
+        TierTooLow = 7,
+        BlessedFail = 8
     }
 
     /// <summary>
@@ -52,7 +56,10 @@ namespace SeidrEnchanting
         None = 0,
         Weapon = 1 << 0,
         Armor = 1 << 1,
-        Shield = 1 << 2
+        Shield = 1 << 2,
+        Cloak = 1 << 3,
+        Ring = 1 << 4,
+        Backpack = 1 << 5
     }
 
     /// <summary>
@@ -102,7 +109,13 @@ namespace SeidrEnchanting
         WaterBreath = 38,
         RainProof = 39,
         NightBuff = 40,
-        DayBuff = 41
+        DayBuff = 41,
+        Volley = 42,
+        Cleave = 43,
+        WarpStep = 44,
+        BloodSurge = 45,
+        Retribution = 46,
+        IceShell = 47
     }
 
     /// <summary>
@@ -157,7 +170,37 @@ namespace SeidrEnchanting
         FoodRegenPct = 43,
         RestedBonusPct = 44,
         ExplosionResistPct = 45,
-        SneakDamagePct = 46
+        SneakDamagePct = 46,
+        CarryWeight = 47
+    }
+
+    /// <summary>
+    /// A bit flag set of weapon schools; Melee and All are the usual combinations.
+    /// </summary>
+    [System.Flags]
+    public enum WeaponKind
+    {
+        None = 0,
+        Slash = 1 << 0,
+        Pierce = 1 << 1,
+        Blunt = 1 << 2,
+        Missile = 1 << 3,
+        Magic = 1 << 4,
+        Melee = Slash | Pierce | Blunt,
+        All = Melee | Missile | Magic
+    }
+
+    /// <summary>
+    /// Rarity weight arrays are read by (int)rarity, so the values run 0 to 5 without gaps.
+    /// </summary>
+    public enum AffixRarity
+    {
+        Common = 0,
+        Uncommon = 1,
+        Rare = 2,
+        Epic = 3,
+        Legendary = 4,
+        Mythic = 5
     }
 
     /// <summary>
