@@ -1,0 +1,374 @@
+// Stand-in for the Unity engine: ParticleSystem with its modules (structs that write through to the system),
+// MinMaxCurve, MinMaxGradient and ParticleSystemRenderer, all held as data.
+using System;
+
+namespace UnityEngine
+{
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, ConeVolume = 8, Circle = 10, SingleSidedEdge = 12, MeshRenderer = 13, SkinnedMeshRenderer = 14, BoxShell = 15, BoxEdge = 16, Donut = 17, Rectangle = 18, Sprite = 19, SpriteRenderer = 20 }
+    public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
+    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
+
+    public partial class ParticleSystem : Component
+    {
+        [Serializable]
+        public partial struct MinMaxCurve
+        {
+            public ParticleSystemCurveMode mode;
+            public float constantMin, constantMax, curveMultiplier;
+            public AnimationCurve curveMin, curveMax;
+            public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMax = constant; curveMultiplier = 1f; }
+            public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; curveMultiplier = 1f; }
+            public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; curveMax = curve; }
+            public MinMaxCurve(float multiplier, AnimationCurve min, AnimationCurve max) : this() { mode = ParticleSystemCurveMode.TwoCurves; curveMultiplier = multiplier; curveMin = min; curveMax = max; }
+            public float constant { get => constantMax; set => constantMax = value; }
+            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
+            public float Evaluate(float time) => Evaluate(time, 1f);
+            public float Evaluate(float time, float lerpFactor) => mode switch
+            {
+                ParticleSystemCurveMode.Constant => constantMax,
+                ParticleSystemCurveMode.TwoConstants => Mathf.Lerp(constantMin, constantMax, lerpFactor),
+                ParticleSystemCurveMode.Curve => (curveMax?.Evaluate(time) ?? 0f) * curveMultiplier,
+                _ => Mathf.Lerp(curveMin?.Evaluate(time) ?? 0f, curveMax?.Evaluate(time) ?? 0f, lerpFactor) * curveMultiplier,
+            };
+            public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
+        }
+
+        [Serializable]
+        public partial struct MinMaxGradient
+        {
+            public ParticleSystemGradientMode mode;
+            public Color colorMin, colorMax;
+            public Gradient gradientMin, gradientMax;
+            public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMax = color; }
+            public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
+            public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
+            public MinMaxGradient(Gradient min, Gradient max) : this() { mode = ParticleSystemGradientMode.TwoGradients; gradientMin = min; gradientMax = max; }
+            public Color color { get => colorMax; set => colorMax = value; }
+            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
+            public Color Evaluate(float time) => Evaluate(time, 1f);
+            public Color Evaluate(float time, float lerpFactor) => mode switch
+            {
+                ParticleSystemGradientMode.Color => colorMax,
+                ParticleSystemGradientMode.TwoColors => Color.Lerp(colorMin, colorMax, lerpFactor),
+                ParticleSystemGradientMode.Gradient or ParticleSystemGradientMode.RandomColor => gradientMax?.Evaluate(time) ?? Color.white,
+                _ => Color.Lerp(gradientMin?.Evaluate(time) ?? Color.white, gradientMax?.Evaluate(time) ?? Color.white, lerpFactor),
+            };
+            public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
+            public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
+        }
+
+        [Serializable]
+        public partial struct Burst
+        {
+            public float time, probability, repeatInterval;
+            public MinMaxCurve count;
+            public int cycleCount;
+            public Burst(float time, short count) : this(time, (MinMaxCurve)count) { }
+            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
+            public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
+        }
+
+        [Serializable]
+        internal class MainData
+        {
+            public float duration = 5f, simulationSpeed = 1f;
+            public bool loop = true, prewarm, playOnAwake = true;
+            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
+            public MinMaxGradient startColor = Color.white;
+            public ParticleSystemSimulationSpace simulationSpace;
+            public Transform customSimulationSpace;
+            public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
+            public int maxParticles = 1000;
+            public ParticleSystemStopAction stopAction;
+        }
+
+        [Serializable]
+        internal class EmissionData
+        {
+            public bool enabled = true;
+            public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public Burst[] bursts = Array.Empty<Burst>();
+        }
+
+        [Serializable]
+        internal class ShapeData
+        {
+            public bool enabled = true, useMeshColors = true, alignToDirection;
+            public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
+            public ParticleSystemMeshShapeType meshShapeType;
+            public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f, length = 5f, randomDirectionAmount, normalOffset;
+            public Vector3 position, rotation, scale = Vector3.one;
+            public Mesh mesh;
+            public MeshRenderer meshRenderer;
+            public SkinnedMeshRenderer skinnedMeshRenderer;
+        }
+
+        [Serializable]
+        internal class VelocityData
+        {
+            public bool enabled;
+            public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f, speedModifier = 1f;
+            public ParticleSystemSimulationSpace space;
+        }
+
+        [Serializable]
+        internal class ColorData { public bool enabled; public MinMaxGradient color = new Gradient(); }
+
+        [Serializable]
+        internal class SizeData { public bool enabled, separateAxes; public MinMaxCurve size = 1f, x = 1f, y = 1f, z = 1f; }
+
+        [Serializable]
+        internal class RotationData { public bool enabled, separateAxes; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
+
+        [Serializable]
+        internal class NoiseData { public bool enabled, separateAxes; public MinMaxCurve strength = 1f, strengthX = 1f, strengthY = 1f, strengthZ = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public int octaveCount = 1; }
+
+        [Serializable]
+        internal class TrailData
+        {
+            public bool enabled, dieWithParticles = true, worldSpace, inheritParticleColor = true, sizeAffectsWidth = true;
+            public float ratio = 1f, minVertexDistance = 0.2f;
+            public MinMaxCurve lifetime = 1f, widthOverTrail = 1f;
+            public MinMaxGradient colorOverLifetime = Color.white, colorOverTrail = Color.white;
+        }
+
+        [Serializable]
+        internal class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = 0f, startFrame = 0f; }
+
+        MainData m_Main = new();
+        EmissionData m_Emission = new();
+        ShapeData m_Shape = new();
+        VelocityData m_Velocity = new();
+        ColorData m_Color = new();
+        SizeData m_Size = new();
+        RotationData m_Rotation = new();
+        NoiseData m_Noise = new();
+        TrailData m_Trails = new();
+        SheetData m_Sheet = new();
+        [NonSerialized] int _state;
+        [NonSerialized] double _playStart;
+        [NonSerialized] int _emitted;
+
+        public MainModule main => new MainModule { d = m_Main };
+        public EmissionModule emission => new EmissionModule { d = m_Emission };
+        public ShapeModule shape => new ShapeModule { d = m_Shape };
+        public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule { d = m_Velocity };
+        public ColorOverLifetimeModule colorOverLifetime => new ColorOverLifetimeModule { d = m_Color };
+        public SizeOverLifetimeModule sizeOverLifetime => new SizeOverLifetimeModule { d = m_Size };
+        public RotationOverLifetimeModule rotationOverLifetime => new RotationOverLifetimeModule { d = m_Rotation };
+        public NoiseModule noise => new NoiseModule { d = m_Noise };
+        public TrailModule trails => new TrailModule { d = m_Trails };
+        public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule { d = m_Sheet };
+
+        // Playing: after Play, or (never played nor stopped) when it plays on awake and its object is active.
+        public bool isPlaying => _state == 1 || (_state == 0 && m_Main.playOnAwake && gameObject.activeInHierarchy);
+        public bool isEmitting => isPlaying && m_Emission.enabled;
+        public bool isStopped => !isPlaying && _state != 2;
+        public bool isPaused => _state == 2;
+        public float time => isPlaying ? (float)(EngineHost.s_time - _playStart) : 0f;
+        // Particles alive: those emitted by rate over the lifetime window, plus explicit emits, capped.
+        public int particleCount
+        {
+            get
+            {
+                if (!isPlaying) return 0;
+                float life = m_Main.startLifetime.Evaluate(0f, 0.5f), t = Mathf.Min(time, life);
+                int n = m_Emission.enabled ? (int)(m_Emission.rateOverTime.Evaluate(0f, 0.5f) * t) : 0;
+                return Math.Min(m_Main.maxParticles, n + _emitted);
+            }
+        }
+
+        public void Play() => Play(true);
+        public void Play(bool withChildren)
+        {
+            if (_state != 1) _playStart = EngineHost.s_time;
+            _state = 1;
+            if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Play(false);
+        }
+        public void Stop() => Stop(true);
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        {
+            _state = 3; _emitted = 0;
+            if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Stop(false, stopBehavior);
+        }
+        public void Pause(bool withChildren = true) => _state = 2;
+        public void Clear(bool withChildren = true) => _emitted = 0;
+        public void Emit(int count) => _emitted += count;
+        public void Simulate(float t, bool withChildren = true, bool restart = true) { }
+
+        public partial struct MainModule
+        {
+            internal MainData d;
+            public float duration { get => d.duration; set => d.duration = value; }
+            public bool loop { get => d.loop; set => d.loop = value; }
+            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
+            public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
+            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
+            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
+            public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
+            public float startLifetimeMultiplier { get => d.startLifetime.curveMultiplier; set => d.startLifetime.curveMultiplier = value; }
+            public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
+            public float startSpeedMultiplier { get => d.startSpeed.curveMultiplier; set => d.startSpeed.curveMultiplier = value; }
+            public MinMaxCurve startSize { get => d.startSize; set => d.startSize = value; }
+            public float startSizeMultiplier { get => d.startSize.curveMultiplier; set => d.startSize.curveMultiplier = value; }
+            public MinMaxCurve startRotation { get => d.startRotation; set => d.startRotation = value; }
+            public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
+            public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
+            public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
+            public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
+            public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
+            public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
+            public ParticleSystemStopAction stopAction { get => d.stopAction; set => d.stopAction = value; }
+        }
+
+        public partial struct EmissionModule
+        {
+            internal EmissionData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
+            public float rateOverTimeMultiplier { get => d.rateOverTime.curveMultiplier; set => d.rateOverTime.curveMultiplier = value; }
+            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
+            public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, value); }
+            public Burst GetBurst(int index) => d.bursts[index];
+            public void SetBurst(int index, Burst burst) => d.bursts[index] = burst;
+            public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
+        }
+
+        public partial struct ShapeModule
+        {
+            internal ShapeData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public ParticleSystemShapeType shapeType { get => d.shapeType; set => d.shapeType = value; }
+            public ParticleSystemMeshShapeType meshShapeType { get => d.meshShapeType; set => d.meshShapeType = value; }
+            public float radius { get => d.radius; set => d.radius = value; }
+            public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
+            public float angle { get => d.angle; set => d.angle = value; }
+            public float arc { get => d.arc; set => d.arc = value; }
+            public float length { get => d.length; set => d.length = value; }
+            public float randomDirectionAmount { get => d.randomDirectionAmount; set => d.randomDirectionAmount = value; }
+            public float normalOffset { get => d.normalOffset; set => d.normalOffset = value; }
+            public bool alignToDirection { get => d.alignToDirection; set => d.alignToDirection = value; }
+            public bool useMeshColors { get => d.useMeshColors; set => d.useMeshColors = value; }
+            public Vector3 position { get => d.position; set => d.position = value; }
+            public Vector3 rotation { get => d.rotation; set => d.rotation = value; }
+            public Vector3 scale { get => d.scale; set => d.scale = value; }
+            public Mesh mesh { get => d.mesh; set => d.mesh = value; }
+            public MeshRenderer meshRenderer { get => d.meshRenderer; set => d.meshRenderer = value; }
+            public SkinnedMeshRenderer skinnedMeshRenderer { get => d.skinnedMeshRenderer; set => d.skinnedMeshRenderer = value; }
+        }
+
+        public partial struct VelocityOverLifetimeModule
+        {
+            internal VelocityData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public MinMaxCurve x { get => d.x; set => d.x = value; }
+            public MinMaxCurve y { get => d.y; set => d.y = value; }
+            public MinMaxCurve z { get => d.z; set => d.z = value; }
+            public float xMultiplier { get => d.x.curveMultiplier; set => d.x.curveMultiplier = value; }
+            public float yMultiplier { get => d.y.curveMultiplier; set => d.y.curveMultiplier = value; }
+            public float zMultiplier { get => d.z.curveMultiplier; set => d.z.curveMultiplier = value; }
+            public MinMaxCurve orbitalX { get => d.orbitalX; set => d.orbitalX = value; }
+            public MinMaxCurve orbitalY { get => d.orbitalY; set => d.orbitalY = value; }
+            public MinMaxCurve orbitalZ { get => d.orbitalZ; set => d.orbitalZ = value; }
+            public MinMaxCurve radial { get => d.radial; set => d.radial = value; }
+            public float radialMultiplier { get => d.radial.curveMultiplier; set => d.radial.curveMultiplier = value; }
+            public MinMaxCurve speedModifier { get => d.speedModifier; set => d.speedModifier = value; }
+            public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
+        }
+
+        public partial struct ColorOverLifetimeModule
+        {
+            internal ColorData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public MinMaxGradient color { get => d.color; set => d.color = value; }
+        }
+
+        public partial struct SizeOverLifetimeModule
+        {
+            internal SizeData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
+            public MinMaxCurve size { get => d.size; set => d.size = value; }
+            public float sizeMultiplier { get => d.size.curveMultiplier; set => d.size.curveMultiplier = value; }
+            public MinMaxCurve x { get => d.x; set => d.x = value; }
+            public MinMaxCurve y { get => d.y; set => d.y = value; }
+            public MinMaxCurve z { get => d.z; set => d.z = value; }
+        }
+
+        public partial struct RotationOverLifetimeModule
+        {
+            internal RotationData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
+            public MinMaxCurve x { get => d.x; set => d.x = value; }
+            public MinMaxCurve y { get => d.y; set => d.y = value; }
+            public MinMaxCurve z { get => d.z; set => d.z = value; }
+        }
+
+        public partial struct NoiseModule
+        {
+            internal NoiseData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
+            public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
+            public float strengthMultiplier { get => d.strength.curveMultiplier; set => d.strength.curveMultiplier = value; }
+            public float frequency { get => d.frequency; set => d.frequency = value; }
+            public MinMaxCurve scrollSpeed { get => d.scrollSpeed; set => d.scrollSpeed = value; }
+            public int octaveCount { get => d.octaveCount; set => d.octaveCount = value; }
+        }
+
+        public partial struct TrailModule
+        {
+            internal TrailData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public float ratio { get => d.ratio; set => d.ratio = value; }
+            public MinMaxCurve lifetime { get => d.lifetime; set => d.lifetime = value; }
+            public float lifetimeMultiplier { get => d.lifetime.curveMultiplier; set => d.lifetime.curveMultiplier = value; }
+            public float minVertexDistance { get => d.minVertexDistance; set => d.minVertexDistance = value; }
+            public bool dieWithParticles { get => d.dieWithParticles; set => d.dieWithParticles = value; }
+            public bool worldSpace { get => d.worldSpace; set => d.worldSpace = value; }
+            public bool inheritParticleColor { get => d.inheritParticleColor; set => d.inheritParticleColor = value; }
+            public bool sizeAffectsWidth { get => d.sizeAffectsWidth; set => d.sizeAffectsWidth = value; }
+            public MinMaxCurve widthOverTrail { get => d.widthOverTrail; set => d.widthOverTrail = value; }
+            public MinMaxGradient colorOverLifetime { get => d.colorOverLifetime; set => d.colorOverLifetime = value; }
+            public MinMaxGradient colorOverTrail { get => d.colorOverTrail; set => d.colorOverTrail = value; }
+        }
+
+        public partial struct TextureSheetAnimationModule
+        {
+            internal SheetData d;
+            public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public int numTilesX { get => d.numTilesX; set => d.numTilesX = value; }
+            public int numTilesY { get => d.numTilesY; set => d.numTilesY = value; }
+            public int cycleCount { get => d.cycleCount; set => d.cycleCount = value; }
+            public MinMaxCurve frameOverTime { get => d.frameOverTime; set => d.frameOverTime = value; }
+            public MinMaxCurve startFrame { get => d.startFrame; set => d.startFrame = value; }
+        }
+    }
+
+    public partial class ParticleSystemRenderer : Renderer
+    {
+        public ParticleSystemRenderMode renderMode;
+        public ParticleSystemRenderSpace alignment;
+        public Material trailMaterial;
+        public Mesh mesh;
+        public float velocityScale, lengthScale = 2f, cameraVelocityScale, sortingFudge, minParticleSize, maxParticleSize = 0.5f;
+        public Vector3 pivot;
+        internal override Bounds LocalBoundsCore()
+        {
+            if (_localBounds.HasValue) return _localBounds.Value;
+            var ps = GetComponent<ParticleSystem>();
+            if (ps == null) return new Bounds(Vector3.zero, Vector3.zero);
+            var m = ps.main;
+            float reach = m.startSpeed.Evaluate(0f) * m.startLifetime.Evaluate(0f) + m.startSize.Evaluate(0f) + ps.shape.radius;
+            return new Bounds(ps.shape.position, Vector3.one * 2f * reach);
+        }
+    }
+}
