@@ -263,7 +263,7 @@ namespace UnityEngine
             return _wait switch
             {
                 WaitForEndOfFrame => phase == 1 && EngineHost.s_tick > _tick,
-                Coroutine co => co._done,
+                Coroutine co => phase == 0 && co._done,
                 WaitForSeconds => phase == 0 && EngineHost.s_time + 1E-06 >= _until,
                 CustomYieldInstruction cy => phase == 0 && !cy.keepWaiting,
                 _ => phase == 0 && EngineHost.s_frame > _frame,
