@@ -8,7 +8,7 @@ public partial class HitData
 {
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512, Damage = 1024, NonPlayer = 2048 }
     public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Impact }
-    public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore }
+    public enum DamageModifier { Normal }
 
     public DamageTypes m_damage;
     public Vector3 m_point;
@@ -28,8 +28,6 @@ public partial class HitData
     public void SetAttacker(Character attacker) => m_attacker = attacker;
     public Character GetAttacker() => m_attacker;
     public float GetTotalDamage() => m_damage.GetTotalDamage();
-
-    public HitData Clone() => (HitData)MemberwiseClone();
 
     [Serializable]
     public partial struct DamageTypes
@@ -132,7 +130,6 @@ public partial class Character : MonoBehaviour
     public Vector3 GetCenterPoint() => transform.position + Vector3.up;
     public float GetHealth() => m_currentHealth;
     public float GetMaxHealth() => m_maxHealth;
-    public float GetHealthPercentage() => m_maxHealth > 0f ? m_currentHealth / m_maxHealth : 0f;
     public bool IsStaggering() => m_staggerTimer > Time.time;
 
     public void SetHealth(float health)
@@ -258,8 +255,6 @@ public partial class Humanoid : Character
 
     public Inventory GetInventory() => m_inventory;
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
     public bool IsBlocking() => m_blocking;
 
     public void SetBlocking(bool blocking)
@@ -376,7 +371,6 @@ public partial class Humanoid : Character
 public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
 
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
@@ -409,7 +403,6 @@ public partial class Player : Humanoid
         base.Awake();
         m_faction = Faction.Players;
         if (string.IsNullOrEmpty(m_name)) m_name = "Player";
-        s_players.Add(this);
         UpdateFood(0f, true);
         SetHealth(GetMaxHealth());
         m_stamina = m_maxStamina;
@@ -419,7 +412,6 @@ public partial class Player : Humanoid
     protected override void OnDestroy()
     {
         base.OnDestroy();
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 
@@ -436,8 +428,6 @@ public partial class Player : Humanoid
         TakeInput();
         UpdateFood(Time.deltaTime, false);
     }
-
-    public static List<Player> GetAllPlayers() => s_players;
 
     public void SetLocalPlayer() => m_localPlayer = this;
     public long GetPlayerID() => ZDOMan.GetSessionID();
@@ -485,8 +475,6 @@ public partial class Player : Humanoid
     public float GetMaxEitr() => m_maxEitr;
 
     public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
-
-    public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
 
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 

@@ -278,7 +278,6 @@ public partial class ItemDrop : MonoBehaviour
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
             public Skills.SkillType m_skillType = Skills.SkillType.Swords;
-            public StatusEffect m_equipStatusEffect;
         }
     }
 }
@@ -287,7 +286,6 @@ public partial class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
     private string m_name;
-    private Sprite m_bkg;
     private int m_width;
     private int m_height;
 
@@ -296,12 +294,10 @@ public partial class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
 
-    public string GetName() => m_name;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
     public List<ItemDrop.ItemData> GetAllItems() => m_inventory;
@@ -334,8 +330,6 @@ public partial class Inventory
             if (item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality)) count += item.m_stack;
         return count;
     }
-
-    public bool HaveItem(string name) => CountItems(name) > 0;
 
     public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
     {
@@ -567,25 +561,10 @@ public partial class ObjectDB : MonoBehaviour
         return m_StatusEffects.Find(se => se != null && se.NameHash() == nameHash);
     }
 
-    public Recipe GetRecipe(ItemDrop.ItemData item)
-    {
-        return m_recipes.Find(r => r != null && r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
-    }
 }
 
 public partial class Container : MonoBehaviour
 {
-    public int m_width = 4;
-    public int m_height = 2;
-
-    private Inventory m_inventory;
-
-    private void Awake()
-    {
-        m_inventory = new Inventory(name, null, m_width, m_height);
-    }
-
-    public Inventory GetInventory() => m_inventory;
 }
 
 public partial class ItemStand : MonoBehaviour

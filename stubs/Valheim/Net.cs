@@ -43,8 +43,6 @@ public partial class ZPackage
     public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
 
     public void SetPos(int pos) => m_stream.Position = pos;
-    public int GetPos() => (int)m_stream.Position;
-    public int Size() => (int)m_stream.Length;
     public byte[] GetArray() => m_stream.ToArray();
 
     public void WriteObject(object value)
@@ -108,21 +106,17 @@ public partial class ZDO
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
     public Quaternion GetRotation() => m_rotation;
-    public void SetPosition(Vector3 pos) => m_position = pos;
     public void SetRotation(Quaternion rot) => m_rotation = rot;
-    public long GetOwner() => m_owner;
     public void SetOwner(long owner) => m_owner = owner;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void Set(string name, string value) => m_values[name.GetStableHashCode()] = value;
     public void Set(string name, byte[] value) => m_values[name.GetStableHashCode()] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
 
     public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
 
     private T Get<T>(int hash, T defaultValue)
     {
@@ -153,11 +147,7 @@ public partial class ZDOMan
         return zdo;
     }
 
-    public ZDO GetZDO(ZDOID id) => m_objectsByID.TryGetValue(id, out ZDO zdo) ? zdo : null;
-
     public void DestroyZDO(ZDO zdo) => m_objectsByID.Remove(zdo.m_uid);
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }
 
 public partial class ZNetView : MonoBehaviour
@@ -191,7 +181,6 @@ public partial class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
 
     public void ResetZDO()
     {
@@ -204,7 +193,6 @@ public partial class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
 
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
 
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
@@ -214,8 +202,6 @@ public partial class ZNetScene : MonoBehaviour
     {
         instance = this;
         foreach (GameObject prefab in m_prefabs)
-            if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-        foreach (GameObject prefab in m_nonNetViewPrefabs)
             if (prefab != null) m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
@@ -227,11 +213,6 @@ public partial class ZNetScene : MonoBehaviour
     }
 
     public void AddInstance(ZDO zdo, ZNetView view) => m_instances[zdo] = view;
-
-    public GameObject FindInstance(ZDO zdo)
-    {
-        return m_instances.TryGetValue(zdo, out ZNetView view) && view != null ? view.gameObject : null;
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public GameObject CreateObject(ZDO zdo)
@@ -261,30 +242,16 @@ public partial class ZNetScene : MonoBehaviour
     }
 }
 
-public partial class ZRpc
-{
-    private readonly ZNetPeer m_peer;
-
-    public ZRpc(ZNetPeer peer)
-    {
-        m_peer = peer;
-    }
-
-    public ZNetPeer GetPeer() => m_peer;
-}
-
 public partial class ZNetPeer
 {
     public long m_uid;
     public string m_playerName;
-    public ZRpc m_rpc;
     public readonly List<string> m_received = new List<string>();
 
     public ZNetPeer(long uid, string playerName)
     {
         m_uid = uid;
         m_playerName = playerName;
-        m_rpc = new ZRpc(this);
     }
 }
 
@@ -307,25 +274,16 @@ public partial class ZRoutedRpc
         instance = this;
     }
 
-    public long GetId() => m_id;
-
     public void AddPeer(ZNetPeer peer)
     {
         m_peers.Add(peer);
         m_onNewPeer?.Invoke(peer.m_uid);
     }
 
-    public void RemovePeer(ZNetPeer peer) => m_peers.Remove(peer);
-
     public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f)
     {
         m_functions[name.GetStableHashCode()] = (sender, pkg) =>
             f(sender, (T1)pkg.ReadObject(typeof(T1)), (T2)pkg.ReadObject(typeof(T2)), (T3)pkg.ReadObject(typeof(T3)));
-    }
-
-    public void InvokeRoutedRPC(string methodName, params object[] parameters)
-    {
-        InvokeRoutedRPC(Everybody, methodName, parameters);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
@@ -365,8 +323,6 @@ public partial class ZNet : MonoBehaviour
     }
 
     public bool IsServer() => m_isServer;
-    public bool IsDedicated() => false;
-    public long GetUID() => ZDOMan.GetSessionID();
     public List<ZNetPeer> GetPeers() => m_peers;
 
     public ZNetPeer AddPeer(long uid, string playerName)

@@ -30,17 +30,10 @@ public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
 
-    public GameObject m_rootObject;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
     {
         instance = this;
-        if (m_rootObject == null)
-        {
-            m_rootObject = new GameObject("hudroot");
-            m_rootObject.transform.SetParent(transform, false);
-        }
     }
 }
 

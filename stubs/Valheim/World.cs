@@ -30,13 +30,7 @@ public partial class WorldGenerator
 
 public partial class Game : MonoBehaviour
 {
-    public static Game instance;
     public static int m_worldLevel;
-
-    private void Awake()
-    {
-        instance = this;
-    }
 }
 
 public partial class EnvMan : MonoBehaviour
@@ -55,7 +49,6 @@ public partial class EnvMan : MonoBehaviour
     }
 
     public void SetForceEnvironment(string env) => m_forceEnv = env;
-    public string GetCurrentEnvironment() => m_forceEnv;
 
     public float GetDayFraction()
     {
@@ -87,7 +80,6 @@ public static partial class CinematicsManager
     private static bool s_playing;
 
     public static bool IsStartedPlaying() => s_playing;
-    public static void Play() => s_playing = true;
     public static void Stop() => s_playing = false;
 }
 
