@@ -376,6 +376,8 @@ public partial class Player : Humanoid
     public float m_baseStamina = 50f;
     public float m_maxCarryWeight = 300f;
     public int m_comfortLevel = 1;
+    public bool m_enableAutoPickup = true;
+    public float m_autoPickupRange = 2f;
 
     private float m_stamina;
     private float m_maxStamina;
@@ -427,6 +429,13 @@ public partial class Player : Humanoid
         if (!IsOwner()) return;
         TakeInput();
         UpdateFood(Time.deltaTime, false);
+        if (m_enableAutoPickup) AutoPickup();
+    }
+
+    private void AutoPickup()
+    {
+        foreach (ItemDrop drop in FindObjectsOfType<ItemDrop>())
+            if (drop.m_autoPickup && Vector3.Distance(drop.transform.position, transform.position) < m_autoPickupRange) Pickup(drop.gameObject, false, true);
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;

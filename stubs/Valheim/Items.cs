@@ -45,9 +45,11 @@ public partial class ItemDrop : MonoBehaviour
     public bool m_autoPickup = true;
 
     private ZNetView m_nview;
+    private float m_spawnTime;
 
     private void Awake()
     {
+        m_spawnTime = Time.time;
         m_nview = GetComponent<ZNetView>();
         if (m_nview != null) m_nview.Init();
         if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
@@ -83,6 +85,7 @@ public partial class ItemDrop : MonoBehaviour
 
     public bool CanPickup(bool autoPickupDelay = true)
     {
+        if (autoPickupDelay && Time.time - m_spawnTime < 0.5f) return false;
         return m_itemData != null && m_itemData.m_stack > 0 && (m_nview == null || m_nview.IsValid());
     }
 
