@@ -13,6 +13,7 @@ namespace UnityEngine
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemAnimationType { WholeSheet, SingleRow, Sprites }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 
     public partial class ParticleSystem : Component
@@ -140,7 +141,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class SheetData { public bool enabled; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = 0f, startFrame = 0f; }
+        internal class SheetData { public bool enabled; public ParticleSystemAnimationType animation; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = 0f, startFrame = 0f; }
 
         MainData m_Main = new();
         EmissionData m_Emission = new();
@@ -345,6 +346,7 @@ namespace UnityEngine
         {
             internal SheetData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
+            public ParticleSystemAnimationType animation { get => d.animation; set => d.animation = value; }
             public int numTilesX { get => d.numTilesX; set => d.numTilesX = value; }
             public int numTilesY { get => d.numTilesY; set => d.numTilesY = value; }
             public int cycleCount { get => d.cycleCount; set => d.cycleCount = value; }

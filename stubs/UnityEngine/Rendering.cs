@@ -332,6 +332,8 @@ namespace UnityEngine
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])(value ?? Array.Empty<int>()).Clone(); }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetTriangles(int[] triangles, int submesh) => this.triangles = triangles;
         public int vertexCount => m_Vertices.Length;
         public bool isReadable => true;
         public void RecalculateBounds()
@@ -504,6 +506,15 @@ namespace UnityEngine
             }
         }
         public void Render() { }
+        // Perspective projection to pixels (x, y) with the depth along the view (z).
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var local = transform.InverseTransformDirection(position - transform.position);
+            float w = targetTexture ? targetTexture.width : Screen.width, h = targetTexture ? targetTexture.height : Screen.height;
+            if (orthographic) return new Vector3(w / 2f + local.x / (orthographicSize * aspect) * w / 2f, h / 2f + local.y / orthographicSize * h / 2f, local.z);
+            float f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f), z = Mathf.Abs(local.z) < 1E-06f ? 1E-06f : local.z;
+            return new Vector3(w / 2f + local.x / z * f / aspect * w / 2f, h / 2f + local.y / z * f * h / 2f, local.z);
+        }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
