@@ -16,6 +16,7 @@ namespace UnityEngine
     public enum ParticleSystemAnimationType { WholeSheet, SingleRow, Sprites }
     public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
     {
         [Serializable]

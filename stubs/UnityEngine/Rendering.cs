@@ -399,7 +399,7 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest._values.Clear(); if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value; }
         public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
 
-        [NonSerialized] internal Bounds? _localBounds;
+        internal Bounds? _localBounds;
         internal virtual Bounds LocalBoundsCore() => _localBounds ?? new Bounds(Vector3.zero, Vector3.zero);
         public Bounds localBounds { get => LocalBoundsCore(); set => _localBounds = value; }
         // The world box around the local bounds.
