@@ -33,7 +33,15 @@ namespace UnityEngine
         public Object()
         {
             _id = ++s_nextId;
-            if (!(this is GameObject) && !(this is Component)) lock (s_assets) s_assets.Add(new WeakReference<Object>(this));
+            if (!(this is GameObject) && !(this is Component)) Track(this);
+        }
+        static void Track(Object o)
+        {
+            lock (s_assets)
+            {
+                if (s_assets.Count >= 4096 && (s_assets.Count & 1023) == 0) s_assets.RemoveAll(w => !w.TryGetTarget(out var x) || x._dead);
+                s_assets.Add(new WeakReference<Object>(o));
+            }
         }
 
         public string name { get => GetName(); set => SetName(value); }
@@ -104,7 +112,7 @@ namespace UnityEngine
         {
             var copy = (Object)MemberwiseClone();
             copy._id = ++s_nextId;
-            lock (s_assets) s_assets.Add(new WeakReference<Object>(copy));
+            Track(copy);
             return copy;
         }
         internal virtual void OnDestroyed() { }
