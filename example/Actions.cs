@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace SeidrEnchanting.Example;
+
+/// <summary>What a player does: each line that starts with "/" is one action; other lines go to the console.</summary>
+public static class Actions
+{
+    public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
+                               "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
+                               "/stats, /fx, /wait N, /quit";
+
+    /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
+    public static bool Run(string line)
+    {
+        line = line.Trim();
+        if (line.Length == 0) return true;
+        if (!line.StartsWith("/"))
+        {
+            Console.instance.TryRunCommand(line);
+            EngineHost.Frame();
+            return true;
+        }
+
+        string[] parts = line.Substring(1).Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+        string verb = parts.Length > 0 ? parts[0].ToLowerInvariant() : "";
+        string arg = parts.Length > 1 ? parts[1].Trim() : "";
+        Player player = GameWorld.Player;
+        switch (verb)
+        {
+            case "quit": return false;
+            case "key": EngineHost.PressKey(Enum.Parse<KeyCode>(arg, true)); break;
+            case "wait": EngineHost.Frames(Math.Max(1, int.TryParse(arg, out int n) ? n : 50)); return true;
+            case "screen": Print(Screen()); break;
+            case "click": Print(Click(arg) ? "clicked " + arg : "no button " + arg); break;
+            case "inv": Print(Inventory()); break;
+            case "equip": Print(WithItem(arg, i => player.EquipItem(i) ? "equipped " + Name(i) : "cannot equip " + Name(i))); break;
+            case "unequip": Print(WithItem(arg, i => { player.UnequipItem(i); return "unequipped " + Name(i); })); break;
+            case "tip": Print(WithItem(arg, Tooltip)); break;
+            case "drop": Print(WithItem(arg, Drop)); break;
+            case "hover": Print(Hover(arg)); break;
+            case "hit": Print(Hit(arg, false)); break;
+            case "kill": Print(Hit(arg, true)); break;
+            case "takehit": Print(TakeHit(arg)); break;
+            case "block": player.SetBlocking(arg != "off"); Print("blocking: " + player.IsBlocking()); break;
+            case "crouch": player.SetCrouch(arg != "off"); Print("crouching: " + player.IsCrouching()); break;
+            case "craft": Print(Craft(arg, null)); break;
+            case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
+            case "stats": Print(Stats()); break;
+            case "fx": Print(Effects(player.gameObject)); break;
+            default: Print("Actions: " + Help); break;
+        }
+        EngineHost.Frame();
+        return true;
+    }
+
+    private static void Print(string text) => System.Console.WriteLine(text);
+
+    private static string Plain(string text) => Regex.Replace(text ?? "", "<[^>]*>", "");
+
+    private static string Name(ItemDrop.ItemData item) => Localization.instance.Localize(item.m_shared.m_name);
+
+    private static string WithItem(string name, Func<ItemDrop.ItemData, string> act)
+    {
+        ItemDrop.ItemData item = FindItem(name);
+        return item == null ? "no item " + name : act(item);
+    }
+
+    /// <summary>An inventory item by prefab or shown name, the first that starts with it.</summary>
+    public static ItemDrop.ItemData FindItem(string name)
+        => GameWorld.Player.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).FirstOrDefault(i =>
+            (i.m_dropPrefab != null && i.m_dropPrefab.name.StartsWith(name, StringComparison.OrdinalIgnoreCase))
+            || Name(i).StartsWith(name, StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>The open panels' texts, and their buttons in brackets.</summary>
+    public static string Screen()
+    {
+        var lines = new List<string>();
+        void Walk(Transform t)
+        {
+            if (!t.gameObject.activeSelf) return;
+            Button button = t.GetComponent<Button>();
+            if (button != null)
+            {
+                lines.Add("[" + Plain(t.GetComponentInChildren<TMP_Text>()?.text).Trim() + "]");
+                return;
+            }
+            TMP_Text text = t.GetComponent<TMP_Text>();
+            if (text != null && Plain(text.text).Trim().Length > 0) lines.Add(Plain(text.text).Trim());
+            for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
+        }
+        Walk(Hud.instance.transform);
+        return lines.Count == 0 ? "(nothing open)" : string.Join("\n", lines);
+    }
+
+    /// <summary>Clicks the first shown button whose text starts with <paramref name="label"/>.</summary>
+    public static bool Click(string label)
+    {
+        Button found = Hud.instance.GetComponentsInChildren<Button>(false).FirstOrDefault(b =>
+            Plain(b.GetComponentInChildren<TMP_Text>()?.text).Trim().StartsWith(label, StringComparison.OrdinalIgnoreCase));
+        found?.onClick.Invoke();
+        return found != null;
+    }
+
+    /// <summary>Each item with its cell, stack, enchant level and the badge its cell shows.</summary>
+    public static string Inventory()
+    {
+        InventoryGui.instance.UpdateInventory();
+        var cells = InventoryGui.instance.m_playerGrid.GetElements();
+        return string.Join("\n", GameWorld.Player.GetInventory().GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).Select(i =>
+        {
+            InventoryElement cell = cells.FirstOrDefault(c => c.Position.x == i.m_gridPos.x && c.Position.y == i.m_gridPos.y);
+            string badge = cell == null ? "" : string.Join(" ", cell.GetComponentsInChildren<TMP_Text>(false)
+                .Where(t => t != cell.m_amount && t != cell.m_quality && Plain(t.text).Length > 0).Select(t => Plain(t.text)));
+            int level = SeidrData.Load(i, false).Level;
+            return $"({i.m_gridPos.x},{i.m_gridPos.y}) {Name(i)} x{i.m_stack}" + (level > 0 ? $" +{level}" : "") +
+                   (i.m_equipped ? " [equipped]" : "") + (badge.Length > 0 ? $" badge: {badge}" : "");
+        }));
+    }
+
+    /// <summary>The tooltip the inventory shows for an item, title first.</summary>
+    public static string Tooltip(ItemDrop.ItemData item)
+    {
+        InventoryGui.instance.UpdateInventory();
+        InventoryElement cell = InventoryGui.instance.m_playerGrid.GetElements().First(c => c.Position.x == item.m_gridPos.x && c.Position.y == item.m_gridPos.y);
+        cell.m_tooltip.UpdateTextElements();
+        return UITooltip.GetShownText();
+    }
+
+    private static string Drop(ItemDrop.ItemData item)
+    {
+        Player player = GameWorld.Player;
+        player.UnequipItem(item);
+        player.GetInventory().RemoveItem(item);
+        ItemDrop drop = ItemDrop.DropItem(item, 0, player.transform.position + player.transform.forward + Vector3.up, Quaternion.identity);
+        return "dropped " + Name(item) + (drop == null ? " (gone)" : "");
+    }
+
+    /// <summary>The hover text of the nearest world drop whose name starts with <paramref name="name"/>.</summary>
+    public static string Hover(string name)
+    {
+        ItemDrop drop = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy &&
+                (d.name.StartsWith(name, StringComparison.OrdinalIgnoreCase) || Name(d.m_itemData).StartsWith(name, StringComparison.OrdinalIgnoreCase)))
+            .OrderBy(d => Vector3.Distance(d.transform.position, GameWorld.Player.transform.position)).FirstOrDefault();
+        return drop == null ? "no drop " + name : Plain(drop.GetHoverText());
+    }
+
+    private static Character Creature(string name)
+    {
+        string key = GameWorld.Creatures.Keys.FirstOrDefault(k => k.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+        if (key == null) return null;
+        GameObject go = GameWorld.Creatures[key];
+        Character character = go != null ? go.GetComponent<Character>() : null;
+        return character == null || character.IsDead() ? GameWorld.Spawn(key, 0) : character;
+    }
+
+    /// <summary>The player strikes a creature with the weapon in hand, once or until it dies.</summary>
+    public static string Hit(string name, bool kill)
+    {
+        Character target = Creature(name);
+        if (target == null) return "no creature " + name;
+        Player player = GameWorld.Player;
+        float before = target.GetHealth();
+        for (int i = 0; i < 100 && !target.IsDead(); i++)
+        {
+            ItemDrop.ItemData weapon = player.GetCurrentWeapon();
+            var hit = new HitData { m_damage = weapon != null ? weapon.GetDamage(weapon.m_quality, Game.m_worldLevel) : new HitData.DamageTypes { m_blunt = 5f } };
+            hit.m_point = target.GetCenterPoint();
+            hit.m_dir = (target.transform.position - player.transform.position).normalized;
+            hit.SetAttacker(player);
+            target.Damage(hit);
+            EngineHost.Frame();
+            if (!kill) break;
+        }
+        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead)" : "");
+    }
+
+    /// <summary>A creature strikes the player.</summary>
+    public static string TakeHit(string name)
+    {
+        Character attacker = Creature(name);
+        if (attacker == null) return "no creature " + name;
+        Player player = GameWorld.Player;
+        float before = player.GetHealth();
+        var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 20f } };
+        hit.m_point = player.GetCenterPoint();
+        hit.m_dir = (player.transform.position - attacker.transform.position).normalized;
+        hit.SetAttacker(attacker);
+        player.Damage(hit);
+        return $"player: health {before:0.#} -> {player.GetHealth():0.#}; {Localization.instance.Localize(attacker.m_name)}: health {attacker.GetHealth():0.#}";
+    }
+
+    /// <summary>Crafts the recipe of <paramref name="prefab"/> at the workbench, or upgrades <paramref name="upgrade"/>.</summary>
+    public static string Craft(string prefab, ItemDrop.ItemData upgrade)
+    {
+        Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_item != null && r.m_item.name.Equals(prefab, StringComparison.OrdinalIgnoreCase));
+        if (recipe == null) return "no recipe " + prefab;
+        Inventory inventory = GameWorld.Player.GetInventory();
+        int before = inventory.GetAllItems().Count;
+        InventoryGui.instance.SetupCrafting(recipe, upgrade);
+        InventoryGui.instance.DoCrafting(GameWorld.Player);
+        return $"crafted {recipe.name} at {(recipe.m_craftingStation != null ? recipe.m_craftingStation.name : "inventory")} (items {before} -> {inventory.GetAllItems().Count})";
+    }
+
+    public static string Stats()
+    {
+        Player p = GameWorld.Player;
+        ItemDrop.ItemData weapon = p.GetCurrentWeapon();
+        return $"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#}, eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}, " +
+               $"armour {p.GetBodyArmor():0.#}, carry weight {p.GetMaxCarryWeight():0.#}" +
+               (weapon != null ? $", {Name(weapon)} damage {weapon.GetDamage(weapon.m_quality, Game.m_worldLevel).GetTotalDamage():0.#}" : "");
+    }
+
+    /// <summary>One line for each effect the object carries: its path, kind, colour and emission.</summary>
+    public static string Effects(GameObject root)
+    {
+        var lines = new List<string>();
+        foreach (Component c in root.GetComponentsInChildren<Component>(false))
+        {
+            string path = c.transform == root.transform ? root.name : c.name;
+            switch (c)
+            {
+                case ParticleSystem ps: lines.Add($"{path}: particles, colour {ps.main.startColor.color}, rate {ps.emission.rateOverTime.constant:0.#}"); break;
+                case Light l: lines.Add($"{path}: light, colour {l.color}, intensity {l.intensity:0.##}"); break;
+                case LineRenderer lr: lines.Add($"{path}: line, colour {lr.startColor}, points {lr.positionCount}"); break;
+                case TrailRenderer tr: lines.Add($"{path}: trail, colour {tr.startColor}"); break;
+                case MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" || mb.GetType().Name.StartsWith("Seidr"): lines.Add($"{path}: {mb.GetType().Name}"); break;
+            }
+        }
+        return lines.Count == 0 ? "(no effects)" : string.Join("\n", lines);
+    }
+}
