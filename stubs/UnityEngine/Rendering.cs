@@ -332,6 +332,8 @@ namespace UnityEngine
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
         public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])(value ?? Array.Empty<int>()).Clone(); }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetTriangles(int[] triangles, int submesh) => this.triangles = triangles;
         public int vertexCount => m_Vertices.Length;
         public bool isReadable => true;
         public void RecalculateBounds()
@@ -397,7 +399,7 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest._values.Clear(); if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value; }
         public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
 
-        [NonSerialized] internal Bounds? _localBounds;
+        internal Bounds? _localBounds;
         internal virtual Bounds LocalBoundsCore() => _localBounds ?? new Bounds(Vector3.zero, Vector3.zero);
         public Bounds localBounds { get => LocalBoundsCore(); set => _localBounds = value; }
         // The world box around the local bounds.
@@ -504,6 +506,15 @@ namespace UnityEngine
             }
         }
         public void Render() { }
+        // Perspective projection to pixels (x, y) with the depth along the view (z).
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            var local = transform.InverseTransformDirection(position - transform.position);
+            float w = targetTexture ? targetTexture.width : Screen.width, h = targetTexture ? targetTexture.height : Screen.height;
+            if (orthographic) return new Vector3(w / 2f + local.x / (orthographicSize * aspect) * w / 2f, h / 2f + local.y / orthographicSize * h / 2f, local.z);
+            float f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f), z = Mathf.Abs(local.z) < 1E-06f ? 1E-06f : local.z;
+            return new Vector3(w / 2f + local.x / z * f / aspect * w / 2f, h / 2f + local.y / z * f * h / 2f, local.z);
+        }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
