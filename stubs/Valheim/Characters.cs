@@ -196,7 +196,7 @@ public partial class Character : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetBodyArmor()
+    public float GetBodyArmor()
     {
         float armor = 0f;
         if (this is Humanoid humanoid)
