@@ -52,7 +52,7 @@ public partial class EnvMan : MonoBehaviour
 
     public float GetDayFraction()
     {
-        return m_debugTimeOfDay ? m_debugTime : Time.time / m_dayLength % 1f;
+        return m_debugTimeOfDay ? m_debugTime : (0.5f + Time.time / m_dayLength) % 1f;
     }
 
     public static bool IsNight()
