@@ -338,7 +338,7 @@ public partial class Humanoid : Character
         SetupVisEquipment();
     }
 
-    private void SetupVisEquipment()
+    protected void SetupVisEquipment()
     {
         if (m_visEquipment == null) return;
         m_visEquipment.SetRightItem(m_rightItem);
@@ -420,7 +420,7 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start()
     {
-        SetupVisEquipmentOnStart();
+        SetupVisEquipment();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -428,6 +428,7 @@ public partial class Player : Humanoid
     {
         if (!IsOwner()) return;
         TakeInput();
+        if (m_blocking) m_blockTimer += Time.deltaTime;
         UpdateFood(Time.deltaTime, false);
         if (m_enableAutoPickup) AutoPickup();
     }
@@ -441,11 +442,6 @@ public partial class Player : Humanoid
     public void SetLocalPlayer() => m_localPlayer = this;
     public long GetPlayerID() => ZDOMan.GetSessionID();
     public string GetPlayerName() => m_name;
-
-    private void SetupVisEquipmentOnStart()
-    {
-        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) EquipItem(item, false);
-    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool TakeInput()
