@@ -212,7 +212,7 @@ public static class Actions
         Player p = GameWorld.Player;
         ItemDrop.ItemData weapon = p.GetCurrentWeapon();
         return $"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#}, eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}, " +
-               $"armour {p.GetBodyArmor():0.#}, carry weight {p.GetMaxCarryWeight():0.#}" +
+               $"carry weight {p.GetMaxCarryWeight():0.#}" +
                (weapon != null ? $", {Name(weapon)} damage {weapon.GetDamage(weapon.m_quality, Game.m_worldLevel).GetTotalDamage():0.#}" : "");
     }
 

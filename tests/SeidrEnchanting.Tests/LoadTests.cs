@@ -30,7 +30,7 @@ public sealed class LoadTests
 
         string second = Game.Example(dir, "seidr tier\n/quit\n");
         Assert.Contains("Кузня: U", second);
-        Assert.Contains("SwordIron: тир B", second);
+        Assert.Contains("SwordIron: tier B", second);
     }
 
     [Fact]
