@@ -116,7 +116,7 @@ internal static class DevGift
         item.m_quality = 3;
         item.m_durability = item.m_shared.m_maxDurability;
         item.m_stack = 1;
-        data = SeidrData.Load(item, generateIfMissing: true);
+        data = SeidrData.Load(item);
         return item;
     }
 }
