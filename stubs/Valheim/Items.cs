@@ -118,7 +118,7 @@ public partial class ItemDrop : MonoBehaviour
         public enum ItemType { None, Material, OneHandedWeapon, Bow, Shield, Helmet, Chest, Legs, Trophy, TwoHandedWeapon, TwoHandedWeaponLeft, Shoulder, Utility }
 
         public SharedData m_shared = new SharedData();
-        [NonSerialized] public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+        public Dictionary<string, string> m_customData = new Dictionary<string, string>();
         public int m_stack = 1;
         public int m_quality = 1;
         public int m_variant;
