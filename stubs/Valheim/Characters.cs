@@ -458,6 +458,7 @@ public partial class Player : Humanoid
         if (item.m_dropPrefab == null && ObjectDB.instance != null) item.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(go));
         if (!m_inventory.AddItem(item)) return false;
         if (autoequip && item.IsEquipable() && m_inventory.ContainsItem(item)) EquipItem(item);
+        go.SetActive(false);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(go);
         else Destroy(go);
         return true;

@@ -86,7 +86,7 @@ public partial class ItemDrop : MonoBehaviour
     public bool CanPickup(bool autoPickupDelay = true)
     {
         if (autoPickupDelay && Time.time - m_spawnTime < 0.5f) return false;
-        return m_itemData != null && m_itemData.m_stack > 0 && (m_nview == null || m_nview.IsValid());
+        return m_itemData != null && m_itemData.m_stack > 0 && gameObject.activeInHierarchy && (m_nview == null || m_nview.IsValid());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
