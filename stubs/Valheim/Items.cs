@@ -353,8 +353,9 @@ public partial class Inventory
         {
             ItemDrop.ItemData part = item.Clone();
             part.m_stack = Mathf.Min(left, item.m_shared.m_maxStackSize);
+            int size = part.m_stack;
             if (!AddItem(part)) return false;
-            left -= part.m_stack;
+            left -= size;
         }
         return true;
     }
