@@ -17,16 +17,6 @@ namespace UnityEngine
     {
         public Keyframe[] keys = Array.Empty<Keyframe>();
         public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])(keys ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
-        public int length => keys.Length;
-        public Keyframe this[int index] => keys[index];
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-        public int AddKey(Keyframe key)
-        {
-            var l = new List<Keyframe>(keys) { key };
-            l.Sort((a, b) => a.time.CompareTo(b.time));
-            keys = l.ToArray();
-            return l.IndexOf(key);
-        }
         // Hermite between keys by their tangents; the end values hold outside the keys.
         public float Evaluate(float time)
         {
@@ -43,15 +33,8 @@ namespace UnityEngine
             }
             return keys[keys.Length - 1].value;
         }
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float s = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, s), new Keyframe(timeEnd, valueEnd, s, 0f));
-        }
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
             => new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
     }
 
     [Serializable]
@@ -69,14 +52,12 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    public enum GradientMode { Blend, Fixed }
 
     [Serializable]
     public partial class Gradient
     {
         public GradientColorKey[] colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
-        public GradientMode mode;
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
             this.colorKeys = (GradientColorKey[])colorKeys.Clone();
@@ -96,7 +77,7 @@ namespace UnityEngine
                         if (time <= colorKeys[i + 1].time)
                         {
                             var a = colorKeys[i]; var b = colorKeys[i + 1];
-                            c = mode == GradientMode.Fixed ? b.color : Color.Lerp(a.color, b.color, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
+                            c = Color.Lerp(a.color, b.color, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
                             break;
                         }
             }
@@ -109,7 +90,7 @@ namespace UnityEngine
                         if (time <= alphaKeys[i + 1].time)
                         {
                             var a = alphaKeys[i]; var b = alphaKeys[i + 1];
-                            alpha = mode == GradientMode.Fixed ? b.alpha : Mathf.Lerp(a.alpha, b.alpha, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
+                            alpha = Mathf.Lerp(a.alpha, b.alpha, b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f);
                             break;
                         }
             }

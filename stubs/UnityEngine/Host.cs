@@ -18,11 +18,10 @@ namespace UnityEngine
         internal static float s_delta = FrameStep;
         static readonly List<(Object obj, double at)> s_destroy = new();
         static readonly Dictionary<(Type, string), MethodInfo> s_methods = new();
-        internal static readonly HashSet<KeyCode> s_held = new(), s_down = new(), s_up = new();
-        static readonly HashSet<KeyCode> s_queuedDown = new(), s_queuedUp = new();
+        internal static readonly HashSet<KeyCode> s_held = new(), s_down = new();
+        static readonly HashSet<KeyCode> s_queuedDown = new();
 
         public static int LiveObjectCount => GameObject.s_all.Count;
-        public static Vector3 MousePosition { get; set; }
 
         // One frame: Start (once), FixedUpdate, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys.
         public static void Frame()
@@ -31,9 +30,9 @@ namespace UnityEngine
             s_delta = FrameStep * Time.timeScale;
             s_time += s_delta;
             s_real += FrameStep;
-            s_down.Clear(); s_up.Clear();
-            s_down.UnionWith(s_queuedDown); s_up.UnionWith(s_queuedUp);
-            s_queuedDown.Clear(); s_queuedUp.Clear();
+            s_down.Clear();
+            s_down.UnionWith(s_queuedDown);
+            s_queuedDown.Clear();
             var list = s_behaviours.ToArray();
             foreach (var mb in list)
                 if (!mb._dead && !mb._started && mb._awoken && mb.isActiveAndEnabled) { mb._started = true; Send(mb, "Start"); }
@@ -44,7 +43,7 @@ namespace UnityEngine
             Coroutine.Step(1);
             for (int i = 0; i < s_destroy.Count; i++)
                 if (s_destroy[i].at <= s_time + 1E-06) { var o = s_destroy[i].obj; s_destroy.RemoveAt(i--); DestroyNow(o); }
-            s_down.Clear(); s_up.Clear();
+            s_down.Clear();
         }
         public static void Frames(int n) { for (int i = 0; i < n; i++) Frame(); }
 
@@ -53,7 +52,7 @@ namespace UnityEngine
         public static void HoldKey(KeyCode key, bool down)
         {
             if (down && s_held.Add(key)) s_queuedDown.Add(key);
-            else if (!down && s_held.Remove(key)) s_queuedUp.Add(key);
+            else if (!down) s_held.Remove(key);
         }
 
         static void Run(MonoBehaviour[] list, string method)
@@ -147,15 +146,10 @@ namespace UnityEngine
     public static partial class Time
     {
         public static float time => (float)EngineHost.s_time;
-        public static double timeAsDouble => EngineHost.s_time;
         public static float deltaTime => EngineHost.s_delta;
-        public static float unscaledDeltaTime => EngineHost.FrameStep;
-        public static float fixedDeltaTime { get; set; } = EngineHost.FrameStep;
-        public static float fixedTime => time;
+        public static float fixedDeltaTime => EngineHost.FrameStep;
         public static float unscaledTime => (float)EngineHost.s_real;
         public static float realtimeSinceStartup => (float)EngineHost.s_real;
-        public static double realtimeSinceStartupAsDouble => EngineHost.s_real;
-        public static float timeSinceLevelLoad => time;
         public static int frameCount => EngineHost.s_frame;
         public static float timeScale { get; set; } = 1f;
     }
@@ -169,7 +163,6 @@ namespace UnityEngine
     }
 
     public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
 
     public abstract partial class CustomYieldInstruction : IEnumerator
     {
@@ -194,20 +187,6 @@ namespace UnityEngine
                 return false;
             }
         }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> _predicate;
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => _predicate();
     }
 
     public sealed partial class Coroutine : YieldInstruction
@@ -294,14 +273,6 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode key) => EngineHost.s_down.Contains(key);
         public static bool GetKey(KeyCode key) => EngineHost.s_down.Contains(key) || EngineHost.s_held.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => EngineHost.s_up.Contains(key);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => EngineHost.s_down.Count > 0;
-        public static bool anyKey => EngineHost.s_down.Count > 0 || EngineHost.s_held.Count > 0;
-        public static Vector3 mousePosition => EngineHost.MousePosition;
-        public static float GetAxis(string axisName) => 0f;
     }
 
     public static partial class Screen

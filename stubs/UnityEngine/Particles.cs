@@ -14,7 +14,6 @@ namespace UnityEngine
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemAnimationType { WholeSheet, SingleRow, Sprites }
-    public enum ParticleSystemStopAction { None, Disable, Destroy, Callback }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public partial class ParticleSystem : Component
@@ -69,54 +68,47 @@ namespace UnityEngine
         [Serializable]
         public partial struct Burst
         {
-            public float time, probability, repeatInterval;
+            public float time, probability;
             public MinMaxCurve count;
-            public int cycleCount;
-            public Burst(float time, short count) : this(time, (MinMaxCurve)count) { }
-            public Burst(float time, MinMaxCurve count) { this.time = time; this.count = count; cycleCount = 1; repeatInterval = 0.01f; probability = 1f; }
-            public Burst(float time, short minCount, short maxCount) : this(time, new MinMaxCurve(minCount, maxCount)) { }
         }
 
         [Serializable]
         internal class MainData
         {
-            public float duration = 5f, simulationSpeed = 1f;
-            public bool loop = true, prewarm, playOnAwake = true;
-            public MinMaxCurve startDelay = 0f, startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
+            public float duration = 5f;
+            public bool loop = true, playOnAwake = true;
+            public MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f, startRotation = 0f, gravityModifier = 0f;
             public MinMaxGradient startColor = Color.white;
             public ParticleSystemSimulationSpace simulationSpace;
-            public Transform customSimulationSpace;
             public ParticleSystemScalingMode scalingMode = ParticleSystemScalingMode.Local;
             public int maxParticles = 1000;
-            public ParticleSystemStopAction stopAction;
         }
 
         [Serializable]
         internal class EmissionData
         {
             public bool enabled = true;
-            public MinMaxCurve rateOverTime = 10f, rateOverDistance = 0f;
+            public MinMaxCurve rateOverTime = 10f;
             public Burst[] bursts = Array.Empty<Burst>();
         }
 
         [Serializable]
         internal class ShapeData
         {
-            public bool enabled = true, useMeshColors = true, alignToDirection;
+            public bool enabled = true, useMeshColors = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
             public ParticleSystemMeshShapeType meshShapeType;
-            public float radius = 1f, radiusThickness = 1f, angle = 25f, arc = 360f, length = 5f, randomDirectionAmount, normalOffset;
+            public float radius = 1f, radiusThickness = 1f, length = 5f, randomDirectionAmount;
             public Vector3 position, rotation, scale = Vector3.one;
             public Mesh mesh;
             public MeshRenderer meshRenderer;
-            public SkinnedMeshRenderer skinnedMeshRenderer;
         }
 
         [Serializable]
         internal class VelocityData
         {
             public bool enabled;
-            public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f, speedModifier = 1f;
+            public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f;
             public ParticleSystemSimulationSpace space;
         }
 
@@ -124,25 +116,25 @@ namespace UnityEngine
         internal class ColorData { public bool enabled; public MinMaxGradient color = new Gradient(); }
 
         [Serializable]
-        internal class SizeData { public bool enabled, separateAxes; public MinMaxCurve size = 1f, x = 1f, y = 1f, z = 1f; }
+        internal class SizeData { public bool enabled; public MinMaxCurve size = 1f, x = 1f, y = 1f, z = 1f; }
 
         [Serializable]
-        internal class RotationData { public bool enabled, separateAxes; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
+        internal class RotationData { public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
 
         [Serializable]
-        internal class NoiseData { public bool enabled, separateAxes; public MinMaxCurve strength = 1f, strengthX = 1f, strengthY = 1f, strengthZ = 1f, scrollSpeed = 0f; public float frequency = 0.5f; public int octaveCount = 1; }
+        internal class NoiseData { public bool enabled; public MinMaxCurve strength = 1f; public float frequency = 0.5f; }
 
         [Serializable]
         internal class TrailData
         {
-            public bool enabled, dieWithParticles = true, worldSpace, inheritParticleColor = true, sizeAffectsWidth = true;
+            public bool enabled, dieWithParticles = true;
             public float ratio = 1f, minVertexDistance = 0.2f;
-            public MinMaxCurve lifetime = 1f, widthOverTrail = 1f;
-            public MinMaxGradient colorOverLifetime = Color.white, colorOverTrail = Color.white;
+            public MinMaxCurve lifetime = 1f;
+            public MinMaxGradient colorOverLifetime = Color.white;
         }
 
         [Serializable]
-        internal class SheetData { public bool enabled; public ParticleSystemAnimationType animation; public int numTilesX = 1, numTilesY = 1, cycleCount = 1; public MinMaxCurve frameOverTime = 0f, startFrame = 0f; }
+        internal class SheetData { public bool enabled; public ParticleSystemAnimationType animation; public int numTilesX = 1, numTilesY = 1; }
 
         MainData m_Main = new();
         EmissionData m_Emission = new();
@@ -171,9 +163,6 @@ namespace UnityEngine
 
         // Playing: after Play, or (never played nor stopped) when it plays on awake and its object is active.
         public bool isPlaying => _state == 1 || (_state == 0 && m_Main.playOnAwake && gameObject.activeInHierarchy);
-        public bool isEmitting => isPlaying && m_Emission.enabled;
-        public bool isStopped => !isPlaying && _state != 2;
-        public bool isPaused => _state == 2;
         public float time => isPlaying ? (float)(EngineHost.s_time - _playStart) : 0f;
         // Particles alive: those emitted by rate over the lifetime window, plus explicit emits, capped.
         public int particleCount
@@ -200,20 +189,14 @@ namespace UnityEngine
             _state = 3; _emitted = 0;
             if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Stop(false, stopBehavior);
         }
-        public void Pause(bool withChildren = true) => _state = 2;
         public void Clear(bool withChildren = true) => _emitted = 0;
-        public void Emit(int count) => _emitted += count;
-        public void Simulate(float t, bool withChildren = true, bool restart = true) { }
 
         public partial struct MainModule
         {
             internal MainData d;
             public float duration { get => d.duration; set => d.duration = value; }
             public bool loop { get => d.loop; set => d.loop = value; }
-            public bool prewarm { get => d.prewarm; set => d.prewarm = value; }
             public bool playOnAwake { get => d.playOnAwake; set => d.playOnAwake = value; }
-            public float simulationSpeed { get => d.simulationSpeed; set => d.simulationSpeed = value; }
-            public MinMaxCurve startDelay { get => d.startDelay; set => d.startDelay = value; }
             public MinMaxCurve startLifetime { get => d.startLifetime; set => d.startLifetime = value; }
             public float startLifetimeMultiplier { get => d.startLifetime.curveMultiplier; set => d.startLifetime.curveMultiplier = value; }
             public MinMaxCurve startSpeed { get => d.startSpeed; set => d.startSpeed = value; }
@@ -224,10 +207,8 @@ namespace UnityEngine
             public MinMaxGradient startColor { get => d.startColor; set => d.startColor = value; }
             public MinMaxCurve gravityModifier { get => d.gravityModifier; set => d.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => d.simulationSpace; set => d.simulationSpace = value; }
-            public Transform customSimulationSpace { get => d.customSimulationSpace; set => d.customSimulationSpace = value; }
             public ParticleSystemScalingMode scalingMode { get => d.scalingMode; set => d.scalingMode = value; }
             public int maxParticles { get => d.maxParticles; set => d.maxParticles = value; }
-            public ParticleSystemStopAction stopAction { get => d.stopAction; set => d.stopAction = value; }
         }
 
         public partial struct EmissionModule
@@ -236,11 +217,9 @@ namespace UnityEngine
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public MinMaxCurve rateOverTime { get => d.rateOverTime; set => d.rateOverTime = value; }
             public float rateOverTimeMultiplier { get => d.rateOverTime.curveMultiplier; set => d.rateOverTime.curveMultiplier = value; }
-            public MinMaxCurve rateOverDistance { get => d.rateOverDistance; set => d.rateOverDistance = value; }
             public int burstCount { get => d.bursts.Length; set => Array.Resize(ref d.bursts, value); }
             public Burst GetBurst(int index) => d.bursts[index];
             public void SetBurst(int index, Burst burst) => d.bursts[index] = burst;
-            public void SetBursts(Burst[] bursts) => d.bursts = (Burst[])bursts.Clone();
         }
 
         public partial struct ShapeModule
@@ -251,19 +230,14 @@ namespace UnityEngine
             public ParticleSystemMeshShapeType meshShapeType { get => d.meshShapeType; set => d.meshShapeType = value; }
             public float radius { get => d.radius; set => d.radius = value; }
             public float radiusThickness { get => d.radiusThickness; set => d.radiusThickness = value; }
-            public float angle { get => d.angle; set => d.angle = value; }
-            public float arc { get => d.arc; set => d.arc = value; }
             public float length { get => d.length; set => d.length = value; }
             public float randomDirectionAmount { get => d.randomDirectionAmount; set => d.randomDirectionAmount = value; }
-            public float normalOffset { get => d.normalOffset; set => d.normalOffset = value; }
-            public bool alignToDirection { get => d.alignToDirection; set => d.alignToDirection = value; }
             public bool useMeshColors { get => d.useMeshColors; set => d.useMeshColors = value; }
             public Vector3 position { get => d.position; set => d.position = value; }
             public Vector3 rotation { get => d.rotation; set => d.rotation = value; }
             public Vector3 scale { get => d.scale; set => d.scale = value; }
             public Mesh mesh { get => d.mesh; set => d.mesh = value; }
             public MeshRenderer meshRenderer { get => d.meshRenderer; set => d.meshRenderer = value; }
-            public SkinnedMeshRenderer skinnedMeshRenderer { get => d.skinnedMeshRenderer; set => d.skinnedMeshRenderer = value; }
         }
 
         public partial struct VelocityOverLifetimeModule
@@ -273,15 +247,12 @@ namespace UnityEngine
             public MinMaxCurve x { get => d.x; set => d.x = value; }
             public MinMaxCurve y { get => d.y; set => d.y = value; }
             public MinMaxCurve z { get => d.z; set => d.z = value; }
-            public float xMultiplier { get => d.x.curveMultiplier; set => d.x.curveMultiplier = value; }
-            public float yMultiplier { get => d.y.curveMultiplier; set => d.y.curveMultiplier = value; }
             public float zMultiplier { get => d.z.curveMultiplier; set => d.z.curveMultiplier = value; }
             public MinMaxCurve orbitalX { get => d.orbitalX; set => d.orbitalX = value; }
             public MinMaxCurve orbitalY { get => d.orbitalY; set => d.orbitalY = value; }
             public MinMaxCurve orbitalZ { get => d.orbitalZ; set => d.orbitalZ = value; }
             public MinMaxCurve radial { get => d.radial; set => d.radial = value; }
             public float radialMultiplier { get => d.radial.curveMultiplier; set => d.radial.curveMultiplier = value; }
-            public MinMaxCurve speedModifier { get => d.speedModifier; set => d.speedModifier = value; }
             public ParticleSystemSimulationSpace space { get => d.space; set => d.space = value; }
         }
 
@@ -296,9 +267,7 @@ namespace UnityEngine
         {
             internal SizeData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
             public MinMaxCurve size { get => d.size; set => d.size = value; }
-            public float sizeMultiplier { get => d.size.curveMultiplier; set => d.size.curveMultiplier = value; }
             public MinMaxCurve x { get => d.x; set => d.x = value; }
             public MinMaxCurve y { get => d.y; set => d.y = value; }
             public MinMaxCurve z { get => d.z; set => d.z = value; }
@@ -308,7 +277,6 @@ namespace UnityEngine
         {
             internal RotationData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
             public MinMaxCurve x { get => d.x; set => d.x = value; }
             public MinMaxCurve y { get => d.y; set => d.y = value; }
             public MinMaxCurve z { get => d.z; set => d.z = value; }
@@ -318,12 +286,8 @@ namespace UnityEngine
         {
             internal NoiseData d;
             public bool enabled { get => d.enabled; set => d.enabled = value; }
-            public bool separateAxes { get => d.separateAxes; set => d.separateAxes = value; }
             public MinMaxCurve strength { get => d.strength; set => d.strength = value; }
-            public float strengthMultiplier { get => d.strength.curveMultiplier; set => d.strength.curveMultiplier = value; }
             public float frequency { get => d.frequency; set => d.frequency = value; }
-            public MinMaxCurve scrollSpeed { get => d.scrollSpeed; set => d.scrollSpeed = value; }
-            public int octaveCount { get => d.octaveCount; set => d.octaveCount = value; }
         }
 
         public partial struct TrailModule
@@ -332,15 +296,9 @@ namespace UnityEngine
             public bool enabled { get => d.enabled; set => d.enabled = value; }
             public float ratio { get => d.ratio; set => d.ratio = value; }
             public MinMaxCurve lifetime { get => d.lifetime; set => d.lifetime = value; }
-            public float lifetimeMultiplier { get => d.lifetime.curveMultiplier; set => d.lifetime.curveMultiplier = value; }
             public float minVertexDistance { get => d.minVertexDistance; set => d.minVertexDistance = value; }
             public bool dieWithParticles { get => d.dieWithParticles; set => d.dieWithParticles = value; }
-            public bool worldSpace { get => d.worldSpace; set => d.worldSpace = value; }
-            public bool inheritParticleColor { get => d.inheritParticleColor; set => d.inheritParticleColor = value; }
-            public bool sizeAffectsWidth { get => d.sizeAffectsWidth; set => d.sizeAffectsWidth = value; }
-            public MinMaxCurve widthOverTrail { get => d.widthOverTrail; set => d.widthOverTrail = value; }
             public MinMaxGradient colorOverLifetime { get => d.colorOverLifetime; set => d.colorOverLifetime = value; }
-            public MinMaxGradient colorOverTrail { get => d.colorOverTrail; set => d.colorOverTrail = value; }
         }
 
         public partial struct TextureSheetAnimationModule
@@ -350,9 +308,6 @@ namespace UnityEngine
             public ParticleSystemAnimationType animation { get => d.animation; set => d.animation = value; }
             public int numTilesX { get => d.numTilesX; set => d.numTilesX = value; }
             public int numTilesY { get => d.numTilesY; set => d.numTilesY = value; }
-            public int cycleCount { get => d.cycleCount; set => d.cycleCount = value; }
-            public MinMaxCurve frameOverTime { get => d.frameOverTime; set => d.frameOverTime = value; }
-            public MinMaxCurve startFrame { get => d.startFrame; set => d.startFrame = value; }
         }
     }
 

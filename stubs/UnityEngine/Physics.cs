@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
+    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public partial class Collider : Component
     {
@@ -23,7 +23,6 @@ namespace UnityEngine
                 return b;
             }
         }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
     }
 
     public partial class BoxCollider : Collider
@@ -32,42 +31,12 @@ namespace UnityEngine
         internal override Bounds LocalBox() => new Bounds(center, size);
     }
 
-    public partial class SphereCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f;
-        internal override Bounds LocalBox() => new Bounds(center, Vector3.one * radius * 2f);
-    }
-
-    public partial class CapsuleCollider : Collider
-    {
-        public Vector3 center;
-        public float radius = 0.5f, height = 2f;
-        public int direction = 1;
-        internal override Bounds LocalBox()
-        {
-            var s = Vector3.one * radius * 2f;
-            s[direction] = Mathf.Max(height, radius * 2f);
-            return new Bounds(center, s);
-        }
-    }
-
-    public partial class MeshCollider : Collider
-    {
-        public Mesh sharedMesh;
-        public bool convex;
-        internal override Bounds LocalBox() => sharedMesh ? sharedMesh.bounds : base.LocalBox();
-    }
-
     public partial class Rigidbody : Component
     {
-        public Vector3 velocity, angularVelocity;
-        public float mass = 1f, drag, angularDrag = 0.05f;
-        public bool isKinematic, useGravity = true, detectCollisions = true;
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
-        public void AddForce(Vector3 force, ForceMode mode)
+        public Vector3 velocity;
+        public float mass = 1f;
+        public bool isKinematic;
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             if (isKinematic) return;
             velocity += mode switch
@@ -78,7 +47,6 @@ namespace UnityEngine
                 _ => force * Time.fixedDeltaTime / Mathf.Max(mass, 1E-05f),
             };
         }
-        public void MovePosition(Vector3 p) => transform.position = p;
     }
 
     public partial struct RaycastHit
@@ -87,19 +55,12 @@ namespace UnityEngine
         public float distance;
         public Collider collider { get; internal set; }
         public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public static partial class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public static Vector3 gravity = new Vector3(0f, -9.81f, 0f);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
-            => Raycast(origin, direction, out _, maxDistance, layerMask);
-
         // The nearest enabled, non-trigger collider on an active object of the mask whose box the ray enters.
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers)
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
             var dir = direction.normalized;
