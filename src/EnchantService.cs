@@ -47,7 +47,7 @@ public static class EnchantService
             chance += BlessedBonus;
         }
         // Pity and blessing can push the chance past 100, but the clamp keeps it between 1% and
-        // 99%. For example, target +10 starts at 48 and reaches 73 with a +25 blessing.
+        // 99%. For example, target +9 starts at 48 and reaches 73 with a +25 blessing.
         return Mathf.Clamp(chance, 1f, 99f);
     }
 
