@@ -142,18 +142,23 @@ public static class GameWorld
 
     private static IEnumerable<GameObject> Items()
     {
+        foreach (var (key, word) in new[] { ("item_weight", "Weight"), ("item_stack", "Stack"), ("item_durability", "Durability"), ("inventory_damage", "Damage"), ("item_armor", "Armor"), ("item_blockarmor", "Block armor"), ("inventory_pickup", "Pick up") })
+            Localization.instance.AddWord(key, word);
         var oneHanded = ItemDrop.ItemData.ItemType.OneHandedWeapon;
         yield return Item("SwordBronze", "Bronze sword", oneHanded, slash: 35f);
         yield return Item("SwordIron", "Iron sword", oneHanded, slash: 55f);
         yield return Item("SwordSilver", "Silver sword", oneHanded, slash: 75f);
         yield return Item("SwordBlackmetal", "Blackmetal sword", oneHanded, slash: 95f);
         yield return Item("SwordMistwalker", "Mistwalker", oneHanded, slash: 115f);
+        yield return Item("SwordNiedhogg", "Nidhogg", oneHanded, slash: 135f);
+        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 130f);
         yield return Item("AxeBronze", "Bronze axe", oneHanded, slash: 30f);
         yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f);
         yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f);
         yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f);
         yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f);
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f);
+        yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f);
         yield return Item("ShieldBronzeBuckler", "Bronze buckler", ItemDrop.ItemData.ItemType.Shield, block: 40f);
         yield return Item("ShieldBlackmetal", "Blackmetal shield", ItemDrop.ItemData.ItemType.Shield, block: 80f);
