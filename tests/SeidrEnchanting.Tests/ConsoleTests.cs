@@ -67,6 +67,14 @@ public sealed class ConsoleTests : IDisposable
         Game.Run("/drop SwordIron");
         Assert.Contains("Picked up: SwordIron", Game.Run("seidr pick"));
         Assert.Equal(6, PlayerReset.Level("SwordIron"));
+
+        Game.Run("seidr drop B 1 blessed");
+        ItemDrop dropped = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Single();
+        ZDO zdo = dropped.GetComponent<ZNetView>().GetZDO();
+        UnityEngine.Object.Destroy(dropped.gameObject);
+        EngineHost.Frame();
+        GameObject again = ZNetScene.instance.CreateObject(zdo);
+        Assert.True(Scrolls.TryRead(again.GetComponent<ItemDrop>().m_itemData, out ScrollInfo info) && info.Blessed && info.Tier == ScrollTier.B);
     }
 
     [Theory]
