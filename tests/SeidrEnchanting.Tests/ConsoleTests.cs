@@ -50,6 +50,7 @@ public sealed class ConsoleTests : IDisposable
                 string name = Scrolls.PrefabName(new ScrollInfo(tier, blessed));
                 Assert.NotNull(ObjectDB.instance.GetItemPrefab(name));
                 Assert.NotNull(ZNetScene.instance.GetPrefab(name));
+                Assert.NotNull(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_icons[0]);
             }
         Assert.Same(ItemFactory.DustPrefab, ObjectDB.instance.GetItemPrefab("SeidrRune_fehu"));
         Assert.Same(ItemFactory.GetScroll(new ScrollInfo(ScrollTier.E, false)), ZNetScene.instance.GetPrefab("SeidrScroll_Weapon_F_Blessed"));
