@@ -13,7 +13,7 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/stats, /fx, /wait N, /quit";
+                               "/join, /stats, /fx, /wait N, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -52,6 +52,7 @@ public static class Actions
             case "craft": Print(Craft(arg, null)); break;
             case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
             case "stats": Print(Stats()); break;
+            case "join": Print(Join()); break;
             case "fx": Print(Effects(player.gameObject)); break;
             default: Print("Actions: " + Help); break;
         }
@@ -166,6 +167,7 @@ public static class Actions
         if (target == null) return "no creature " + name;
         Player player = GameWorld.Player;
         float before = target.GetHealth();
+        var lying = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
         for (int i = 0; i < 100 && !target.IsDead(); i++)
         {
             ItemDrop.ItemData weapon = player.GetCurrentWeapon();
@@ -177,7 +179,8 @@ public static class Actions
             EngineHost.Frame();
             if (!kill) break;
         }
-        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead)" : "");
+        var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !lying.Contains(d)).Select(d => $"{Name(d.m_itemData)} x{d.m_itemData.m_stack}" + (d.GetComponent<LootBeam>() != null ? " (loot beam)" : ""));
+        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead); drops: " + (drops.Any() ? string.Join(", ", drops) : "none") : "");
     }
 
     /// <summary>A creature strikes the player.</summary>
@@ -202,9 +205,21 @@ public static class Actions
         if (recipe == null) return "no recipe " + prefab;
         Inventory inventory = GameWorld.Player.GetInventory();
         int before = inventory.GetAllItems().Count;
+        string Held() => string.Join(",", inventory.GetAllItems().Select(i => $"{i.m_shared.m_name}x{i.m_stack}q{i.m_quality}"));
+        string held = Held();
         InventoryGui.instance.SetupCrafting(recipe, upgrade);
         InventoryGui.instance.DoCrafting(GameWorld.Player);
-        return $"crafted {recipe.name} at {(recipe.m_craftingStation != null ? recipe.m_craftingStation.name : "inventory")} (items {before} -> {inventory.GetAllItems().Count})";
+        return $"{(Held() == held ? "could not craft" : "crafted")} {recipe.name} at {(recipe.m_craftingStation != null ? recipe.m_craftingStation.name : "inventory")} (items {before} -> {inventory.GetAllItems().Count})";
+    }
+
+    /// <summary>A client joins this server (the server sends it its drop settings over the RPC); what the client then reads.</summary>
+    public static string Join()
+    {
+        ZNetPeer peer = ZNet.instance.AddPeer(ZNet.instance.GetPeers().Count + 2, "client");
+        string read = "";
+        ZNet.RunAs(peer.m_remote, () => read = $"scroll drop chance {Settings.DropChance:0.#}% (1/2 stars: {DropRules.ScrollDropChance(1, 0):0.#}/{DropRules.ScrollDropChance(2, 0):0.#}%), " +
+                                               $"blessed {Settings.BlessedChance:0.#}%, drops {(Settings.DropsEnabled ? "on" : "off")}");
+        return $"client {peer.m_uid} joined; it received {string.Join(", ", peer.m_received)}; on the client: {read}";
     }
 
     public static string Stats()

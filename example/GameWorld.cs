@@ -37,6 +37,7 @@ public static class GameWorld
         Build<GameCamera>("Main Camera");
         Workbench = Prefab("piece_workbench").AddComponent<CraftingStation>();
         Workbench.m_name = "$piece_workbench";
+        Workbench.m_level = 2;
         Build<ObjectDB>("ObjectDB", db =>
         {
             db.m_items.AddRange(Items());
@@ -61,7 +62,7 @@ public static class GameWorld
         playerObject.AddComponent<PlayerController>();
         playerObject.SetActive(true);
         Player.SetLocalPlayer();
-        foreach (var (prefab, amount) in new[] { ("SwordIron", 1), ("SwordBronze", 1), ("AxeBronze", 1), ("ArmorBronzeChest", 1), ("ShieldBronzeBuckler", 1), ("TrophyDeer", 2), ("TrophyBoar", 1), ("Wood", 30), ("Iron", 20) })
+        foreach (var (prefab, amount) in new[] { ("SwordIron", 1), ("SwordBronze", 1), ("AxeBronze", 1), ("ArmorBronzeChest", 1), ("ShieldBronzeBuckler", 1), ("TrophyDeer", 2), ("TrophyBoar", 1), ("Wood", 30), ("Iron", 20), ("DeerHide", 10), ("Flint", 5) })
             Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
 
         foreach (GameObject prefab in CreaturePrefabs())

@@ -578,6 +578,8 @@ public partial class ItemStand : MonoBehaviour
 public partial class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
+    /// <summary>The station's level (raised by its extensions); a recipe asks for at least its m_minStationLevel.</summary>
+    public int m_level = 1;
 }
 
 public partial class Recipe : ScriptableObject

@@ -246,6 +246,8 @@ public partial class ZNetPeer
 {
     public long m_uid;
     public string m_playerName;
+    /// <summary>The machine at the other end: a client's own ZNet, in this process.</summary>
+    public ZNet m_remote;
     public readonly List<string> m_received = new List<string>();
 
     public ZNetPeer(long uid, string playerName)
@@ -295,7 +297,7 @@ public partial class ZRoutedRpc
         {
             if (targetPeerID != Everybody && targetPeerID != peer.m_uid) continue;
             peer.m_received.Add(methodName);
-            Dispatch(m_id, methodName, data);
+            if (peer.m_remote != null) ZNet.RunAs(peer.m_remote, () => peer.m_remote.m_routedRpc.Dispatch(m_id, methodName, data));
         }
         if (targetPeerID == Everybody || targetPeerID == m_id) Dispatch(m_id, methodName, data);
     }
@@ -313,7 +315,7 @@ public partial class ZNet : MonoBehaviour
     public bool m_isServer = true;
 
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
-    private ZRoutedRpc m_routedRpc;
+    internal ZRoutedRpc m_routedRpc;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -325,11 +327,32 @@ public partial class ZNet : MonoBehaviour
     public bool IsServer() => m_isServer;
     public List<ZNetPeer> GetPeers() => m_peers;
 
+    /// <summary>A client joins: its own ZNet (not a server) wakes as the game wakes one, at the peer's other end.</summary>
     public ZNetPeer AddPeer(long uid, string playerName)
     {
-        ZNetPeer peer = new ZNetPeer(uid, playerName);
+        ZNet client = null;
+        RunAs(null, () =>
+        {
+            GameObject go = new GameObject("_ZNet " + playerName);
+            go.SetActive(false);
+            client = go.AddComponent<ZNet>();
+            client.m_isServer = false;
+            go.SetActive(true);
+        });
+        ZNetPeer peer = new ZNetPeer(uid, playerName) { m_remote = client };
         m_peers.Add(peer);
         m_routedRpc.AddPeer(peer);
         return peer;
+    }
+
+    /// <summary>Runs <paramref name="action"/> on the machine of <paramref name="net"/>: its ZNet and routed RPC are the current ones.</summary>
+    public static void RunAs(ZNet net, Action action)
+    {
+        ZNet oldNet = instance;
+        ZRoutedRpc oldRpc = ZRoutedRpc.instance;
+        instance = net;
+        ZRoutedRpc.instance = net != null ? net.m_routedRpc : null;
+        try { action(); }
+        finally { instance = oldNet; ZRoutedRpc.instance = oldRpc; }
     }
 }

@@ -208,6 +208,7 @@ public partial class InventoryGui : MonoBehaviour
     public void DoCrafting(Player player)
     {
         if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
+        if (m_craftRecipe.m_craftingStation != null && m_craftRecipe.m_craftingStation.m_level < m_craftRecipe.m_minStationLevel) return;
         Inventory inventory = player.GetInventory();
         int quality = m_craftUpgradeItem != null ? m_craftUpgradeItem.m_quality + 1 : 1;
         if (m_craftUpgradeItem != null && (!inventory.ContainsItem(m_craftUpgradeItem) || quality > m_craftUpgradeItem.m_shared.m_maxQuality)) return;
