@@ -13,7 +13,7 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/stats, /fx, /wait N, /quit";
+                               "/stats, /fx, /wait N, /affix ITEM ID, /near CREATURE, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -53,6 +53,8 @@ public static class Actions
             case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
             case "stats": Print(Stats()); break;
             case "fx": Print(Effects(player.gameObject)); break;
+            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "near": Print(Near(arg)); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -166,6 +168,7 @@ public static class Actions
         if (target == null) return "no creature " + name;
         Player player = GameWorld.Player;
         float before = target.GetHealth();
+        DamageText.s_shown.Clear();
         for (int i = 0; i < 100 && !target.IsDead(); i++)
         {
             ItemDrop.ItemData weapon = player.GetCurrentWeapon();
@@ -177,7 +180,7 @@ public static class Actions
             EngineHost.Frame();
             if (!kill) break;
         }
-        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead)" : "");
+        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead)" : "") + (kill ? "" : Shown());
     }
 
     /// <summary>A creature strikes the player.</summary>
@@ -187,12 +190,41 @@ public static class Actions
         if (attacker == null) return "no creature " + name;
         Player player = GameWorld.Player;
         float before = player.GetHealth();
+        DamageText.s_shown.Clear();
         var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 20f } };
         hit.m_point = player.GetCenterPoint();
         hit.m_dir = (player.transform.position - attacker.transform.position).normalized;
         hit.SetAttacker(attacker);
         player.Damage(hit);
-        return $"player: health {before:0.#} -> {player.GetHealth():0.#}; {Localization.instance.Localize(attacker.m_name)}: health {attacker.GetHealth():0.#}";
+        return $"player: health {before:0.#} -> {player.GetHealth():0.#}; {Localization.instance.Localize(attacker.m_name)}: health {attacker.GetHealth():0.#}" + Shown();
+    }
+
+    /// <summary>The damage numbers the game showed since the action began, one a line.</summary>
+    private static string Shown() => string.Concat(DamageText.s_shown.Select(t => "\n  " + t));
+
+    /// <summary>The player walks up to a creature; a frame passes; what the creature targets.</summary>
+    public static string Near(string name)
+    {
+        Character creature = Creature(name);
+        if (creature == null) return "no creature " + name;
+        GameWorld.Player.transform.position = creature.transform.position + Vector3.right * 2f;
+        EngineHost.Frame();
+        Character target = creature.GetComponent<MonsterAI>().GetTargetCreature();
+        return $"{Localization.instance.Localize(creature.m_name)} targets {(target == null ? "nothing" : Localization.instance.Localize(target.m_name))}";
+    }
+
+    /// <summary>Puts affix <paramref name="id"/> at the top of its highest tier into the item's first slot (the item at +3 at least, where the first slot opens).</summary>
+    public static string SetAffix(ItemDrop.ItemData item, string id)
+    {
+        AffixDef def = Affixes.Def(id);
+        if (def == null) return "no affix " + id;
+        SeidrData data = SeidrData.Load(item, false);
+        data.Level = Math.Max(3, data.Level);
+        Affixes.RollRange(def, 5, out _, out float max);
+        data.Slots[0] = new Affix(def.Id, 5, max);
+        data.Save(item);
+        AffixRuntime.Invalidate(GameWorld.Player);
+        return $"{Name(item)} +{data.Level}: {data.Slots[0]}";
     }
 
     /// <summary>Crafts the recipe of <paramref name="prefab"/> at the workbench, or upgrades <paramref name="upgrade"/>.</summary>
@@ -212,7 +244,7 @@ public static class Actions
         Player p = GameWorld.Player;
         ItemDrop.ItemData weapon = p.GetCurrentWeapon();
         return $"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#}, eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}, " +
-               $"carry weight {p.GetMaxCarryWeight():0.#}" +
+               $"armour {p.GetBodyArmor():0.#}, carry weight {p.GetMaxCarryWeight():0.#}" +
                (weapon != null ? $", {Name(weapon)} damage {weapon.GetDamage(weapon.m_quality, Game.m_worldLevel).GetTotalDamage():0.#}" : "");
     }
 

@@ -57,6 +57,8 @@ public static class GameWorld
         playerObject.SetActive(false);
         playerObject.AddComponent<ZNetView>();
         playerObject.AddComponent<VisEquipment>();
+        playerObject.AddComponent<Rigidbody>();
+        playerObject.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
         Player = playerObject.AddComponent<Player>();
         playerObject.AddComponent<PlayerController>();
         playerObject.SetActive(true);
@@ -124,6 +126,7 @@ public static class GameWorld
     {
         if (_creatures != null) return _creatures;
         _creatures = new List<GameObject>();
+        GameObject holder = Prefab("_Creatures");
         foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f) })
         {
             GameObject go = Prefab(name);
@@ -135,6 +138,8 @@ public static class GameWorld
             go.AddComponent<MonsterAI>();
             go.AddComponent<CharacterDrop>();
             Localization.instance.AddWord("enemy_" + name.ToLowerInvariant(), name);
+            go.transform.SetParent(holder.transform, false);
+            go.SetActive(true); // a prefab: active itself, out of the world under an inactive holder, so its copies wake
             _creatures.Add(go);
         }
         return _creatures;

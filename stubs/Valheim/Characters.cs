@@ -183,6 +183,7 @@ public partial class Character : MonoBehaviour
     {
         float total = hit.GetTotalDamage();
         if (total <= 0f) return;
+        if (showDamageText) DamageText.Show(this, hit);
         SetHealth(m_currentHealth - total);
         AddStaggerDamage(total * hit.m_staggerMultiplier, hit.m_dir);
         if (m_currentHealth <= 0f) OnDeath();
