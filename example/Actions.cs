@@ -13,7 +13,7 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/join, /stats, /fx, /wait N, /quit";
+                               "/join, /stats, /fx, /wait N, /affix ITEM ID, /near CREATURE, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -54,6 +54,8 @@ public static class Actions
             case "stats": Print(Stats()); break;
             case "join": Print(Join()); break;
             case "fx": Print(Effects(player.gameObject)); break;
+            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "near": Print(Near(arg)); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -168,6 +170,7 @@ public static class Actions
         Player player = GameWorld.Player;
         float before = target.GetHealth();
         var lying = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsOfType<ItemDrop>());
+        DamageText.s_shown.Clear();
         for (int i = 0; i < 100 && !target.IsDead(); i++)
         {
             ItemDrop.ItemData weapon = player.GetCurrentWeapon();
@@ -180,7 +183,7 @@ public static class Actions
             if (!kill) break;
         }
         var drops = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => !lying.Contains(d)).Select(d => $"{Name(d.m_itemData)} x{d.m_itemData.m_stack}" + (d.GetComponent<LootBeam>() != null ? " (loot beam)" : ""));
-        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead); drops: " + (drops.Any() ? string.Join(", ", drops) : "none") : "");
+        return $"{Localization.instance.Localize(target.m_name)}: health {before:0.#} -> {target.GetHealth():0.#}" + (target.IsDead() ? " (dead); drops: " + (drops.Any() ? string.Join(", ", drops) : "none") : "") + (kill ? "" : Shown());
     }
 
     /// <summary>A creature strikes the player.</summary>
@@ -190,12 +193,41 @@ public static class Actions
         if (attacker == null) return "no creature " + name;
         Player player = GameWorld.Player;
         float before = player.GetHealth();
+        DamageText.s_shown.Clear();
         var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 20f } };
         hit.m_point = player.GetCenterPoint();
         hit.m_dir = (player.transform.position - attacker.transform.position).normalized;
         hit.SetAttacker(attacker);
         player.Damage(hit);
-        return $"player: health {before:0.#} -> {player.GetHealth():0.#}; {Localization.instance.Localize(attacker.m_name)}: health {attacker.GetHealth():0.#}";
+        return $"player: health {before:0.#} -> {player.GetHealth():0.#}; {Localization.instance.Localize(attacker.m_name)}: health {attacker.GetHealth():0.#}" + Shown();
+    }
+
+    /// <summary>The damage numbers the game showed since the action began, one a line.</summary>
+    private static string Shown() => string.Concat(DamageText.s_shown.Select(t => "\n  " + t));
+
+    /// <summary>The player walks up to a creature; a frame passes; what the creature targets.</summary>
+    public static string Near(string name)
+    {
+        Character creature = Creature(name);
+        if (creature == null) return "no creature " + name;
+        GameWorld.Player.transform.position = creature.transform.position + Vector3.right * 2f;
+        EngineHost.Frame();
+        Character target = creature.GetComponent<MonsterAI>().GetTargetCreature();
+        return $"{Localization.instance.Localize(creature.m_name)} targets {(target == null ? "nothing" : Localization.instance.Localize(target.m_name))}";
+    }
+
+    /// <summary>Puts affix <paramref name="id"/> at the top of its highest tier into the item's first slot (the item at +3 at least, where the first slot opens).</summary>
+    public static string SetAffix(ItemDrop.ItemData item, string id)
+    {
+        AffixDef def = Affixes.Def(id);
+        if (def == null) return "no affix " + id;
+        SeidrData data = SeidrData.Load(item, false);
+        data.Level = Math.Max(3, data.Level);
+        Affixes.RollRange(def, 5, out _, out float max);
+        data.Slots[0] = new Affix(def.Id, 5, max);
+        data.Save(item);
+        AffixRuntime.Invalidate(GameWorld.Player);
+        return $"{Name(item)} +{data.Level}: {data.Slots[0]}";
     }
 
     /// <summary>Crafts the recipe of <paramref name="prefab"/> at the workbench, or upgrades <paramref name="upgrade"/>.</summary>
@@ -227,7 +259,7 @@ public static class Actions
         Player p = GameWorld.Player;
         ItemDrop.ItemData weapon = p.GetCurrentWeapon();
         return $"health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#}, eitr {p.GetEitr():0.#}/{p.GetMaxEitr():0.#}, " +
-               $"carry weight {p.GetMaxCarryWeight():0.#}" +
+               $"armour {p.GetBodyArmor():0.#}, carry weight {p.GetMaxCarryWeight():0.#}" +
                (weapon != null ? $", {Name(weapon)} damage {weapon.GetDamage(weapon.m_quality, Game.m_worldLevel).GetTotalDamage():0.#}" : "");
     }
 
