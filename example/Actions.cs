@@ -13,7 +13,7 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/stats, /fx, /wait N, /quit";
+                               "/stats, /fx [ITEM|Player2], /peer, /wait N, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -52,7 +52,8 @@ public static class Actions
             case "craft": Print(Craft(arg, null)); break;
             case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
             case "stats": Print(Stats()); break;
-            case "fx": Print(Effects(player.gameObject)); break;
+            case "fx": Print(Effects(Holder(arg))); break;
+            case "peer": Print(Peer()); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -144,10 +145,15 @@ public static class Actions
     /// <summary>The hover text of the nearest world drop whose name starts with <paramref name="name"/>.</summary>
     public static string Hover(string name)
     {
-        ItemDrop drop = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy &&
+        ItemDrop drop = FindDrop(name);
+        return drop == null ? "no drop " + name : Plain(drop.GetHoverText());
+    }
+
+    private static ItemDrop FindDrop(string name)
+    {
+        return UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.gameObject.activeInHierarchy &&
                 (d.name.StartsWith(name, StringComparison.OrdinalIgnoreCase) || Name(d.m_itemData).StartsWith(name, StringComparison.OrdinalIgnoreCase)))
             .OrderBy(d => Vector3.Distance(d.transform.position, GameWorld.Player.transform.position)).FirstOrDefault();
-        return drop == null ? "no drop " + name : Plain(drop.GetHoverText());
     }
 
     private static Character Creature(string name)
@@ -216,22 +222,73 @@ public static class Actions
                (weapon != null ? $", {Name(weapon)} damage {weapon.GetDamage(weapon.m_quality, Game.m_worldLevel).GetTotalDamage():0.#}" : "");
     }
 
-    /// <summary>One line for each effect the object carries: its path, kind, colour and emission.</summary>
+    /// <summary>The local player, the other player (by its name) or the nearest world drop whose name starts with <paramref name="name"/>.</summary>
+    public static GameObject Holder(string name)
+        => name.Length == 0 ? GameWorld.Player.gameObject
+            : GameWorld.Other.name.StartsWith(name, StringComparison.OrdinalIgnoreCase) ? GameWorld.Other.gameObject : FindDrop(name)?.gameObject;
+
+    /// <summary>The other client's view of the local player: Player2 wears plain copies of what the player wears, and its ZDO gets what the player published.</summary>
+    public static string Peer()
+    {
+        Player other = GameWorld.Other;
+        other.UnequipAllItems();
+        other.GetInventory().GetAllItems().Clear();
+        foreach (ItemDrop.ItemData worn in GameWorld.Player.GetInventory().GetEquippedItems())
+        {
+            ItemDrop.ItemData copy = worn.Clone();
+            copy.m_customData.Clear();
+            other.GetInventory().AddItem(copy);
+            other.EquipItem(copy);
+        }
+        string published = GameWorld.Player.GetComponent<ZNetView>().GetZDO().GetString("seidr.equip");
+        other.GetComponent<ZNetView>().GetZDO().Set("seidr.equip", published);
+        return $"{other.name} wears {other.GetInventory().GetEquippedItems().Count} items; seidr.equip = {published}";
+    }
+
+    /// <summary>One line for each effect the object carries, its item instances and back items too: the object's path, its kind, colour and emission.</summary>
     public static string Effects(GameObject root)
     {
+        if (root == null) return "(nothing there)";
         var lines = new List<string>();
         foreach (Component c in root.GetComponentsInChildren<Component>(false))
         {
-            string path = c.transform == root.transform ? root.name : c.name;
-            switch (c)
+            string path = c.transform == root.transform ? root.name : root.name + "/" + Path(root.transform, c.transform);
+            string line = c switch
             {
-                case ParticleSystem ps: lines.Add($"{path}: particles, colour {ps.main.startColor.color}, rate {ps.emission.rateOverTime.constant:0.#}"); break;
-                case Light l: lines.Add($"{path}: light, colour {l.color}, intensity {l.intensity:0.##}"); break;
-                case LineRenderer lr: lines.Add($"{path}: line, colour {lr.startColor}, points {lr.positionCount}"); break;
-                case TrailRenderer tr: lines.Add($"{path}: trail, colour {tr.startColor}"); break;
-                case MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" || mb.GetType().Name.StartsWith("Seidr"): lines.Add($"{path}: {mb.GetType().Name}"); break;
-            }
+                ParticleSystem ps => $"particles, colour {Rgb(ps.main.startColor.Evaluate(0f, 0.5f))}, emission {Rate(ps.emission.rateOverTime, ps.emission.rateOverTimeMultiplier):0.#}/s",
+                Light l => $"light, colour {Rgb(l.color)}, emission {l.intensity:0.##} (range {l.range:0.##})",
+                LineRenderer lr => $"line, colour {Rgb(lr.startColor)}, emission {Glow(lr)}",
+                TrailRenderer tr => $"trail, colour {Rgb(tr.startColor)}, emission {Glow(tr)}",
+                SpriteRenderer sr => $"sprite, colour {Rgb(sr.color)}, emission {Glow(sr)}",
+                MeshRenderer mr when mr.enabled && (mr.HasPropertyBlock() || Glow(mr) != "none") => $"mesh, colour {Rgb(mr.HasPropertyBlock() ? Block(mr).GetColor("_Color") : mr.sharedMaterial.color)}, emission {Glow(mr)}",
+                Transform t when t.name.StartsWith("SeidrBack_") => $"back item, model {t.GetComponentInChildren<MeshFilter>()?.sharedMesh?.name}",
+                MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" => mb.GetType().Name,
+                _ => null,
+            };
+            if (line != null) lines.Add(path + ": " + line);
         }
         return lines.Count == 0 ? "(no effects)" : string.Join("\n", lines);
+    }
+
+    private static string Path(Transform root, Transform t) => t.parent == root || t.parent == null ? t.name : Path(root, t.parent) + "/" + t.name;
+
+    private static string Rgb(Color c) => $"({c.r:0.##}, {c.g:0.##}, {c.b:0.##}, {c.a:0.##})";
+
+    // A constant rate is scaled by its multiplier; a curve's value holds it already.
+    private static float Rate(ParticleSystem.MinMaxCurve rate, float multiplier)
+        => rate.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants ? rate.Evaluate(0f, 0.5f) * multiplier : rate.Evaluate(0f, 0.5f);
+
+    private static MaterialPropertyBlock Block(Renderer r)
+    {
+        var block = new MaterialPropertyBlock();
+        r.GetPropertyBlock(block);
+        return block;
+    }
+
+    private static string Glow(Renderer r)
+    {
+        Color block = Block(r).GetColor("_EmissionColor");
+        Material m = r.sharedMaterial;
+        return block != default ? Rgb(block) : m != null && m.GetColor("_EmissionColor") != default ? Rgb(m.GetColor("_EmissionColor")) : "none";
     }
 }

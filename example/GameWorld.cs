@@ -16,6 +16,8 @@ public static class GameWorld
     public static readonly string[] Companions = { "Valheiman.dll", "SeneaL.API.dll", "SeneaLUI.dll", "AdventureBackpacks.dll" };
 
     public static Player Player { get; private set; }
+    /// <summary>A second player, owned by another peer, with its own ZDO.</summary>
+    public static Player Other { get; private set; }
     public static CraftingStation Workbench { get; private set; }
     public static readonly Dictionary<string, GameObject> Creatures = new();
     public static bool Started { get; private set; }
@@ -34,7 +36,12 @@ public static class GameWorld
         new GameObject("FejdStartup").AddComponent<FejdStartup>();
         Build<Game>("_GameMain");
         Build<EnvMan>("_Environment");
-        Build<GameCamera>("Main Camera");
+        Build<GameCamera>("Main Camera", camera =>
+        {
+            camera.gameObject.tag = "MainCamera";
+            camera.gameObject.AddComponent<Camera>();
+            camera.transform.position = new Vector3(0f, 2f, -4f);
+        });
         Workbench = Prefab("piece_workbench").AddComponent<CraftingStation>();
         Workbench.m_name = "$piece_workbench";
         Build<ObjectDB>("ObjectDB", db =>
@@ -53,20 +60,29 @@ public static class GameWorld
         Build<InventoryGui>("InventoryGui");
         Build<Console>("Console");
 
-        var playerObject = new GameObject("Player");
-        playerObject.SetActive(false);
-        playerObject.AddComponent<ZNetView>();
-        playerObject.AddComponent<VisEquipment>();
-        Player = playerObject.AddComponent<Player>();
-        playerObject.AddComponent<PlayerController>();
-        playerObject.SetActive(true);
+        Player = NewPlayer("Player");
+        Player.gameObject.AddComponent<PlayerController>();
         Player.SetLocalPlayer();
+        Other = NewPlayer("Player2");
+        Other.transform.position = new Vector3(0f, 0f, -30f);
+        Other.GetComponent<ZNetView>().GetZDO().SetOwner(2);
         foreach (var (prefab, amount) in new[] { ("SwordIron", 1), ("SwordBronze", 1), ("AxeBronze", 1), ("ArmorBronzeChest", 1), ("ShieldBronzeBuckler", 1), ("TrophyDeer", 2), ("TrophyBoar", 1), ("Wood", 30), ("Iron", 20) })
             Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
 
         foreach (GameObject prefab in CreaturePrefabs())
             Spawn(prefab.name, Creatures.Count);
         EngineHost.Frames(2);
+    }
+
+    private static Player NewPlayer(string name)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        go.AddComponent<ZNetView>();
+        go.AddComponent<VisEquipment>();
+        Player player = go.AddComponent<Player>();
+        go.SetActive(true);
+        return player;
     }
 
     /// <summary>Places a creature of <paramref name="prefab"/> in the ring of its biome.</summary>
@@ -148,13 +164,20 @@ public static class GameWorld
         yield return Item("SwordSilver", "Silver sword", oneHanded, slash: 75f);
         yield return Item("SwordBlackmetal", "Blackmetal sword", oneHanded, slash: 95f);
         yield return Item("SwordMistwalker", "Mistwalker", oneHanded, slash: 115f);
-        yield return Item("AxeBronze", "Bronze axe", oneHanded, slash: 30f);
-        yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f);
-        yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f);
-        yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f);
-        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f);
-        yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f);
-        yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f);
+        yield return Item("AxeBronze", "Bronze axe", oneHanded, slash: 30f, skill: Skills.SkillType.Axes);
+        yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f, skill: Skills.SkillType.Clubs);
+        yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f, skill: Skills.SkillType.Polearms);
+        yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f, skill: Skills.SkillType.Knives);
+        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, skill: Skills.SkillType.Axes);
+        yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
+        yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
+        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 140f, skill: Skills.SkillType.Axes);
+        // Weapons whose own effects (particles and a light under "attach") the plug-in copies as donors.
+        yield return Effects(Item("SwordDyrnwyn", "Dyrnwyn", oneHanded, slash: 150f), "flames", new Color(1f, 0.45f, 0.1f));
+        yield return Effects(Item("SwordGold_FrostFire", "Frostfire sword", oneHanded, slash: 160f), "Clouds", new Color(0.5f, 0.8f, 1f));
+        yield return Effects(Item("SwordNiedhoggLightning", "Storming Niedhogg", oneHanded, slash: 150f), "Sparcs", new Color(0.6f, 0.7f, 1f));
+        yield return Effects(Item("SwordNiedhoggNature", "Primal Niedhogg", oneHanded, slash: 150f), "Spores", new Color(0.4f, 0.9f, 0.3f));
+        yield return Effects(Item("SwordNiedhoggBlood", "Bleeding Niedhogg", oneHanded, slash: 150f), "blood drip", new Color(0.8f, 0.05f, 0.05f));
         yield return Item("ShieldBronzeBuckler", "Bronze buckler", ItemDrop.ItemData.ItemType.Shield, block: 40f);
         yield return Item("ShieldBlackmetal", "Blackmetal shield", ItemDrop.ItemData.ItemType.Shield, block: 80f);
         yield return Item("HelmetBronze", "Bronze helmet", ItemDrop.ItemData.ItemType.Helmet, armor: 8f);
@@ -172,13 +195,33 @@ public static class GameWorld
             yield return Item(trophy, trophy.Substring(6) + " trophy", ItemDrop.ItemData.ItemType.Trophy, stack: 20);
     }
 
-    private static GameObject Item(string prefab, string name, ItemDrop.ItemData.ItemType type, float slash = 0f, float blunt = 0f, float pierce = 0f, float fire = 0f, float armor = 0f, float block = 0f, int stack = 1)
+    /// <summary>A particle system named <paramref name="name"/> and a light under the item's model.</summary>
+    private static GameObject Effects(GameObject item, string name, Color color)
+    {
+        var fx = new GameObject(name);
+        fx.transform.SetParent(item.transform.Find("attach"), false);
+        ParticleSystem ps = fx.AddComponent<ParticleSystem>();
+        var main = ps.main;
+        main.startColor = color;
+        main.startSize = 0.1f;
+        main.startLifetime = 0.8f;
+        main.startSpeed = 0.3f;
+        var emission = ps.emission;
+        emission.rateOverTime = 20f;
+        fx.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Particles/Standard Unlit")) { name = name, color = color };
+        var light = new GameObject("Point light");
+        light.transform.SetParent(fx.transform, false);
+        light.AddComponent<Light>().color = color;
+        return item;
+    }
+
+    private static GameObject Item(string prefab, string name, ItemDrop.ItemData.ItemType type, float slash = 0f, float blunt = 0f, float pierce = 0f, float fire = 0f, float armor = 0f, float block = 0f, int stack = 1, Skills.SkillType skill = Skills.SkillType.Swords)
     {
         GameObject go = Prefab(prefab);
         go.AddComponent<ZNetView>();
         var model = new GameObject("attach");
         model.transform.SetParent(go.transform, false);
-        model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = prefab };
+        model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = prefab, bounds = new Bounds(new Vector3(0f, 0.5f, 0f), new Vector3(0.1f, 1f, 0.03f)) };
         model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = prefab };
         ItemDrop drop = go.AddComponent<ItemDrop>();
         ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
@@ -186,6 +229,7 @@ public static class GameWorld
         Localization.instance.AddWord(token, name);
         shared.m_name = "$" + token;
         shared.m_itemType = type;
+        shared.m_skillType = skill;
         shared.m_maxStackSize = stack;
         shared.m_maxQuality = stack > 1 ? 1 : 4;
         shared.m_useDurability = stack == 1;
