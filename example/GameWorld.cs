@@ -48,11 +48,13 @@ public static class GameWorld
         {
             db.m_items.AddRange(Items());
             db.m_recipes.Add(Recipe(db, "SwordIron", 1, ("Iron", 20), ("Wood", 2)));
+            db.m_StatusEffects.AddRange(StatusEffects());
         });
         Build<ZNetScene>("_NetScene", scene =>
         {
             scene.m_prefabs.AddRange(ObjectDB.instance.m_items);
             scene.m_prefabs.AddRange(CreaturePrefabs());
+            scene.m_prefabs.AddRange(StatusEffects().SelectMany(se => se.m_startEffects.m_effectPrefabs.Select(e => e.m_prefab)));
         });
         Build<ZNet>("_ZNet");
         Build<Hud>("Hud");
@@ -195,11 +197,17 @@ public static class GameWorld
             yield return Item(trophy, trophy.Substring(6) + " trophy", ItemDrop.ItemData.ItemType.Trophy, stack: 20);
     }
 
-    /// <summary>A particle system named <paramref name="name"/> and a light under the item's model.</summary>
+    /// <summary>Adds a particle system named <paramref name="name"/>, with a light, under the item's model.</summary>
     private static GameObject Effects(GameObject item, string name, Color color)
     {
+        Emitter(item.transform.Find("attach"), name, color);
+        return item;
+    }
+
+    private static void Emitter(Transform parent, string name, Color color)
+    {
         var fx = new GameObject(name);
-        fx.transform.SetParent(item.transform.Find("attach"), false);
+        fx.transform.SetParent(parent, false);
         ParticleSystem ps = fx.AddComponent<ParticleSystem>();
         var main = ps.main;
         main.startColor = color;
@@ -212,8 +220,25 @@ public static class GameWorld
         var light = new GameObject("Point light");
         light.transform.SetParent(fx.transform, false);
         light.AddComponent<Light>().color = color;
-        return item;
     }
+
+    private static List<StatusEffect> _statusEffects;
+
+    /// <summary>The elemental status effects; each starts with a sound prefab and a visual effect prefab.</summary>
+    private static List<StatusEffect> StatusEffects() => _statusEffects ??= new[]
+    {
+        ("Burning", new Color(1f, 0.5f, 0.1f)), ("Frost", new Color(0.6f, 0.85f, 1f)), ("Lightning", new Color(0.7f, 0.75f, 1f)), ("Poison", new Color(0.4f, 0.8f, 0.2f)),
+    }.Select(e =>
+    {
+        var se = ScriptableObject.CreateInstance<StatusEffect>();
+        se.name = e.Item1;
+        se.m_name = "$se_" + e.Item1.ToLowerInvariant();
+        GameObject vfx = Prefab("vfx_" + e.Item1);
+        Emitter(vfx.transform, "particles", e.Item2);
+        vfx.SetActive(true); // an effect's copies start active, as the game's effect prefabs do
+        se.m_startEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab("sfx_" + e.Item1) }, new EffectList.EffectData { m_prefab = vfx, m_attach = true } };
+        return se;
+    }).ToList();
 
     private static GameObject Item(string prefab, string name, ItemDrop.ItemData.ItemType type, float slash = 0f, float blunt = 0f, float pierce = 0f, float fire = 0f, float armor = 0f, float block = 0f, int stack = 1, Skills.SkillType skill = Skills.SkillType.Swords)
     {

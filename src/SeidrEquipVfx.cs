@@ -191,19 +191,19 @@ namespace SeidrEnchanting
             if (_fire > 0.01f)
             {
                 // Fire 10 at intensity 0.5 gives 6 + 7 + 4.5 = 17.5 particles per second.
-                BuildElement("SeidrFire", center, radius, SeidrPalette.Fire, 6f + _fire * 0.7f + intensity * 9f, 0.035f, 0.095f, 0.45f, 1.0f, 0.22f, 0.65f, -0.05f, true, false);
+                if (!BuildStatusVfx("Burning", center, radius)) BuildElement("SeidrFire", center, radius, SeidrPalette.Fire, 6f + _fire * 0.7f + intensity * 9f, 0.035f, 0.095f, 0.45f, 1.0f, 0.22f, 0.65f, -0.05f, true, false);
                 emitted = true;
             }
 
             if (_frost > 0.01f)
             {
-                BuildElement("SeidrFrost", center, radius, SeidrPalette.Frost, 4f + _frost * 0.5f + intensity * 6f, 0.025f, 0.075f, 0.9f, 1.6f, 0.08f, 0.25f, -0.01f, true, false);
+                if (!BuildStatusVfx("Frost", center, radius)) BuildElement("SeidrFrost", center, radius, SeidrPalette.Frost, 4f + _frost * 0.5f + intensity * 6f, 0.025f, 0.075f, 0.9f, 1.6f, 0.08f, 0.25f, -0.01f, true, false);
                 emitted = true;
             }
 
             if (_lightning > 0.01f)
             {
-                BuildElement("SeidrLightning", center, radius, SeidrPalette.Lightning, 12f + _lightning * 1.1f + intensity * 14f, 0.015f, 0.05f, 0.15f, 0.38f, 0.8f, 1.7f, 0f, true, true);
+                if (!BuildStatusVfx("Lightning", center, radius)) BuildElement("SeidrLightning", center, radius, SeidrPalette.Lightning, 12f + _lightning * 1.1f + intensity * 14f, 0.015f, 0.05f, 0.15f, 0.38f, 0.8f, 1.7f, 0f, true, true);
                 emitted = true;
             }
 
@@ -211,7 +211,7 @@ namespace SeidrEnchanting
             {
                 // Poison spreads 10% wider and uses normal blending instead of additive, so it
                 // reads as haze rather than glow.
-                BuildElement("SeidrPoison", center, radius * 1.1f, SeidrPalette.Poison, 3f + _poison * 0.35f + intensity * 4f, 0.10f, 0.24f, 1.5f, 2.8f, 0.04f, 0.16f, -0.01f, false, false);
+                if (!BuildStatusVfx("Poison", center, radius)) BuildElement("SeidrPoison", center, radius * 1.1f, SeidrPalette.Poison, 3f + _poison * 0.35f + intensity * 4f, 0.10f, 0.24f, 1.5f, 2.8f, 0.04f, 0.16f, -0.01f, false, false);
                 emitted = true;
             }
 

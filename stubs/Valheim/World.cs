@@ -275,8 +275,8 @@ public partial class VisEquipment : MonoBehaviour
     {
         m_rightHand = m_rightHand ?? Attach("RightHand", new Vector3(0.3f, 1.1f, 0.2f));
         m_leftHand = m_leftHand ?? Attach("LeftHand", new Vector3(-0.3f, 1.1f, 0.2f));
-        m_backRight = m_backRight ?? Attach("BackRight", new Vector3(0.15f, 1.3f, -0.2f));
-        m_backLeft = m_backLeft ?? Attach("BackLeft", new Vector3(-0.15f, 1.3f, -0.2f));
+        m_backRight = m_backRight ?? Attach("BackRight_attach", new Vector3(0.15f, 1.3f, -0.2f));
+        m_backLeft = m_backLeft ?? Attach("BackLeft_attach", new Vector3(-0.15f, 1.3f, -0.2f));
         m_helmet = m_helmet ?? Attach("Head", new Vector3(0f, 1.7f, 0f));
         m_body = m_body ?? Attach("Body", new Vector3(0f, 1f, 0f));
     }
