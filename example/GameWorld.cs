@@ -22,8 +22,9 @@ public static class GameWorld
     public static readonly Dictionary<string, GameObject> Creatures = new();
     public static bool Started { get; private set; }
 
-    /// <summary>Starts the game once per process in <paramref name="root"/>.</summary>
-    public static void Start(string root, bool companions = true)
+    /// <summary>Starts the game once per process in <paramref name="root"/>; with <paramref name="menu"/>, only the
+    /// start menu, whose start-game call then builds the game part.</summary>
+    public static void Start(string root, bool companions = true, bool menu = false)
     {
         if (Started) return;
         Started = true;
@@ -33,7 +34,13 @@ public static class GameWorld
             File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll), true);
         Chainloader.Start(root);
 
-        new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        FejdStartup startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        if (menu) startup.m_onStartWorld = (_, _) => StartGame(false);
+        else StartGame(true);
+    }
+
+    private static void StartGame(bool frames)
+    {
         Build<Game>("_GameMain");
         Build<EnvMan>("_Environment");
         Build<GameCamera>("Main Camera", camera =>
@@ -74,7 +81,7 @@ public static class GameWorld
 
         foreach (GameObject prefab in CreaturePrefabs())
             Spawn(prefab.name, Creatures.Count);
-        EngineHost.Frames(2);
+        if (frames) EngineHost.Frames(2);
     }
 
     private static Player NewPlayer(string name)

@@ -17,10 +17,12 @@ public static class Program
     public static int Main(string[] args)
     {
         string root = Environment.GetEnvironmentVariable("SEIDR_GAME_DIR") ?? Path.Combine(Environment.CurrentDirectory, "game");
-        GameWorld.Start(root);
+        GameWorld.Start(root, menu: args.Contains("-seidr-autostart", StringComparer.OrdinalIgnoreCase));
         if (args.Any(a => a.StartsWith("-seidr-", StringComparison.OrdinalIgnoreCase)))
         {
-            for (int i = 0; i < DevFrameLimit && EngineHost.RunningCoroutines > 0; i++) EngineHost.Frame();
+            int i = 0;
+            for (; i < DevFrameLimit && GameWorld.Player == null; i++) EngineHost.Frame();
+            do EngineHost.Frame(); while (++i < DevFrameLimit && EngineHost.RunningCoroutines > 0);
         }
 
         bool echo = System.Console.IsInputRedirected;
