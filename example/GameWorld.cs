@@ -143,7 +143,7 @@ public static class GameWorld
     {
         ["Boar"] = Heightmap.Biome.Meadows, ["Greydwarf"] = Heightmap.Biome.BlackForest, ["Draugr"] = Heightmap.Biome.Swamp,
         ["Wolf"] = Heightmap.Biome.Mountain, ["Goblin"] = Heightmap.Biome.Plains, ["Seeker"] = Heightmap.Biome.Mistlands,
-        ["Charred_Melee"] = Heightmap.Biome.AshLands, ["Eikthyr"] = Heightmap.Biome.Meadows,
+        ["Charred_Melee"] = Heightmap.Biome.AshLands, ["Eikthyr"] = Heightmap.Biome.Meadows, ["Tick"] = Heightmap.Biome.Mistlands,
     };
 
     private static List<GameObject> _creatures;
@@ -153,7 +153,7 @@ public static class GameWorld
         if (_creatures != null) return _creatures;
         _creatures = new List<GameObject>();
         GameObject holder = Prefab("_Creatures");
-        foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f) })
+        foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f), ("Tick", 30f) })
         {
             GameObject go = Prefab(name);
             go.AddComponent<ZNetView>();
@@ -186,7 +186,8 @@ public static class GameWorld
         yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f, skill: Skills.SkillType.Clubs);
         yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f, skill: Skills.SkillType.Polearms);
         yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f, skill: Skills.SkillType.Knives);
-        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, skill: Skills.SkillType.Axes);
+        yield return Item("AxeIron", "Iron axe", oneHanded, slash: 50f, skill: Skills.SkillType.Axes);
+        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, block: 10f, skill: Skills.SkillType.Axes);
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
         yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f, skill: Skills.SkillType.Bows);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
@@ -202,7 +203,7 @@ public static class GameWorld
         yield return Item("HelmetBronze", "Bronze helmet", ItemDrop.ItemData.ItemType.Helmet, armor: 8f);
         yield return Item("ArmorBronzeChest", "Bronze plate cuirass", ItemDrop.ItemData.ItemType.Chest, armor: 8f);
         yield return Item("ArmorBronzeLegs", "Bronze plate leggings", ItemDrop.ItemData.ItemType.Legs, armor: 8f);
-        yield return Item("ArmorLeatherChest", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, armor: 2f);
+        yield return Item("ArmorLeatherChest", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, armor: 2f, block: 2f);
         yield return Item("ArmorPaddedCuirass", "Padded cuirass", ItemDrop.ItemData.ItemType.Chest, armor: 28f);
         yield return Item("CapeDeerHide", "Deer hide cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
         yield return Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
