@@ -191,6 +191,7 @@ public static class GameWorld
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
         yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f, skill: Skills.SkillType.Bows);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
+        yield return Item("THSwordSlayer", "Slayer", ItemDrop.ItemData.ItemType.TwoHandedWeapon, slash: 120f);
         yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 140f, skill: Skills.SkillType.Axes);
         // Weapons whose own effects (particles and a light under "attach") the plug-in copies as donors.
         yield return Effects(Item("SwordDyrnwyn", "Dyrnwyn", oneHanded, slash: 150f), "flames", new Color(1f, 0.45f, 0.1f));
@@ -245,7 +246,7 @@ public static class GameWorld
     /// <summary>The elemental status effects; each starts with a sound prefab and a visual effect prefab.</summary>
     private static List<StatusEffect> StatusEffects() => _statusEffects ??= new[]
     {
-        ("Burning", new Color(1f, 0.5f, 0.1f)), ("Frost", new Color(0.6f, 0.85f, 1f)), ("Lightning", new Color(0.7f, 0.75f, 1f)), ("Poison", new Color(0.4f, 0.8f, 0.2f)),
+        ("Burning", new Color(1f, 0.5f, 0.1f)), ("Frost", new Color(0.6f, 0.85f, 1f)), ("Lightning", new Color(0.7f, 0.75f, 1f)), ("Poison", new Color(0.4f, 0.8f, 0.2f)), ("Spirit", new Color(0.9f, 0.9f, 0.7f)),
     }.Select(e =>
     {
         var se = ScriptableObject.CreateInstance<StatusEffect>();

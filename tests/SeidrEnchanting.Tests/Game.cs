@@ -34,10 +34,11 @@ internal static class Game
         return capture.ToString();
     }
 
-    /// <summary>Runs the example as its own process in <paramref name="gameDir"/>, typing <paramref name="input"/>.</summary>
+    /// <summary>Runs the example as its own process in <paramref name="gameDir"/> (also its current directory, where
+    /// the dev routines write), typing <paramref name="input"/>.</summary>
     public static string Example(string gameDir, string input, params string[] args)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = gameDir };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SeidrEnchanting.Example.dll"));
         foreach (string arg in args) start.ArgumentList.Add(arg);
         start.Environment["SEIDR_GAME_DIR"] = gameDir;
