@@ -188,7 +188,7 @@ namespace UnityEngine
             ihdr[8] = 8; ihdr[9] = (byte)(alpha ? 6 : 2);
             Chunk(ms, "IHDR", ihdr);
             var z = new MemoryStream();
-            using (var zs = new ZLibStream(z, CompressionLevel.Optimal, true)) zs.Write(raw);
+            using (var zs = new ZLibStream(z, CompressionLevel.Fastest, true)) zs.Write(raw);
             Chunk(ms, "IDAT", z.ToArray());
             Chunk(ms, "IEND", Array.Empty<byte>());
             return ms.ToArray();
