@@ -37,24 +37,21 @@ namespace UnityEngine
     public partial class AudioSource : Behaviour
     {
         public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f;
-        public bool loop, mute, playOnAwake = true;
+        public float volume = 1f;
+        public bool loop;
         [NonSerialized] double _start = -1;
-        public bool isPlaying => _start >= 0 && clip != null && (loop || EngineHost.s_time < _start + clip.length / Math.Max(0.01f, Math.Abs(pitch)));
-        public float time => isPlaying ? (float)(EngineHost.s_time - _start) : 0f;
+        public bool isPlaying => _start >= 0 && clip != null && (loop || EngineHost.s_time < _start + clip.length);
         public void Play()
         {
             _start = EngineHost.s_time;
             if (clip != null) EngineHost.Played.Add(new EngineHost.PlayedSound(clip, volume, transform.position, Time.time));
         }
         public void Stop() => _start = -1;
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale)
+        public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip != null) EngineHost.Played.Add(new EngineHost.PlayedSound(clip, volume * volumeScale, transform.position, Time.time));
         }
         // A temporary source at the point, gone when the clip has played.
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {
             if (clip == null) return;
@@ -63,9 +60,8 @@ namespace UnityEngine
             var source = go.AddComponent<AudioSource>();
             source.clip = clip;
             source.volume = volume;
-            source.spatialBlend = 1f;
             source.Play();
-            Destroy(go, clip.length * Math.Max(0.01f, Time.timeScale));
+            Destroy(go, clip.length);
         }
     }
 }

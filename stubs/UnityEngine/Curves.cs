@@ -1,15 +1,13 @@
 // Stand-in for the Unity engine: AnimationCurve, Keyframe and Gradient, holding their keys and evaluating plainly.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine
 {
     [Serializable]
     public partial struct Keyframe
     {
-        public float time, value, inTangent, outTangent;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = 0f; outTangent = 0f; }
-        public Keyframe(float time, float value, float inTangent, float outTangent) { this.time = time; this.value = value; this.inTangent = inTangent; this.outTangent = outTangent; }
+        public float time, value;
+        public Keyframe(float time, float value) { this.time = time; this.value = value; }
     }
 
     [Serializable]
@@ -17,7 +15,7 @@ namespace UnityEngine
     {
         public Keyframe[] keys = Array.Empty<Keyframe>();
         public AnimationCurve(params Keyframe[] keys) { this.keys = (Keyframe[])(keys ?? Array.Empty<Keyframe>()).Clone(); Array.Sort(this.keys, (a, b) => a.time.CompareTo(b.time)); }
-        // Hermite between keys by their tangents; the end values hold outside the keys.
+        // Eased (flat-tangent) steps between keys; the end values hold outside the keys.
         public float Evaluate(float time)
         {
             if (keys.Length == 0) return 0f;
@@ -28,8 +26,8 @@ namespace UnityEngine
                 if (time > b.time) continue;
                 float dt = b.time - a.time;
                 if (dt <= 0f) return b.value;
-                float t = (time - a.time) / dt, t2 = t * t, t3 = t2 * t;
-                return (2f * t3 - 3f * t2 + 1f) * a.value + (t3 - 2f * t2 + t) * dt * a.outTangent + (-2f * t3 + 3f * t2) * b.value + (t3 - t2) * dt * b.inTangent;
+                float t = (time - a.time) / dt;
+                return a.value + (b.value - a.value) * t * t * (3f - 2f * t);
             }
             return keys[keys.Length - 1].value;
         }

@@ -37,7 +37,6 @@ namespace UnityEngine
     public partial class MaterialPropertyBlock
     {
         internal Dictionary<int, object> _values = new();
-        public bool isEmpty => _values.Count == 0;
         public void Clear() => _values.Clear();
         public void SetColor(string name, Color value) => _values[Shader.PropertyToID(name)] = value;
         public void SetColor(int id, Color value) => _values[id] = value;
@@ -45,7 +44,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => _values[id] = value;
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
-        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int id) => _values.TryGetValue(id, out var v) && v is Color c ? c : default;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
@@ -71,7 +69,6 @@ namespace UnityEngine
         internal override Object CloneAsset() => new Material(this);
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         // The stand-in shader declares every property it is asked about.
         public bool HasProperty(string name) => shader != null || _values.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int id) => shader != null || _values.ContainsKey(id);
@@ -87,14 +84,12 @@ namespace UnityEngine
         public void SetInt(int id, int value) => _values[id] = (float)value;
         public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
-        public Vector4 GetVector(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) && v is Vector4 x ? x : default;
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
-        public string[] shaderKeywords { get => new List<string>(_keywords).ToArray(); set { _keywords.Clear(); _keywords.UnionWith(value); } }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
@@ -109,7 +104,6 @@ namespace UnityEngine
         public virtual int height { get => _height; set => _height = value; }
         public FilterMode filterMode = FilterMode.Bilinear;
         public TextureWrapMode wrapMode;
-        public int anisoLevel = 1;
     }
 
     public partial class Texture2D : Texture
@@ -137,10 +131,8 @@ namespace UnityEngine
             }
         }
 
-        public void Reinitialize(int width, int height) { _width = width; _height = height; _pixels = new Color[width * height]; }
         public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, _height - 1) * _width + Math.Clamp(x, 0, _width - 1)];
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < _width && y < _height) _pixels[y * _width + x] = Store(color); }
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
         public void SetPixels(Color[] colors) { for (int i = 0; i < _pixels.Length && i < colors.Length; i++) _pixels[i] = Store(colors[i]); }
         public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
         {
@@ -297,13 +289,9 @@ namespace UnityEngine
         public int depth;
         public RenderTextureFormat format;
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format = RenderTextureFormat.Default) { _width = width; _height = height; this.depth = depth; this.format = format; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { _width = width; _height = height; this.depth = depth; this.format = format; }
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer, format);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { }
-        public bool Create() => true;
-        public void Release() { }
     }
 
     public sealed partial class Sprite : Object
@@ -321,20 +309,16 @@ namespace UnityEngine
     {
         Vector3[] m_Vertices = Array.Empty<Vector3>(), m_Normals = Array.Empty<Vector3>();
         Vector2[] m_UV = Array.Empty<Vector2>();
-        Color[] m_Colors = Array.Empty<Color>();
         int[] m_Triangles = Array.Empty<int>();
         public Bounds bounds;
         public Mesh() { }
         internal override Object CloneAsset()
-            => new Mesh { m_Vertices = (Vector3[])m_Vertices.Clone(), m_Normals = (Vector3[])m_Normals.Clone(), m_UV = (Vector2[])m_UV.Clone(), m_Colors = (Color[])m_Colors.Clone(), m_Triangles = (int[])m_Triangles.Clone(), bounds = bounds };
+            => new Mesh { m_Vertices = (Vector3[])m_Vertices.Clone(), m_Normals = (Vector3[])m_Normals.Clone(), m_UV = (Vector2[])m_UV.Clone(), m_Triangles = (int[])m_Triangles.Clone(), bounds = bounds };
         public Vector3[] vertices { get => (Vector3[])m_Vertices.Clone(); set { m_Vertices = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get => (Vector3[])m_Normals.Clone(); set => m_Normals = (Vector3[])(value ?? Array.Empty<Vector3>()).Clone(); }
         public Vector2[] uv { get => (Vector2[])m_UV.Clone(); set => m_UV = (Vector2[])(value ?? Array.Empty<Vector2>()).Clone(); }
-        public Color[] colors { get => (Color[])m_Colors.Clone(); set => m_Colors = (Color[])(value ?? Array.Empty<Color>()).Clone(); }
         public int[] triangles { get => (int[])m_Triangles.Clone(); set => m_Triangles = (int[])(value ?? Array.Empty<int>()).Clone(); }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetTriangles(int[] triangles, int submesh) => this.triangles = triangles;
-        public int vertexCount => m_Vertices.Length;
         public bool isReadable => true;
         public void RecalculateBounds()
         {
@@ -373,31 +357,18 @@ namespace UnityEngine
     {
         bool m_Enabled = true;
         Material[] m_Materials = Array.Empty<Material>();
-        [NonSerialized] bool _own;
         [NonSerialized] MaterialPropertyBlock _block;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
         public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
         public bool receiveShadows = true;
         public int sortingOrder;
-        public string sortingLayerName = "Default";
-        public bool isVisible => m_Enabled && gameObject.activeInHierarchy;
 
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set { if (m_Materials.Length == 0) m_Materials = new Material[1]; m_Materials[0] = value; } }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])(value ?? Array.Empty<Material>()).Clone(); }
         // The first access gives this renderer its own copies of its materials.
-        public Material material { get { MakeOwn(); return sharedMaterial; } set { sharedMaterial = value; _own = true; } }
-        public Material[] materials { get { MakeOwn(); return sharedMaterials; } set { sharedMaterials = value; _own = true; } }
-        void MakeOwn()
-        {
-            if (_own) return;
-            _own = true;
-            for (int i = 0; i < m_Materials.Length; i++)
-                if (m_Materials[i]) { var m = new Material(m_Materials[i]); m.name = m_Materials[i].name + " (Instance)"; m_Materials[i] = m; }
-        }
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties == null ? null : new MaterialPropertyBlock { _values = new Dictionary<int, object>(properties._values) };
         public void GetPropertyBlock(MaterialPropertyBlock dest) { dest._values.Clear(); if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value; }
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
 
         internal Bounds? _localBounds;
         internal virtual Bounds LocalBoundsCore() => _localBounds ?? new Bounds(Vector3.zero, Vector3.zero);
@@ -430,9 +401,6 @@ namespace UnityEngine
     public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh;
-        public Transform[] bones = Array.Empty<Transform>();
-        public Transform rootBone;
-        public bool updateWhenOffscreen;
         internal override Bounds LocalBoundsCore() => _localBounds ?? (sharedMesh ? sharedMesh.bounds : new Bounds(Vector3.zero, Vector3.zero));
     }
 
@@ -444,24 +412,18 @@ namespace UnityEngine
     }
 
     public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
 
     public partial class LineRenderer : Renderer
     {
         Vector3[] m_Positions = Array.Empty<Vector3>();
         public bool useWorldSpace = true;
-        public bool loop;
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public AnimationCurve widthCurve = new AnimationCurve();
-        public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
-        public int numCapVertices, numCornerVertices;
+        public float startWidth = 1f, endWidth = 1f;
+        public Color startColor = Color.white;
+        public int numCapVertices;
         public LineAlignment alignment;
-        public LineTextureMode textureMode;
         public int positionCount { get => m_Positions.Length; set => Array.Resize(ref m_Positions, Math.Max(0, value)); }
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        public void SetPositions(Vector3[] positions) { for (int i = 0; i < positions.Length && i < m_Positions.Length; i++) m_Positions[i] = positions[i]; }
         internal override Bounds LocalBoundsCore()
         {
             if (m_Positions.Length == 0) return new Bounds(Vector3.zero, Vector3.zero);
@@ -473,29 +435,18 @@ namespace UnityEngine
 
     public partial class TrailRenderer : Renderer
     {
-        public float time = 5f, minVertexDistance = 0.1f;
-        public float startWidth = 1f, endWidth = 1f, widthMultiplier = 1f;
-        public AnimationCurve widthCurve = new AnimationCurve();
-        public Color startColor = Color.white, endColor = Color.white;
-        public Gradient colorGradient = new Gradient();
-        public bool emitting = true, autodestruct;
-        public int numCapVertices, numCornerVertices;
-        public LineAlignment alignment;
-        public LineTextureMode textureMode;
-        public void Clear() { }
+        public float time = 5f;
+        public Color startColor = Color.white;
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public partial class Camera : Behaviour
     {
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth, orthographicSize = 5f;
-        public bool orthographic;
+        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0f);
-        public int cullingMask = -1;
         public RenderTexture targetTexture;
-        public float aspect => targetTexture ? (float)targetTexture.width / targetTexture.height : (float)Screen.width / Screen.height;
         // The main camera: the first enabled camera tagged "MainCamera" in the scene.
         public static Camera main
         {
@@ -511,24 +462,20 @@ namespace UnityEngine
         {
             var local = transform.InverseTransformDirection(position - transform.position);
             float w = targetTexture ? targetTexture.width : Screen.width, h = targetTexture ? targetTexture.height : Screen.height;
-            if (orthographic) return new Vector3(w / 2f + local.x / (orthographicSize * aspect) * w / 2f, h / 2f + local.y / orthographicSize * h / 2f, local.z);
             float f = 1f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f), z = Mathf.Abs(local.z) < 1E-06f ? 1E-06f : local.z;
-            return new Vector3(w / 2f + local.x / z * f / aspect * w / 2f, h / 2f + local.y / z * f * h / 2f, local.z);
+            return new Vector3(w / 2f + local.x / z * f * h / 2f, h / 2f + local.y / z * f * h / 2f, local.z);
         }
     }
 
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
 
     public partial class Light : Behaviour
     {
         public LightType type = LightType.Point;
         public Color color = Color.white;
-        public float intensity = 1f, range = 10f, spotAngle = 30f, bounceIntensity = 1f, shadowStrength = 1f;
+        public float intensity = 1f, range = 10f;
         public LightShadows shadows;
-        public LightRenderMode renderMode;
-        public int cullingMask = -1;
     }
 
     public partial struct LayerMask
