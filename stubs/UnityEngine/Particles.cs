@@ -12,7 +12,6 @@ namespace UnityEngine
     public enum ParticleSystemMeshShapeType { Vertex, Edge, Triangle }
     public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
     public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
     public enum ParticleSystemAnimationType { WholeSheet, SingleRow, Sprites }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
@@ -184,10 +183,10 @@ namespace UnityEngine
             if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Play(false);
         }
         public void Stop() => Stop(true);
-        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
+        public void Stop(bool withChildren)
         {
             _state = 3; _emitted = 0;
-            if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Stop(false, stopBehavior);
+            if (withChildren) foreach (var ps in GetComponentsInChildren<ParticleSystem>(true)) if (ps != this) ps.Stop(false);
         }
         public void Clear(bool withChildren = true) => _emitted = 0;
 

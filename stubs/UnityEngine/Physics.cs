@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         bool m_Enabled = true;
         public bool enabled { get => m_Enabled; set => m_Enabled = value; }
-        public bool isTrigger;
         internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.zero);
         public Bounds bounds
         {
@@ -34,19 +33,9 @@ namespace UnityEngine
     public partial class Rigidbody : Component
     {
         public Vector3 velocity;
-        public float mass = 1f;
-        public bool isKinematic;
+        // A unit mass: an impulse or velocity change adds at once, a force or acceleration over one step.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            velocity += mode switch
-            {
-                ForceMode.Impulse => force / Mathf.Max(mass, 1E-05f),
-                ForceMode.VelocityChange => force,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force * Time.fixedDeltaTime / Mathf.Max(mass, 1E-05f),
-            };
-        }
+            => velocity += mode == ForceMode.Impulse || mode == ForceMode.VelocityChange ? force : force * Time.fixedDeltaTime;
     }
 
     public partial struct RaycastHit
@@ -59,7 +48,7 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        // The nearest enabled, non-trigger collider on an active object of the mask whose box the ray enters.
+        // The nearest enabled collider on an active object of the mask whose box the ray enters.
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
             hitInfo = default;
@@ -68,7 +57,7 @@ namespace UnityEngine
             bool found = false;
             foreach (var c in Object.FindObjectsOfType<Collider>())
             {
-                if (!c.enabled || c.isTrigger || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
                 var b = c.bounds;
                 float tmin = 0f, tmax = maxDistance;
                 int axis = -1;

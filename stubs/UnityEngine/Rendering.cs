@@ -83,7 +83,6 @@ namespace UnityEngine
         public void SetInt(string name, int value) => _values[Shader.PropertyToID(name)] = (float)value;
         public void SetInt(int id, int value) => _values[id] = (float)value;
         public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(string name, Texture value) => _values[Shader.PropertyToID(name)] = value;
         public void SetTexture(int id, Texture value) => _values[id] = value;
         public Texture GetTexture(string name) => _values.TryGetValue(Shader.PropertyToID(name), out var v) ? v as Texture : null;
@@ -368,7 +367,6 @@ namespace UnityEngine
         // The first access gives this renderer its own copies of its materials.
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties == null ? null : new MaterialPropertyBlock { _values = new Dictionary<int, object>(properties._values) };
-        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest._values.Clear(); if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value; }
 
         internal Bounds? _localBounds;
         internal virtual Bounds LocalBoundsCore() => _localBounds ?? new Bounds(Vector3.zero, Vector3.zero);

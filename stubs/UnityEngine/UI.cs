@@ -12,7 +12,6 @@ namespace UnityEngine.Events
     {
         [NonSerialized] readonly List<UnityAction> _calls = new();
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
         public void RemoveAllListeners() => _calls.Clear();
         public void Invoke() { foreach (var c in _calls.ToArray()) c(); }
     }
@@ -56,7 +55,6 @@ namespace UnityEngine.UI
 
     public partial class Selectable : UIBehaviour
     {
-        public bool interactable = true;
         public Graphic targetGraphic;
     }
 
