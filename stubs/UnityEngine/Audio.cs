@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static partial class EngineHost
     {
-        public readonly record struct PlayedSound(AudioClip Clip, float Volume, Vector3 Position, float Time);
+        public readonly partial record struct PlayedSound(AudioClip Clip, float Volume, Vector3 Position, float Time);
         public static readonly List<PlayedSound> Played = new();
     }
 

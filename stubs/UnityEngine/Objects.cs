@@ -307,7 +307,7 @@ namespace UnityEngine
 
     // Copies objects as Instantiate does: a game object with its children and components, field by field,
     // with references into the copied hierarchy pointed at the copies.
-    internal static class Cloner
+    internal static partial class Cloner
     {
         internal static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {

@@ -72,7 +72,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class MainData
+        internal partial class MainData
         {
             public float duration = 5f;
             public bool loop = true, playOnAwake = true;
@@ -84,7 +84,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class EmissionData
+        internal partial class EmissionData
         {
             public bool enabled = true;
             public MinMaxCurve rateOverTime = 10f;
@@ -92,7 +92,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class ShapeData
+        internal partial class ShapeData
         {
             public bool enabled = true, useMeshColors = true;
             public ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
@@ -104,7 +104,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class VelocityData
+        internal partial class VelocityData
         {
             public bool enabled;
             public MinMaxCurve x = 0f, y = 0f, z = 0f, orbitalX = 0f, orbitalY = 0f, orbitalZ = 0f, radial = 0f;
@@ -112,19 +112,19 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class ColorData { public bool enabled; public MinMaxGradient color = new Gradient(); }
+        internal partial class ColorData { public bool enabled; public MinMaxGradient color = new Gradient(); }
 
         [Serializable]
-        internal class SizeData { public bool enabled; public MinMaxCurve size = 1f, x = 1f, y = 1f, z = 1f; }
+        internal partial class SizeData { public bool enabled; public MinMaxCurve size = 1f, x = 1f, y = 1f, z = 1f; }
 
         [Serializable]
-        internal class RotationData { public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
+        internal partial class RotationData { public bool enabled; public MinMaxCurve x = 0f, y = 0f, z = 0.7853982f; }
 
         [Serializable]
-        internal class NoiseData { public bool enabled; public MinMaxCurve strength = 1f; public float frequency = 0.5f; }
+        internal partial class NoiseData { public bool enabled; public MinMaxCurve strength = 1f; public float frequency = 0.5f; }
 
         [Serializable]
-        internal class TrailData
+        internal partial class TrailData
         {
             public bool enabled, dieWithParticles = true;
             public float ratio = 1f, minVertexDistance = 0.2f;
@@ -133,7 +133,7 @@ namespace UnityEngine
         }
 
         [Serializable]
-        internal class SheetData { public bool enabled; public ParticleSystemAnimationType animation; public int numTilesX = 1, numTilesY = 1; }
+        internal partial class SheetData { public bool enabled; public ParticleSystemAnimationType animation; public int numTilesX = 1, numTilesY = 1; }
 
         MainData m_Main = new();
         EmissionData m_Emission = new();
