@@ -11,9 +11,9 @@ namespace SeidrEnchanting.Example;
 /// <summary>What a player does: each line that starts with "/" is one action; other lines go to the console.</summary>
 public static class Actions
 {
-    public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
+    public const string Help = "/key K, /screen, /click TEXT, /inv, /give PREFAB [N], /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/stats, /fx, /wait N, /quit";
+                               "/stats, /fx, /uitab ID, /uihud ID, /uitip ITEM, /wait N, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -39,6 +39,7 @@ public static class Actions
             case "screen": Print(Screen()); break;
             case "click": Print(Click(arg) ? "clicked " + arg : "no button " + arg); break;
             case "inv": Print(Inventory()); break;
+            case "give": Print(Give(arg)); break;
             case "equip": Print(WithItem(arg, i => player.EquipItem(i) ? "equipped " + Name(i) : "cannot equip " + Name(i))); break;
             case "unequip": Print(WithItem(arg, i => { player.UnequipItem(i); return "unequipped " + Name(i); })); break;
             case "tip": Print(WithItem(arg, Tooltip)); break;
@@ -53,6 +54,9 @@ public static class Actions
             case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
             case "stats": Print(Stats()); break;
             case "fx": Print(Effects(player.gameObject)); break;
+            case "uitab": Print(SeneaL.API.CharacterTabs.Open(arg) ? "opened tab " + arg : "no tab " + arg); break;
+            case "uihud": Print(SeneaL.API.HudElements.Press(arg) ? "pressed " + arg : "no HUD element " + arg); break;
+            case "uitip": Print(WithItem(arg, i => { var tip = SeneaLUI.Inv.Tips.ForItem(i); return Plain(tip.Title) + "\n" + Plain(tip.Body); })); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -130,6 +134,13 @@ public static class Actions
         InventoryElement cell = InventoryGui.instance.m_playerGrid.GetElements().First(c => c.Position.x == item.m_gridPos.x && c.Position.y == item.m_gridPos.y);
         cell.m_tooltip.UpdateTextElements();
         return UITooltip.GetShownText();
+    }
+
+    private static string Give(string arg)
+    {
+        string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        GameObject prefab = words.Length > 0 ? ObjectDB.instance.GetItemPrefab(words[0]) : null;
+        return prefab != null && GameWorld.Player.GetInventory().AddItem(prefab, words.Length > 1 ? int.Parse(words[1]) : 1) ? "given " + arg : "cannot give " + arg;
     }
 
     private static string Drop(ItemDrop.ItemData item)

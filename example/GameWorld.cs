@@ -165,6 +165,7 @@ public static class GameWorld
         yield return Item("CapeDeerHide", "Deer hide cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
         yield return Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
         yield return Item("BackpackMeadows", "Meadows backpack", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
+        yield return Item("BackpackWanderer", "Wanderer's pack", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
         yield return Item("BeltStrength", "Megingjord", ItemDrop.ItemData.ItemType.Utility);
         foreach (string material in new[] { "Wood", "Flint", "Coins", "Iron", "DeerHide", "FineWood", "GreydwarfEye", "BoneFragments", "Entrails", "Bloodbag", "ElderBark", "WolfPelt", "FreezeGland", "LoxPelt", "Needle", "Eitr", "Softtissue", "YggdrasilWood", "FlametalNew", "CharredBone", "AskHide", "Amber", "Chain", "Crystal", "LinenThread" })
             yield return Item(material, material, ItemDrop.ItemData.ItemType.Material, stack: 50);

@@ -7,7 +7,8 @@ namespace SeidrEnchanting.Example;
 
 /// <summary>
 /// Starts the game with the plug-in and turns typed lines into what a player does. Arguments go to the
-/// game's command line (the plug-in's -seidr-* switches); SEIDR_GAME_DIR names the game folder.
+/// game's command line (the plug-in's -seidr-* switches); SEIDR_GAME_DIR names the game folder;
+/// SEIDR_COMPANIONS=0 leaves the companion plug-ins out.
 /// </summary>
 public static class Program
 {
@@ -17,7 +18,7 @@ public static class Program
     public static int Main(string[] args)
     {
         string root = Environment.GetEnvironmentVariable("SEIDR_GAME_DIR") ?? Path.Combine(Environment.CurrentDirectory, "game");
-        GameWorld.Start(root);
+        GameWorld.Start(root, Environment.GetEnvironmentVariable("SEIDR_COMPANIONS") != "0");
         if (args.Any(a => a.StartsWith("-seidr-", StringComparison.OrdinalIgnoreCase)))
         {
             for (int i = 0; i < DevFrameLimit && EngineHost.RunningCoroutines > 0; i++) EngineHost.Frame();

@@ -1,5 +1,5 @@
 // Stand-in for the UI companion plug-in's API (no code of that plug-in; written from what
-// src/SeneaLBridge.cs calls): keeps character tabs and HUD elements that can be opened, prints
+// src/SeneaLBridge.cs calls): keeps character tabs and HUD elements that the player can open, prints
 // notices, and holds the theme's accent colour and body font.
 using System;
 using System.Collections.Generic;
@@ -56,6 +56,14 @@ namespace SeneaL.API
             All.Add(tab);
             return tab;
         }
+
+        /// <summary>The player picks the tab on the character screen.</summary>
+        public static bool Open(string id)
+        {
+            CharacterTab tab = All.Find(t => t.Id == id);
+            tab?.Open();
+            return tab != null;
+        }
     }
 
     public sealed class HudElement
@@ -77,6 +85,15 @@ namespace SeneaL.API
             var element = new HudElement { Owner = owner, Id = id, Title = title, Root = root };
             All.Add(element);
             return element;
+        }
+
+        /// <summary>The player presses the element on the HUD bar.</summary>
+        public static bool Press(string id)
+        {
+            HudElement element = All.Find(e => e.Id == id && e.Alive);
+            UnityEngine.UI.Button button = element?.Root.GetComponent<UnityEngine.UI.Button>();
+            button?.onClick.Invoke();
+            return button != null;
         }
     }
 

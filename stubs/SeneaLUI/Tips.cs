@@ -1,5 +1,6 @@
 // Stand-in for the UI companion plug-in's item tooltip (no code of that plug-in; written from what
 // src/SeneaLBridge.cs reflects on): builds a tooltip whose title is the item's localised name.
+using System.Runtime.CompilerServices;
 using BepInEx;
 using UnityEngine;
 
@@ -26,6 +27,7 @@ namespace SeneaLUI.Inv
 {
     public static class Tips
     {
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public static Components.Tip ForItem(ItemDrop.ItemData item)
         {
             string name = Localization.instance != null ? Localization.instance.Localize(item.m_shared.m_name) : item.m_shared.m_name;

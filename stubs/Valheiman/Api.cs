@@ -1,10 +1,12 @@
 // Stand-in for the progression companion plug-in and its API (no code of that plug-in; written from
 // what src/PovBridge.cs calls): keeps a craft XP total, reads rarity and affixes from an item's custom
-// data, and raises the loot event for the items it rolls.
+// data, rolls a piece of gear with a rarity for each kill of a creature it does not leave alone (a
+// postfix on the game's death path) and raises the loot event for it before dropping it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 
 namespace Valheiman
@@ -14,9 +16,43 @@ namespace Valheiman
     {
         internal static ValheimanPlugin Instance;
 
-        private void Awake() => Instance = this;
+        private void Awake()
+        {
+            Instance = this;
+            new Harmony("treextr.pathofvalheiman").Patch(AccessTools.Method(typeof(Character), nameof(Character.OnDeath)),
+                postfix: new HarmonyMethod(typeof(Loot), nameof(Loot.RollForKill)));
+        }
 
         internal void Report(string line) => Logger.LogInfo(line);
+    }
+
+    /// <summary>Loot for a kill: one piece of gear with a rarity (bosses Legendary) and an affix a rarity step.</summary>
+    internal static class Loot
+    {
+        private static readonly System.Random Dice = new(1);
+        private static readonly string[] AffixTexts = { "+4% attack speed", "+12 max health", "+6% movement speed", "+8% critical chance", "+10 stamina" };
+        private static readonly ItemDrop.ItemData.ItemType[] Gear =
+        {
+            ItemDrop.ItemData.ItemType.OneHandedWeapon, ItemDrop.ItemData.ItemType.TwoHandedWeapon, ItemDrop.ItemData.ItemType.Bow,
+            ItemDrop.ItemData.ItemType.Shield, ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs
+        };
+
+        internal static void RollForKill(Character __instance)
+        {
+            if (__instance is Player || Api.Creatures.IsLeftAlone(__instance.name) || ObjectDB.instance == null) return;
+            List<ItemDrop> gear = ObjectDB.instance.m_items.Select(g => g.GetComponent<ItemDrop>())
+                .Where(d => d != null && Gear.Contains(d.m_itemData.m_shared.m_itemType)).ToList();
+            if (gear.Count == 0) return;
+            ItemDrop pick = gear[Dice.Next(gear.Count)];
+            Api.Rarity rarity = __instance.m_boss ? Api.Rarity.Legendary : (Api.Rarity)Dice.Next(6);
+            ItemDrop.ItemData item = pick.m_itemData.Clone();
+            item.m_dropPrefab = pick.gameObject;
+            item.m_customData[Api.Items.RarityKey] = rarity.ToString();
+            item.m_customData[Api.Items.AffixesKey] = string.Join("|", AffixTexts.Take((int)rarity));
+            Api.Events.RaiseLootRolled(new[] { item });
+            ItemDrop.DropItem(item, 1, __instance.transform.position + Vector3.up, Quaternion.identity);
+            ValheimanPlugin.Instance?.Report($"loot for {__instance.name.Replace("(Clone)", "")}: {pick.name} ({rarity})");
+        }
     }
 }
 
@@ -93,7 +129,7 @@ namespace Valheiman.Api
     {
         public static event Action<IReadOnlyList<ItemDrop.ItemData>> LootRolled;
 
-        /// <summary>Marks the rolled items with their rarity and hands them to the listeners.</summary>
+        /// <summary>Hands the rolled items, marked with their rarity, to the listeners.</summary>
         public static void RaiseLootRolled(IReadOnlyList<ItemDrop.ItemData> items) => LootRolled?.Invoke(items);
     }
 }
