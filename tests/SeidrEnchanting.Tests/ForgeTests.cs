@@ -1,0 +1,257 @@
+using System.Linq;
+using SeidrEnchanting.Example;
+using Xunit;
+
+namespace SeidrEnchanting.Tests;
+
+/// <summary>The forge window, driven through its hotkey and its own buttons.</summary>
+[Collection("game")]
+public sealed class ForgeTests
+{
+    [Fact]
+    public void HotkeyTogglesTheWindowAndBlocksInput()
+    {
+        try
+        {
+            Game.Run("/key Y");
+            Assert.True(ForgePanel.IsOpen);
+            Assert.False(GameWorld.Player.TakeInput());
+            Assert.Contains("[Enchant]\n[Reroll]\n[Affixes]\n[Salvage]\n[Summary]", Game.Run("/screen"));
+            Game.Run("/key Y");
+            Assert.False(ForgePanel.IsOpen);
+            Assert.DoesNotContain("Seidr Forge", Game.Run("/screen"));
+            Game.Run("seidr ui");
+            Assert.True(ForgePanel.IsOpen);
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void EnchantTabEnchantsThePickedItemWithAScrollOfItsTier()
+    {
+        try
+        {
+            UnityEngine.Random.InitState(1);
+            Game.Run("seidr scroll D 1");
+            Forge.Open("Enchant", "[D] Iron sword");
+            Assert.Contains("Scrolls D: 1 · blessed: 0", Game.Run("/screen"));
+            Game.Run("/click Enchant with scroll D");
+            string screen = Game.Run("/screen");
+            Assert.Contains("SUCCESS", screen);
+            Assert.Contains("Success! Iron sword is now +1.", screen);
+            Assert.Contains("Level: +1 / +", screen);
+            Assert.Contains("Scrolls D: 0", screen);
+            Assert.Equal(1, SeidrData.Load(Forge.Sword, false).Level);
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void RerollTabRerollsAnAffixForDustAndShowsTheRoulette()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            Game.Run("seidr dust 100");
+            Forge.Open("Reroll", "[D] Iron sword");
+            Game.Run("/click Reroll #1");
+            Assert.Contains("Reroll roulette", Game.Run("/screen"));
+            Assert.Equal(100 - EnchantService.RerollCost, Forge.Dust);
+            Game.Run("/click Accept");
+            Assert.DoesNotContain("Reroll roulette", Game.Run("/screen"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void AffixesTabLocksAndUpgradesAnAffixForDust()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            SeidrData data = SeidrData.Load(Forge.Sword, false);
+            data.Slots[0].Tier = 1;
+            data.Save(Forge.Sword);
+            Game.Run("seidr dust 200");
+            Forge.Open("Affixes", "[D] Iron sword");
+            int cost = EnchantService.UpgradeCost(data.Slots[0]);
+            Game.Run("/click Upgrade #1");
+            Game.Run("/click Lock #1");
+            data = SeidrData.Load(Forge.Sword, false);
+            Assert.Equal(2, data.Slots[0].Tier);
+            Assert.True(data.Locks[0]);
+            Assert.Equal(200 - cost - EnchantService.LockCost, Forge.Dust);
+            Assert.Contains("[Unlock #1]", Game.Run("/screen"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void SalvageTabSalvagesAnItemAndTrophiesIntoDust()
+    {
+        try
+        {
+            int value = EnchantService.SalvageValue(Actions.FindItem("SwordBronze"));
+            TrophySalvage.TryGetYield(Actions.FindItem("TrophyDeer"), out int deer);
+            Forge.Open("Salvage", "[E] Bronze sword");
+            Game.Run("/click Salvage item");
+            Assert.Null(Actions.FindItem("SwordBronze"));
+            Assert.Equal(value, Forge.Dust);
+            Game.Run("/click Trophy salvage");
+            Assert.Contains("[Salvage: Deer trophy]", Game.Run("/screen"));
+            Game.Run("/click Salvage: Deer trophy");
+            Game.Run("/click Salvage: Deer trophy");
+            Assert.Null(Actions.FindItem("TrophyDeer"));
+            Assert.Equal(value + 2 * deer, Forge.Dust);
+        }
+        finally
+        {
+            Forge.Reset();
+            Game.Run("/give SwordBronze");
+            Game.Run("/give TrophyDeer 2");
+        }
+    }
+
+    [Fact]
+    public void SummaryTabShowsTheBonusesAndSynergiesOfWornGear()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            Game.Run("/equip SwordIron");
+            Forge.Open("Summary", "[D] Iron sword");
+            string screen = Game.Run("/screen");
+            Assert.Contains("Bonuses of worn gear:", screen);
+            Assert.DoesNotContain("Worn gear gives no affix bonuses.", screen);
+            Assert.Contains("Iron sword +6: ", screen);
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void EnchantNeedsAScrollOfTheItemsTier()
+    {
+        try
+        {
+            Game.Run("seidr scroll E 1");
+            Forge.Open("Enchant", "[D] Iron sword");
+            Game.Run("/click Enchant with scroll D");
+            Assert.Contains("A scroll D (Swamp) is required.", Game.Run("/screen"));
+            Assert.Equal(0, SeidrData.Load(Forge.Sword, false).Level);
+            Assert.NotNull(Actions.FindItem("Enchanting scroll E"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void EnchantStopsAtMaxLevel()
+    {
+        try
+        {
+            Forge.Enchanted(UnityEngine.Mathf.Min(Settings.MaxLevel.Value, Scrolls.Cap(ScrollTier.D)));
+            Game.Run("seidr scroll D 1");
+            Forge.Open("Enchant", "[D] Iron sword");
+            Assert.Contains("Maximum level reached.", Game.Run("/screen"));
+            Game.Run("/click Enchant with scroll D");
+            Assert.Contains("The item is already at maximum level.", Game.Run("/screen"));
+            Assert.Contains("Scrolls D: 1", Game.Run("/screen"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Theory]
+    [InlineData("Reroll", "Reroll #1")]
+    [InlineData("Affixes", "Lock #1")]
+    public void RerollAndLockNeedDust(string tab, string button)
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            string before = string.Join(",", SeidrData.Load(Forge.Sword, false).Slots.Select(a => a?.Id));
+            Game.Run("seidr dust 10");
+            Forge.Open(tab, "[D] Iron sword");
+            Game.Run("/click " + button);
+            SeidrData after = SeidrData.Load(Forge.Sword, false);
+            Assert.Equal(before, string.Join(",", after.Slots.Select(a => a?.Id)));
+            Assert.False(after.Locks[0]);
+            Assert.Equal(10, Forge.Dust);
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void SalvageRefusesAnEquippedItem()
+    {
+        try
+        {
+            Game.Run("/equip ArmorBronzeChest");
+            Forge.Open("Salvage", "[E] Bronze plate cuirass");
+            Assert.Contains("The item is worn: unequip it first.", Game.Run("/screen"));
+            Game.Run("/click Salvage item");
+            Assert.Contains("Unequip the item first.", Game.Run("/screen"));
+            Assert.NotNull(Actions.FindItem("ArmorBronzeChest"));
+            Assert.Equal(0, Forge.Dust);
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void RerollAllKeepsALockedAffix()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            SeidrData data = SeidrData.Load(Forge.Sword, false);
+            data.Locks[0] = true;
+            data.Save(Forge.Sword);
+            string locked = data.Slots[0].Id;
+            Game.Run("seidr dust 200");
+            Forge.Open("Reroll", "[D] Iron sword");
+            Assert.DoesNotContain("[Reroll #1]", Game.Run("/screen"));
+            Game.Run("/click Reroll all");
+            Assert.Equal(locked, SeidrData.Load(Forge.Sword, false).Slots[0].Id);
+            Assert.Equal(200 - EnchantService.RerollCost, Forge.Dust);
+        }
+        finally { Forge.Reset(); }
+    }
+}
+
+/// <summary>What the forge tests set up and put back.</summary>
+internal static class Forge
+{
+    public static ItemDrop.ItemData Sword => Actions.FindItem("SwordIron");
+
+    public static int Dust => ItemFactory.CountDust(GameWorld.Player.GetInventory());
+
+    /// <summary>Opens the window on <paramref name="tab"/> with the item of <paramref name="item"/> picked.</summary>
+    public static void Open(string tab, string item)
+    {
+        Game.Run("seidr ui");
+        Assert.Contains("clicked", Game.Run("/click " + tab));
+        Assert.Contains("clicked", Game.Run("/click " + item));
+    }
+
+    /// <summary>The iron sword at <paramref name="level"/>, its affixes caught up.</summary>
+    public static void Enchanted(int level)
+    {
+        UnityEngine.Random.InitState(level);
+        SeidrData data = SeidrData.Load(Sword, false);
+        data.Level = level;
+        while (data.AddAffixIfNeeded(Sword)) { }
+        data.Save(Sword);
+    }
+
+    /// <summary>Closes the window, takes scrolls and dust, unequips and clears every item.</summary>
+    public static void Reset()
+    {
+        ForgePanel.Instance.Close();
+        Inventory inventory = GameWorld.Player.GetInventory();
+        foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
+        {
+            if (ItemFactory.IsDust(item) || Scrolls.TryRead(item, out _)) { inventory.RemoveItem(item); continue; }
+            if (item.m_equipped) GameWorld.Player.UnequipItem(item);
+            item.m_customData.Clear();
+        }
+        UnityEngine.EngineHost.Frame();
+    }
+}
