@@ -111,7 +111,7 @@ namespace SeneaL.API
     public static class Themes
     {
         public static Color Accent = new Color(0.36f, 0.78f, 0.92f);
-        public static TMP_FontAsset BodyFont;
+        public static TMP_FontAsset BodyFont = new TMP_FontAsset { name = "SeneaL Body SDF" };
 
         public static bool TryColor(ThemeColor which, ref Color color)
         {

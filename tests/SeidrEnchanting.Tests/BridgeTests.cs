@@ -78,6 +78,35 @@ public sealed class BridgeTests
     }
 
     [Fact]
+    public void AffixesTabShowsTheProgressionAffixes()
+    {
+        ItemDrop.ItemData item = Sword("SwordSilver");
+        item.m_customData[Items.RarityKey] = "Rare";
+        item.m_customData[Items.AffixesKey] = "+4% attack speed|+12 max health";
+        GameWorld.Player.GetInventory().AddItem(item);
+        try
+        {
+            Forge.Open("Affixes", "[D] Iron sword");
+            ForgePanel.Instance.SelectForDev(item);
+            string screen = Game.Run("/screen");
+            Assert.Contains("Progression affixes:\n● +4% attack speed\n● +12 max health", screen);
+        }
+        finally
+        {
+            Forge.Reset();
+            GameWorld.Player.GetInventory().RemoveItem(item);
+        }
+    }
+
+    [Fact]
+    public void ForgeTakesTheThemeAccentAndBodyFont()
+    {
+        var texts = ForgePanel.Instance.GetComponentsInChildren<TMPro.TMP_Text>(true);
+        Assert.All(texts, t => Assert.Same(SeneaL.API.Themes.BodyFont, t.font));
+        Assert.Contains(texts, t => t.color == SeneaL.API.Themes.Accent);
+    }
+
+    [Fact]
     public void VerminAreLeftAloneAndRollNoLoot()
     {
         Assert.All(AffixRuntime.AllVerminPrefabs(), p => Assert.True(Valheiman.Api.Creatures.IsLeftAlone(p)));
@@ -154,9 +183,9 @@ public sealed class BridgeTests
         Assert.Contains("Category: Auto, affix pool: ARMOR", output);
     }
 
-    private static ItemDrop.ItemData Sword()
+    private static ItemDrop.ItemData Sword(string name = "SwordIron")
     {
-        UnityEngine.GameObject prefab = ObjectDB.instance.GetItemPrefab("SwordIron");
+        UnityEngine.GameObject prefab = ObjectDB.instance.GetItemPrefab(name);
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         return item;

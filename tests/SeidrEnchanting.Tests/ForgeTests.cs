@@ -129,6 +129,28 @@ public sealed class ForgeTests
     }
 
     [Fact]
+    public void ForgePlaysItsSynthesisedSounds()
+    {
+        try
+        {
+            int before = UnityEngine.EngineHost.Played.Count;
+            UnityEngine.Random.InitState(1);
+            Game.Run("seidr scroll D 1");
+            Forge.Open("Enchant", "[D] Iron sword");
+            Game.Run("/click Enchant with scroll D");
+            Game.Run("/click Salvage");
+            Game.Run("/click Trophy salvage");
+            Game.Run("/click Salvage: Boar trophy");
+            Assert.Equal(new[] { "seidr_open", "seidr_success", "seidr_salvage" }, UnityEngine.EngineHost.Played.Skip(before).Select(p => p.Clip.name));
+        }
+        finally
+        {
+            Forge.Reset();
+            Game.Run("/give TrophyBoar");
+        }
+    }
+
+    [Fact]
     public void EnchantNeedsAScrollOfTheItemsTier()
     {
         try
