@@ -322,22 +322,6 @@ public partial class Humanoid : Character
         SetupVisEquipment();
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) UnequipItem(item, false);
-    }
-
-    public void HideHandItems()
-    {
-        if (m_rightItem == null && m_leftItem == null) return;
-        ItemDrop.ItemData right = m_rightItem, left = m_leftItem;
-        UnequipItem(right, false);
-        UnequipItem(left, false);
-        m_hiddenRightItem = right;
-        m_hiddenLeftItem = left;
-        SetupVisEquipment();
-    }
-
     protected void SetupVisEquipment()
     {
         if (m_visEquipment == null) return;
@@ -614,7 +598,6 @@ public partial class MonsterAI : BaseAI
     private bool m_despawnInDay = true;
     private bool m_eventCreature;
 
-    public Character GetTargetCreature() => m_targetCreature;
     public void SetFollowTarget(GameObject go) => m_follow = go;
     public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
     public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;
@@ -734,20 +717,6 @@ public partial class Skills : MonoBehaviour
 public partial class EffectList
 {
     public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f)
-    {
-        List<GameObject> made = new List<GameObject>();
-        foreach (EffectData data in m_effectPrefabs)
-        {
-            if (!data.m_enabled || data.m_prefab == null) continue;
-            GameObject go = UnityEngine.Object.Instantiate(data.m_prefab, basePos, baseRot);
-            if (data.m_scale) go.transform.localScale = go.transform.localScale * scale;
-            if ((data.m_attach || data.m_follow) && baseParent != null) go.transform.SetParent(baseParent, true);
-            made.Add(go);
-        }
-        return made.ToArray();
-    }
 
     [Serializable]
     public partial class EffectData

@@ -191,8 +191,6 @@ public partial class InventoryGui : MonoBehaviour
         UpdateInventory();
     }
 
-    public void Hide() => m_visible = false;
-
     public void UpdateInventory()
     {
         if (Player.m_localPlayer != null) m_playerGrid.UpdateInventory(Player.m_localPlayer.GetInventory(), Player.m_localPlayer, null);

@@ -121,11 +121,6 @@ public partial class FejdStartup : MonoBehaviour
     {
     }
 
-    public void AddProfile(string name) => m_profiles.Add(name);
-    public void AddWorld(World world) => m_worlds.Add(world);
-    public string GetSelectedProfile() => m_profileIndex >= 0 ? m_profiles[m_profileIndex] : null;
-    public World GetSelectedWorld() => m_world;
-
     public void OnStartGame()
     {
         m_mainMenu.SetActive(false);
