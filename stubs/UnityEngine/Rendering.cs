@@ -367,6 +367,8 @@ namespace UnityEngine
         // The first access gives this renderer its own copies of its materials.
 
         public void SetPropertyBlock(MaterialPropertyBlock properties) => _block = properties == null ? null : new MaterialPropertyBlock { _values = new Dictionary<int, object>(properties._values) };
+        public void GetPropertyBlock(MaterialPropertyBlock dest) { dest._values.Clear(); if (_block != null) foreach (var kv in _block._values) dest._values[kv.Key] = kv.Value; }
+        public bool HasPropertyBlock() => _block != null && _block._values.Count > 0;
 
         internal Bounds? _localBounds;
         internal virtual Bounds LocalBoundsCore() => _localBounds ?? new Bounds(Vector3.zero, Vector3.zero);
