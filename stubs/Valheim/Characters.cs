@@ -323,6 +323,11 @@ public partial class Humanoid : Character
         SetupVisEquipment();
     }
 
+    public void UnequipAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetEquippedItems()) UnequipItem(item, false);
+    }
+
     protected void SetupVisEquipment()
     {
         if (m_visEquipment == null) return;
@@ -599,6 +604,7 @@ public partial class MonsterAI : BaseAI
     private bool m_despawnInDay = true;
     private bool m_eventCreature;
 
+    public Character GetTargetCreature() => m_targetCreature;
     public void SetFollowTarget(GameObject go) => m_follow = go;
     public void SetDespawnInDay(bool despawn) => m_despawnInDay = despawn;
     public void SetEventCreature(bool eventCreature) => m_eventCreature = eventCreature;
