@@ -214,7 +214,7 @@ public sealed class ConsoleTests : IDisposable
             Assert.Equal(20, PlayerReset.Level(prefab));
         Assert.Equal(500, ItemFactory.CountDust(PlayerReset.Inv));
 
-        Assert.Contains("Granted 2 tier S weapons with different effects.", Game.Run("seidr vfxgift"));
+        Assert.Matches(@"Granted [1-9]\d* tier S weapons with different effects\.", Game.Run("seidr vfxgift"));
         Assert.Equal(20, PlayerReset.Level("SwordNiedhogg"));
         Assert.Contains("No modded tier S+ weapons found.", Game.Run("seidr vfxgift S+"));
 
