@@ -82,7 +82,7 @@ namespace SeidrEnchanting
             // Not cached: there is no item or data to key on, and the caller gets an empty level-0
             // record.
             if (item == null || item.m_customData == null) return new SeidrData();
-            if (Cache.TryGetValue(item, out var snap) && Matches(snap, item)) return Clone(snap.Proto);
+            if (Cache.TryGetValue(item, out var snap) && Matches(snap, item) && !(allowImport && snap.Proto.Level == 0)) return Clone(snap.Proto);
 
             var d = Parse(item);
             // Import is tried only on level-0 items with the setting bound and on. Its own Save

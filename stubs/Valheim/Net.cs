@@ -186,6 +186,9 @@ public partial class ZNetView : MonoBehaviour
     {
         m_zdo = null;
     }
+
+    // The view keeps its ZDO until its object is destroyed at the frame's end (what dies can still be read in its death).
+    private void OnDestroy() => ResetZDO();
 }
 
 public partial class ZNetScene : MonoBehaviour
@@ -236,7 +239,6 @@ public partial class ZNetScene : MonoBehaviour
             ZDO zdo = view.GetZDO();
             m_instances.Remove(zdo);
             ZDOMan.instance.DestroyZDO(zdo);
-            view.ResetZDO();
         }
         UnityEngine.Object.Destroy(go);
     }
