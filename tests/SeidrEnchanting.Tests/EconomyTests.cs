@@ -49,20 +49,16 @@ public sealed class EconomyTests
         List<ItemDrop> drops;
         if (kill == "drops off") drops = Kill("Wolf");
         else if (kill == "another machine owns it") drops = Kill("Wolf", c => c.GetComponent<ZNetView>().GetZDO().SetOwner(99));
-        else
+        else drops = Kill("Wolf", kill: wolf =>
         {
-            Character wolf = GameWorld.Spawn("Wolf", 0);
             if (kill.StartsWith("a player's")) Game.Run("/hit Wolf");
-            drops = NewDrops(() =>
+            for (int i = 0; i < 100 && !wolf.IsDead(); i++)
             {
-                for (int i = 0; i < 100 && !wolf.IsDead(); i++)
-                {
-                    var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 50f } };
-                    hit.SetAttacker(GameWorld.Creatures["Boar"].GetComponent<Character>());
-                    wolf.Damage(hit);
-                }
-            });
-        }
+                var hit = new HitData { m_damage = new HitData.DamageTypes { m_slash = 50f } };
+                hit.SetAttacker(GameWorld.Creatures["Boar"].GetComponent<Character>());
+                wolf.Damage(hit);
+            }
+        });
         Assert.Equal(scrolls, Scrolls(drops).Count);
     }
 
@@ -242,12 +238,15 @@ public sealed class EconomyTests
         }
     }
 
-    /// <summary>Kills a fresh <paramref name="creature"/> through the example's action and returns what it dropped (then clears it away).</summary>
-    private static List<ItemDrop> Kill(string creature, Action<Character> setup = null)
+    /// <summary>Kills a fresh <paramref name="creature"/> (by the example's action unless <paramref name="kill"/> is given) and returns what it
+    /// dropped, then clears the drops away; the creature the world had stays.</summary>
+    private static List<ItemDrop> Kill(string creature, Action<Character> setup = null, Action<Character> kill = null)
     {
+        GameObject standing = GameWorld.Creatures[creature];
         Character target = GameWorld.Spawn(creature, 0);
         setup?.Invoke(target);
-        return NewDrops(() => Game.Run("/kill " + creature));
+        try { return NewDrops(() => { if (kill != null) kill(target); else Game.Run("/kill " + creature); }); }
+        finally { GameWorld.Creatures[creature] = standing; }
     }
 
     private static List<ItemDrop> NewDrops(Action act)
