@@ -53,7 +53,7 @@ public static class Actions
             case "upgrade": Print(WithItem(arg, i => Craft(Utils.GetPrefabName(i.m_dropPrefab), i))); break;
             case "stats": Print(Stats()); break;
             case "fx": Print(Effects(player.gameObject)); break;
-            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "affix": Print(WithItem(arg[..Math.Max(0, arg.LastIndexOf(' '))], i => SetAffix(i, arg.Split(' ').Last()))); break;
             case "near": Print(Near(arg)); break;
             default: Print("Actions: " + Help); break;
         }
