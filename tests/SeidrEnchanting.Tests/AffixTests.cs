@@ -21,7 +21,7 @@ public sealed class AffixTests : IDisposable
     private readonly List<ItemDrop.ItemData> _equipped = P.GetInventory().GetEquippedItems().ToList();
     private readonly Dictionary<ItemDrop.ItemData, Dictionary<string, string>> _data =
         P.GetInventory().GetAllItems().ToDictionary(i => i, i => new Dictionary<string, string>(i.m_customData));
-    private readonly float _chance = Settings.AffixChance.Value, _cooldown = Settings.AffixCooldown.Value;
+    private readonly float _chance = Settings.AffixChance.Value, _cooldown = Settings.AffixCooldown.Value, _power = Settings.AffixPower.Value;
 
     public void Dispose()
     {
@@ -35,6 +35,7 @@ public sealed class AffixTests : IDisposable
         foreach (ItemDrop.ItemData item in _equipped) P.EquipItem(item);
         Settings.AffixChance.Value = _chance;
         Settings.AffixCooldown.Value = _cooldown;
+        Settings.AffixPower.Value = _power;
         P.SetCrouch(false);
         P.SetBlocking(false);
         P.GetFoods().Clear();
@@ -258,6 +259,22 @@ public sealed class AffixTests : IDisposable
         UnityEngine.Random.InitState(Fires);
         string output = string.Concat(Enumerable.Range(0, 5).Select(_ => Game.Run("/hit Eikthyr")));
         Assert.InRange(Count(output, "lightning"), least, most);
+        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+    }
+
+    [Fact]
+    public void PowerSettingScalesWhatAProcDeals()
+    {
+        Wear("SwordIron", "frostbite_strike");
+        float Frost()
+        {
+            UnityEngine.Random.InitState(Fires);
+            return F(Regex.Match(Game.Run("/hit Eikthyr"), @"\(frost ([\d.]+)\)").Groups[1].Value);
+        }
+        float normal = Frost();
+        Settings.AffixPower.Value = 2f;
+        AffixRuntime.Invalidate(P);
+        Assert.Equal(normal * 2f, Frost(), 1);
         Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
     }
 
