@@ -59,8 +59,6 @@ public sealed class AffixTests : IDisposable
         return item;
     }
 
-    private static Character Creature(string name) => GameWorld.Creatures[name].GetComponent<Character>();
-
     private static float F(string number) => float.Parse(number, System.Globalization.CultureInfo.InvariantCulture);
 
     private static int Count(string output, string type) => Regex.Matches(output, @"\(.*\b" + type + @" [\d.]+").Count;
@@ -216,15 +214,15 @@ public sealed class AffixTests : IDisposable
         string output = Game.Run("/takehit Eikthyr");
         Assert.Matches(@"player: health ([\d.]+) -> \1;", output);
         Assert.Matches(@"Eikthyr -[\d.]+ \(frost [\d.]+\)", output);
-        Assert.True(Creature("Eikthyr").GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFrost));
-        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+        Assert.True(Actions.Creature("Eikthyr").GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFrost));
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
     }
 
     [Fact]
     public void AuraBurnsCreaturesNearThePlayerAsTimePasses()
     {
         Wear("ArmorBronzeChest", "magma_core");
-        Character eikthyr = Creature("Eikthyr");
+        Character eikthyr = Actions.Creature("Eikthyr");
         float before = eikthyr.GetHealth();
         Game.Run("/wait 50");
         Assert.Equal(before, eikthyr.GetHealth()); // far away
@@ -259,7 +257,7 @@ public sealed class AffixTests : IDisposable
         UnityEngine.Random.InitState(Fires);
         string output = string.Concat(Enumerable.Range(0, 5).Select(_ => Game.Run("/hit Eikthyr")));
         Assert.InRange(Count(output, "lightning"), least, most);
-        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
     }
 
     [Fact]
@@ -275,7 +273,7 @@ public sealed class AffixTests : IDisposable
         Settings.AffixPower.Value = 2f;
         AffixRuntime.Invalidate(P);
         Assert.Equal(normal * 2f, Frost(), 1);
-        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
     }
 
     [Fact]
@@ -283,7 +281,7 @@ public sealed class AffixTests : IDisposable
     {
         Wear("SwordIron", "shattering_blow");
         Game.Run("/near Draugr"); // a live one
-        Character draugr = Creature("Draugr");
+        Character draugr = Actions.Creature("Draugr");
         var inventory = ((Humanoid)draugr).GetInventory();
         inventory.AddItem(ObjectDB.instance.GetItemPrefab("HelmetBronze"), 1);
         ItemDrop.ItemData helmet = inventory.GetAllItems().First();
