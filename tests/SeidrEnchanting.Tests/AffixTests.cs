@@ -73,9 +73,9 @@ public sealed class AffixTests : IDisposable
         string worn = Game.Run("/stats");
 
         float Read(string output, string pattern) => F(Regex.Match(output, pattern).Groups[1].Value);
-        Assert.True(Read(worn, @"armour ([\d.]+)") > Read(bare, @"armour ([\d.]+)") + 8f); // the cuirass's 8 and its affix
+        Assert.True(Read(worn, @"armour ([\d.]+)") > Read(bare, @"armour ([\d.]+)") + 9f); // the cuirass's 8, +7.5 % at +3, and its affix
         Assert.True(Read(worn, @"stamina [\d.]+/([\d.]+)") > Read(bare, @"stamina [\d.]+/([\d.]+)"));
-        Assert.True(Read(worn, @"Iron sword damage ([\d.]+)") > 55f);
+        Assert.True(Read(worn, @"Iron sword damage ([\d.]+)") > 65f); // 55, +9 % at +3, and the affix's fire
     }
 
     [Theory]
