@@ -21,7 +21,7 @@ public sealed class AffixTests : IDisposable
     private readonly List<ItemDrop.ItemData> _equipped = P.GetInventory().GetEquippedItems().ToList();
     private readonly Dictionary<ItemDrop.ItemData, Dictionary<string, string>> _data =
         P.GetInventory().GetAllItems().ToDictionary(i => i, i => new Dictionary<string, string>(i.m_customData));
-    private readonly float _chance = Settings.AffixChance.Value, _cooldown = Settings.AffixCooldown.Value;
+    private readonly float _chance = Settings.AffixChance.Value, _cooldown = Settings.AffixCooldown.Value, _power = Settings.AffixPower.Value;
 
     public void Dispose()
     {
@@ -35,6 +35,7 @@ public sealed class AffixTests : IDisposable
         foreach (ItemDrop.ItemData item in _equipped) P.EquipItem(item);
         Settings.AffixChance.Value = _chance;
         Settings.AffixCooldown.Value = _cooldown;
+        Settings.AffixPower.Value = _power;
         P.SetCrouch(false);
         P.SetBlocking(false);
         P.GetFoods().Clear();
@@ -58,8 +59,6 @@ public sealed class AffixTests : IDisposable
         return item;
     }
 
-    private static Character Creature(string name) => GameWorld.Creatures[name].GetComponent<Character>();
-
     private static float F(string number) => float.Parse(number, System.Globalization.CultureInfo.InvariantCulture);
 
     private static int Count(string output, string type) => Regex.Matches(output, @"\(.*\b" + type + @" [\d.]+").Count;
@@ -74,9 +73,9 @@ public sealed class AffixTests : IDisposable
         string worn = Game.Run("/stats");
 
         float Read(string output, string pattern) => F(Regex.Match(output, pattern).Groups[1].Value);
-        Assert.True(Read(worn, @"armour ([\d.]+)") > Read(bare, @"armour ([\d.]+)") + 8f); // the cuirass's 8 and its affix
+        Assert.True(Read(worn, @"armour ([\d.]+)") > Read(bare, @"armour ([\d.]+)") + 9f); // the cuirass's 8, +7.5 % at +3, and its affix
         Assert.True(Read(worn, @"stamina [\d.]+/([\d.]+)") > Read(bare, @"stamina [\d.]+/([\d.]+)"));
-        Assert.True(Read(worn, @"Iron sword damage ([\d.]+)") > 55f);
+        Assert.True(Read(worn, @"Iron sword damage ([\d.]+)") > 65f); // 55, +9 % at +3, and the affix's fire
     }
 
     [Theory]
@@ -215,15 +214,15 @@ public sealed class AffixTests : IDisposable
         string output = Game.Run("/takehit Eikthyr");
         Assert.Matches(@"player: health ([\d.]+) -> \1;", output);
         Assert.Matches(@"Eikthyr -[\d.]+ \(frost [\d.]+\)", output);
-        Assert.True(Creature("Eikthyr").GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFrost));
-        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+        Assert.True(Actions.Creature("Eikthyr").GetSEMan().HaveStatusEffect(SEMan.s_statusEffectFrost));
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
     }
 
     [Fact]
     public void AuraBurnsCreaturesNearThePlayerAsTimePasses()
     {
         Wear("ArmorBronzeChest", "magma_core");
-        Character eikthyr = Creature("Eikthyr");
+        Character eikthyr = Actions.Creature("Eikthyr");
         float before = eikthyr.GetHealth();
         Game.Run("/wait 50");
         Assert.Equal(before, eikthyr.GetHealth()); // far away
@@ -258,7 +257,23 @@ public sealed class AffixTests : IDisposable
         UnityEngine.Random.InitState(Fires);
         string output = string.Concat(Enumerable.Range(0, 5).Select(_ => Game.Run("/hit Eikthyr")));
         Assert.InRange(Count(output, "lightning"), least, most);
-        Creature("Eikthyr").SetHealth(Creature("Eikthyr").GetMaxHealth());
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
+    }
+
+    [Fact]
+    public void PowerSettingScalesWhatAProcDeals()
+    {
+        Wear("SwordIron", "frostbite_strike");
+        float Frost()
+        {
+            UnityEngine.Random.InitState(Fires);
+            return F(Regex.Match(Game.Run("/hit Eikthyr"), @"\(frost ([\d.]+)\)").Groups[1].Value);
+        }
+        float normal = Frost();
+        Settings.AffixPower.Value = 2f;
+        AffixRuntime.Invalidate(P);
+        Assert.Equal(normal * 2f, Frost(), 1);
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
     }
 
     [Fact]
@@ -266,7 +281,7 @@ public sealed class AffixTests : IDisposable
     {
         Wear("SwordIron", "shattering_blow");
         Game.Run("/near Draugr"); // a live one
-        Character draugr = Creature("Draugr");
+        Character draugr = Actions.Creature("Draugr");
         var inventory = ((Humanoid)draugr).GetInventory();
         inventory.AddItem(ObjectDB.instance.GetItemPrefab("HelmetBronze"), 1);
         ItemDrop.ItemData helmet = inventory.GetAllItems().First();
