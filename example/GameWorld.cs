@@ -44,6 +44,7 @@ public static class GameWorld
         });
         Workbench = Prefab("piece_workbench").AddComponent<CraftingStation>();
         Workbench.m_name = "$piece_workbench";
+        Workbench.m_level = 2;
         Build<ObjectDB>("ObjectDB", db =>
         {
             db.m_items.AddRange(Items());
@@ -68,7 +69,7 @@ public static class GameWorld
         Other = NewPlayer("Player2");
         Other.transform.position = new Vector3(0f, 0f, -30f);
         Other.GetComponent<ZNetView>().GetZDO().SetOwner(2);
-        foreach (var (prefab, amount) in new[] { ("SwordIron", 1), ("SwordBronze", 1), ("AxeBronze", 1), ("ArmorBronzeChest", 1), ("ShieldBronzeBuckler", 1), ("TrophyDeer", 2), ("TrophyBoar", 1), ("Wood", 30), ("Iron", 20) })
+        foreach (var (prefab, amount) in new[] { ("SwordIron", 1), ("SwordBronze", 1), ("AxeBronze", 1), ("ArmorBronzeChest", 1), ("ShieldBronzeBuckler", 1), ("TrophyDeer", 2), ("TrophyBoar", 1), ("Wood", 30), ("Iron", 20), ("DeerHide", 10), ("Flint", 5) })
             Player.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount);
 
         foreach (GameObject prefab in CreaturePrefabs())
@@ -82,6 +83,8 @@ public static class GameWorld
         go.SetActive(false);
         go.AddComponent<ZNetView>();
         go.AddComponent<VisEquipment>();
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController();
         Player player = go.AddComponent<Player>();
         go.SetActive(true);
         return player;
@@ -142,6 +145,7 @@ public static class GameWorld
     {
         if (_creatures != null) return _creatures;
         _creatures = new List<GameObject>();
+        GameObject holder = Prefab("_Creatures");
         foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f) })
         {
             GameObject go = Prefab(name);
@@ -153,6 +157,8 @@ public static class GameWorld
             go.AddComponent<MonsterAI>();
             go.AddComponent<CharacterDrop>();
             Localization.instance.AddWord("enemy_" + name.ToLowerInvariant(), name);
+            go.transform.SetParent(holder.transform, false);
+            go.SetActive(true); // a prefab: active itself, out of the world under an inactive holder, so its copies wake
             _creatures.Add(go);
         }
         return _creatures;
@@ -160,20 +166,24 @@ public static class GameWorld
 
     private static IEnumerable<GameObject> Items()
     {
+        foreach (var (key, word) in new[] { ("item_weight", "Weight"), ("item_stack", "Stack"), ("item_durability", "Durability"), ("inventory_damage", "Damage"), ("item_armor", "Armor"), ("item_blockarmor", "Block armor"), ("inventory_pickup", "Pick up") })
+            Localization.instance.AddWord(key, word);
         var oneHanded = ItemDrop.ItemData.ItemType.OneHandedWeapon;
         yield return Item("SwordBronze", "Bronze sword", oneHanded, slash: 35f);
         yield return Item("SwordIron", "Iron sword", oneHanded, slash: 55f);
         yield return Item("SwordSilver", "Silver sword", oneHanded, slash: 75f);
         yield return Item("SwordBlackmetal", "Blackmetal sword", oneHanded, slash: 95f);
         yield return Item("SwordMistwalker", "Mistwalker", oneHanded, slash: 115f);
+        yield return Item("SwordNiedhogg", "Nidhogg", oneHanded, slash: 135f);
+        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 130f, skill: Skills.SkillType.Axes);
         yield return Item("AxeBronze", "Bronze axe", oneHanded, slash: 30f, skill: Skills.SkillType.Axes);
         yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f, skill: Skills.SkillType.Clubs);
         yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f, skill: Skills.SkillType.Polearms);
         yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f, skill: Skills.SkillType.Knives);
         yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, skill: Skills.SkillType.Axes);
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
+        yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f, skill: Skills.SkillType.Bows);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
-        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 140f, skill: Skills.SkillType.Axes);
         // Weapons whose own effects (particles and a light under "attach") the plug-in copies as donors.
         yield return Effects(Item("SwordDyrnwyn", "Dyrnwyn", oneHanded, slash: 150f), "flames", new Color(1f, 0.45f, 0.1f));
         yield return Effects(Item("SwordGold_FrostFire", "Frostfire sword", oneHanded, slash: 160f), "Clouds", new Color(0.5f, 0.8f, 1f));
