@@ -304,12 +304,12 @@ public static class Actions
             {
                 ParticleSystem ps => $"particles, colour {Rgb(ps.main.startColor.Evaluate(0f, 0.5f))}, emission {Rate(ps.emission.rateOverTime, ps.emission.rateOverTimeMultiplier):0.#}/s",
                 Light l => $"light, colour {Rgb(l.color)}, emission {l.intensity:0.##} (range {l.range:0.##})",
-                LineRenderer lr => $"line, colour {Rgb(lr.startColor)}, emission {Glow(lr)}",
-                TrailRenderer tr => $"trail, colour {Rgb(tr.startColor)}, emission {Glow(tr)}",
+                LineRenderer lr => $"line, colour {Rgb(lr.startColor * Tint(lr))}, emission {Glow(lr)}",
+                TrailRenderer tr => $"trail, colour {Rgb(tr.startColor * Tint(tr))}, emission {Glow(tr)}",
                 SpriteRenderer sr => $"sprite, colour {Rgb(sr.color)}, emission {Glow(sr)}",
                 MeshRenderer mr when mr.enabled && (mr.HasPropertyBlock() || Glow(mr) != "none") => $"mesh, colour {Rgb(mr.HasPropertyBlock() ? Block(mr).GetColor("_Color") : mr.sharedMaterial.color)}, emission {Glow(mr)}",
                 Transform t when t.name.StartsWith("SeidrBack_") => $"back item, model {t.GetComponentInChildren<MeshFilter>()?.sharedMesh?.name}",
-                MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" => mb.GetType().Name,
+                MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" && mb is not SeidrOwnedMaterial => mb.GetType().Name,
                 _ => null,
             };
             if (line != null) lines.Add(path + ": " + line);
@@ -324,6 +324,8 @@ public static class Actions
     // A constant rate is scaled by its multiplier; a curve's value holds it already.
     private static float Rate(ParticleSystem.MinMaxCurve rate, float multiplier)
         => rate.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants ? rate.Evaluate(0f, 0.5f) * multiplier : rate.Evaluate(0f, 0.5f);
+
+    private static Color Tint(Renderer r) => r.sharedMaterial != null ? r.sharedMaterial.color : Color.white;
 
     private static MaterialPropertyBlock Block(Renderer r)
     {

@@ -35,12 +35,13 @@ public sealed class VfxTests
     }
 
     [Theory]
-    [InlineData(true, false, "Player/RightHand/SwordSilver/SeidrStatus_Burning/particles: particles, colour (1, 0.5, 0.1, 1)")]
-    [InlineData(false, false, "Player/RightHand/SwordSilver/SeidrFire: particles")]
-    [InlineData(false, true, "Player/RightHand/SwordSilver/attach/SeidrDonorVfx/SeidrGlow: particles")]
-    public void EffectSettingsChooseBetweenDonorStatusOwnAndPlainParticles(bool statusVfx, bool ownVfx, string effect)
+    [InlineData(true, false, "ember_blade", "Player/RightHand/SwordSilver/SeidrStatus_Burning/particles: particles, colour (1, 0.5, 0.1, 1)")]
+    [InlineData(false, false, "ember_blade", "Player/RightHand/SwordSilver/SeidrFire: particles")]
+    [InlineData(false, true, "ember_blade", "Player/RightHand/SwordSilver/attach/SeidrDonorVfx/SeidrGlow: particles")]
+    [InlineData(false, true, "thunder_tip", "Player/RightHand/SwordSilver/attach/SeidrDonorVfx/SeidrArc0: line")]
+    public void EffectSettingsChooseBetweenDonorStatusOwnAndPlainParticles(bool statusVfx, bool ownVfx, string affix, string effect)
     {
-        ItemDrop.ItemData sword = Enchanted("SwordSilver", 10, "ember_blade");
+        ItemDrop.ItemData sword = Enchanted("SwordSilver", 10, affix);
         Settings.UseDonorVfx.Value = ownVfx; // the own system is built where the donor copy would be
         Settings.UseGameStatusVfx.Value = statusVfx;
         Settings.UseOwnVfx.Value = ownVfx;
