@@ -313,19 +313,16 @@ public partial class VisEquipment : MonoBehaviour
         if (name != null) instances.Add(Visual(name, item.m_dropPrefab, m_body));
     }
 
+    // The shown item: a copy of the prefab's "attach" model, with what it carries (meshes, effects).
     private static GameObject Visual(string name, GameObject prefab, Transform joint)
     {
         GameObject go = new GameObject(name);
         go.transform.SetParent(joint, false);
-        foreach (MeshFilter filter in prefab.GetComponentsInChildren<MeshFilter>(true))
-        {
-            GameObject part = new GameObject(filter.gameObject.name);
-            part.transform.SetParent(go.transform, false);
-            part.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
-            MeshRenderer source = filter.GetComponent<MeshRenderer>();
-            MeshRenderer renderer = part.AddComponent<MeshRenderer>();
-            if (source != null) renderer.sharedMaterials = source.sharedMaterials;
-        }
+        Transform model = prefab.transform.Find("attach");
+        if (model == null) return go;
+        GameObject copy = Instantiate(model.gameObject, go.transform, false);
+        copy.name = "attach";
+        copy.SetActive(true);
         return go;
     }
 
