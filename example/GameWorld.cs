@@ -175,6 +175,7 @@ public static class GameWorld
         yield return Item("SwordBlackmetal", "Blackmetal sword", oneHanded, slash: 95f);
         yield return Item("SwordMistwalker", "Mistwalker", oneHanded, slash: 115f);
         yield return Item("SwordNiedhogg", "Nidhogg", oneHanded, slash: 135f);
+        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 130f, skill: Skills.SkillType.Axes);
         yield return Item("AxeBronze", "Bronze axe", oneHanded, slash: 30f, skill: Skills.SkillType.Axes);
         yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f, skill: Skills.SkillType.Clubs);
         yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f, skill: Skills.SkillType.Polearms);
@@ -183,7 +184,6 @@ public static class GameWorld
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
         yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f, skill: Skills.SkillType.Bows);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
-        yield return Item("AxeBerzerkr", "Berzerkr axe", oneHanded, slash: 140f, skill: Skills.SkillType.Axes);
         // Weapons whose own effects (particles and a light under "attach") the plug-in copies as donors.
         yield return Effects(Item("SwordDyrnwyn", "Dyrnwyn", oneHanded, slash: 150f), "flames", new Color(1f, 0.45f, 0.1f));
         yield return Effects(Item("SwordGold_FrostFire", "Frostfire sword", oneHanded, slash: 160f), "Clouds", new Color(0.5f, 0.8f, 1f));
