@@ -46,6 +46,7 @@ public sealed class BridgeTests
     {
         var before = Rolled().ToList();
         Assert.Contains("loot for Eikthyr", Game.Run("/kill Eikthyr"));
+        GameWorld.Spawn("Eikthyr", 7);
         ItemDrop.ItemData item = Rolled().Single(i => !before.Contains(i));
         Assert.Equal("Legendary", item.m_customData[Items.RarityKey]);
         Assert.Equal(17, SeidrData.Load(item, false).Level);
@@ -111,6 +112,7 @@ public sealed class BridgeTests
     {
         Assert.All(AffixRuntime.AllVerminPrefabs(), p => Assert.True(Valheiman.Api.Creatures.IsLeftAlone(p)));
         Assert.DoesNotContain("loot for", Game.Run("/kill Boar"));
+        GameWorld.Spawn("Boar", 0);
     }
 
     [Fact]
