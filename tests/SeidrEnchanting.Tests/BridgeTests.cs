@@ -11,6 +11,8 @@ namespace SeidrEnchanting.Tests;
 [Collection("game")]
 public sealed class BridgeTests
 {
+    public BridgeTests() => Forge.Reset();
+
     [Fact]
     public void EnchantGrantsCraftXpAndShowsANotice()
     {

@@ -8,6 +8,8 @@ namespace SeidrEnchanting.Tests;
 [Collection("game")]
 public sealed class ForgeTests
 {
+    public ForgeTests() => Forge.Reset();
+
     [Fact]
     public void HotkeyTogglesTheWindowAndBlocksInput()
     {
