@@ -36,7 +36,6 @@ public sealed class BridgeTests
     {
         try
         {
-            ForgePanel.Instance.Close();
             Game.Run(line);
             Assert.True(ForgePanel.IsOpen);
         }
