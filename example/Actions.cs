@@ -13,7 +13,7 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /give PREFAB [N], /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/join, /stats, /fx [ITEM|Player2], /peer, /uitab ID, /uihud ID, /uitip ITEM, /wait N, /affix ITEM ID, /near CREATURE, /quit";
+                               "/join, /stats, /fx [ITEM|Player2], /peer, /affix ITEM ID, /near CREATURE, /uitab ID, /uihud ID, /uitip ITEM, /wait N, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -56,11 +56,11 @@ public static class Actions
             case "join": Print(Join()); break;
             case "fx": Print(Effects(Holder(arg))); break;
             case "peer": Print(Peer()); break;
+            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "near": Print(Near(arg)); break;
             case "uitab": Print(SeneaL.API.CharacterTabs.Open(arg) ? "opened tab " + arg : "no tab " + arg); break;
             case "uihud": Print(SeneaL.API.HudElements.Press(arg) ? "pressed " + arg : "no HUD element " + arg); break;
             case "uitip": Print(WithItem(arg, i => { var tip = SeneaLUI.Inv.Tips.ForItem(i); return Plain(tip.Title) + "\n" + Plain(tip.Body); })); break;
-            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
-            case "near": Print(Near(arg)); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
