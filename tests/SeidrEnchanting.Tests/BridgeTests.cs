@@ -11,6 +11,8 @@ namespace SeidrEnchanting.Tests;
 [Collection("game")]
 public sealed class BridgeTests
 {
+    public BridgeTests() => Forge.Reset();
+
     [Fact]
     public void EnchantGrantsCraftXpAndShowsANotice()
     {
@@ -34,7 +36,6 @@ public sealed class BridgeTests
     {
         try
         {
-            ForgePanel.Instance.Close();
             Game.Run(line);
             Assert.True(ForgePanel.IsOpen);
         }
@@ -46,6 +47,7 @@ public sealed class BridgeTests
     {
         var before = Rolled().ToList();
         Assert.Contains("loot for Eikthyr", Game.Run("/kill Eikthyr"));
+        GameWorld.Spawn("Eikthyr", 7);
         ItemDrop.ItemData item = Rolled().Single(i => !before.Contains(i));
         Assert.Equal("Legendary", item.m_customData[Items.RarityKey]);
         Assert.Equal(17, SeidrData.Load(item, false).Level);
@@ -111,6 +113,7 @@ public sealed class BridgeTests
     {
         Assert.All(AffixRuntime.AllVerminPrefabs(), p => Assert.True(Valheiman.Api.Creatures.IsLeftAlone(p)));
         Assert.DoesNotContain("loot for", Game.Run("/kill Boar"));
+        GameWorld.Spawn("Boar", 0);
     }
 
     [Fact]
