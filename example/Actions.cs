@@ -11,9 +11,9 @@ namespace SeidrEnchanting.Example;
 /// <summary>What a player does: each line that starts with "/" is one action; other lines go to the console.</summary>
 public static class Actions
 {
-    public const string Help = "/key K, /screen, /click TEXT, /inv, /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
+    public const string Help = "/key K, /screen, /click TEXT, /inv, /give PREFAB [N], /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/join, /stats, /fx [ITEM|Player2], /peer, /wait N, /affix ITEM ID, /near CREATURE, /quit";
+                               "/join, /stats, /fx [ITEM|Player2], /peer, /affix ITEM ID, /near CREATURE, /uitab ID, /uihud ID, /uitip ITEM, /wait N, /quit";
 
     /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
     public static bool Run(string line)
@@ -39,6 +39,7 @@ public static class Actions
             case "screen": Print(Screen()); break;
             case "click": Print(Click(arg) ? "clicked " + arg : "no button " + arg); break;
             case "inv": Print(Inventory()); break;
+            case "give": Print(Give(arg)); break;
             case "equip": Print(WithItem(arg, i => player.EquipItem(i) ? "equipped " + Name(i) : "cannot equip " + Name(i))); break;
             case "unequip": Print(WithItem(arg, i => { player.UnequipItem(i); return "unequipped " + Name(i); })); break;
             case "tip": Print(WithItem(arg, Tooltip)); break;
@@ -55,8 +56,11 @@ public static class Actions
             case "join": Print(Join()); break;
             case "fx": Print(Effects(Holder(arg))); break;
             case "peer": Print(Peer()); break;
-            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "affix": Print(WithItem(arg[..Math.Max(0, arg.LastIndexOf(' '))], i => SetAffix(i, arg.Split(' ').Last()))); break;
             case "near": Print(Near(arg)); break;
+            case "uitab": Print(SeneaL.API.CharacterTabs.Open(arg) ? "opened tab " + arg : "no tab " + arg); break;
+            case "uihud": Print(SeneaL.API.HudElements.Press(arg) ? "pressed " + arg : "no HUD element " + arg); break;
+            case "uitip": Print(WithItem(arg, i => { var tip = SeneaLUI.Inv.Tips.ForItem(i); return Plain(tip.Title) + "\n" + Plain(tip.Body); })); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -136,6 +140,13 @@ public static class Actions
         return UITooltip.GetShownText();
     }
 
+    private static string Give(string arg)
+    {
+        string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        GameObject prefab = words.Length > 0 ? ObjectDB.instance.GetItemPrefab(words[0]) : null;
+        return prefab != null && GameWorld.Player.GetInventory().AddItem(prefab, words.Length > 1 ? int.Parse(words[1]) : 1) ? "given " + arg : "cannot give " + arg;
+    }
+
     private static string Drop(ItemDrop.ItemData item)
     {
         Player player = GameWorld.Player;
@@ -159,7 +170,7 @@ public static class Actions
             .OrderBy(d => Vector3.Distance(d.transform.position, GameWorld.Player.transform.position)).FirstOrDefault();
     }
 
-    private static Character Creature(string name)
+    public static Character Creature(string name)
     {
         string key = GameWorld.Creatures.Keys.FirstOrDefault(k => k.StartsWith(name, StringComparison.OrdinalIgnoreCase));
         if (key == null) return null;
@@ -304,12 +315,12 @@ public static class Actions
             {
                 ParticleSystem ps => $"particles, colour {Rgb(ps.main.startColor.Evaluate(0f, 0.5f))}, emission {Rate(ps.emission.rateOverTime, ps.emission.rateOverTimeMultiplier):0.#}/s",
                 Light l => $"light, colour {Rgb(l.color)}, emission {l.intensity:0.##} (range {l.range:0.##})",
-                LineRenderer lr => $"line, colour {Rgb(lr.startColor)}, emission {Glow(lr)}",
-                TrailRenderer tr => $"trail, colour {Rgb(tr.startColor)}, emission {Glow(tr)}",
+                LineRenderer lr => $"line, colour {Rgb(lr.startColor * Tint(lr))}, emission {Glow(lr)}",
+                TrailRenderer tr => $"trail, colour {Rgb(tr.startColor * Tint(tr))}, emission {Glow(tr)}",
                 SpriteRenderer sr => $"sprite, colour {Rgb(sr.color)}, emission {Glow(sr)}",
                 MeshRenderer mr when mr.enabled && (mr.HasPropertyBlock() || Glow(mr) != "none") => $"mesh, colour {Rgb(mr.HasPropertyBlock() ? Block(mr).GetColor("_Color") : mr.sharedMaterial.color)}, emission {Glow(mr)}",
                 Transform t when t.name.StartsWith("SeidrBack_") => $"back item, model {t.GetComponentInChildren<MeshFilter>()?.sharedMesh?.name}",
-                MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" => mb.GetType().Name,
+                MonoBehaviour mb when mb.GetType().Namespace == "SeidrEnchanting" && mb is not SeidrOwnedMaterial => mb.GetType().Name,
                 _ => null,
             };
             if (line != null) lines.Add(path + ": " + line);
@@ -324,6 +335,8 @@ public static class Actions
     // A constant rate is scaled by its multiplier; a curve's value holds it already.
     private static float Rate(ParticleSystem.MinMaxCurve rate, float multiplier)
         => rate.mode is ParticleSystemCurveMode.Constant or ParticleSystemCurveMode.TwoConstants ? rate.Evaluate(0f, 0.5f) * multiplier : rate.Evaluate(0f, 0.5f);
+
+    private static Color Tint(Renderer r) => r.sharedMaterial != null ? r.sharedMaterial.color : Color.white;
 
     private static MaterialPropertyBlock Block(Renderer r)
     {
