@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: the frame loop (EngineHost, the host-facing API), the simulated clock,
-// coroutines, keyboard/mouse input and the screen.
+// coroutines, keyboard input and the screen.
 using System;
 using System.Collections;
 using System.Collections.Generic;
