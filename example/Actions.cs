@@ -56,7 +56,7 @@ public static class Actions
             case "join": Print(Join()); break;
             case "fx": Print(Effects(Holder(arg))); break;
             case "peer": Print(Peer()); break;
-            case "affix": Print(WithItem(arg.Split(' ')[0], i => SetAffix(i, arg.Split(' ').Last()))); break;
+            case "affix": Print(WithItem(arg[..Math.Max(0, arg.LastIndexOf(' '))], i => SetAffix(i, arg.Split(' ').Last()))); break;
             case "near": Print(Near(arg)); break;
             case "uitab": Print(SeneaL.API.CharacterTabs.Open(arg) ? "opened tab " + arg : "no tab " + arg); break;
             case "uihud": Print(SeneaL.API.HudElements.Press(arg) ? "pressed " + arg : "no HUD element " + arg); break;
@@ -170,7 +170,7 @@ public static class Actions
             .OrderBy(d => Vector3.Distance(d.transform.position, GameWorld.Player.transform.position)).FirstOrDefault();
     }
 
-    private static Character Creature(string name)
+    public static Character Creature(string name)
     {
         string key = GameWorld.Creatures.Keys.FirstOrDefault(k => k.StartsWith(name, StringComparison.OrdinalIgnoreCase));
         if (key == null) return null;
