@@ -22,8 +22,9 @@ public static class GameWorld
     public static readonly Dictionary<string, GameObject> Creatures = new();
     public static bool Started { get; private set; }
 
-    /// <summary>Starts the game once per process in <paramref name="root"/>.</summary>
-    public static void Start(string root, bool companions = true)
+    /// <summary>Starts the game once per process in <paramref name="root"/>; with <paramref name="menu"/>, only the
+    /// start menu, whose start-game call then builds the game part.</summary>
+    public static void Start(string root, bool companions = true, bool menu = false)
     {
         if (Started) return;
         Started = true;
@@ -33,7 +34,13 @@ public static class GameWorld
             File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(plugins, dll), true);
         Chainloader.Start(root);
 
-        new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        FejdStartup startup = new GameObject("FejdStartup").AddComponent<FejdStartup>();
+        if (menu) startup.m_onStartWorld = (_, _) => StartGame(false);
+        else StartGame(true);
+    }
+
+    private static void StartGame(bool frames)
+    {
         Build<Game>("_GameMain");
         Build<EnvMan>("_Environment");
         Build<GameCamera>("Main Camera", camera =>
@@ -74,7 +81,7 @@ public static class GameWorld
 
         foreach (GameObject prefab in CreaturePrefabs())
             Spawn(prefab.name, Creatures.Count);
-        EngineHost.Frames(2);
+        if (frames) EngineHost.Frames(2);
     }
 
     private static Player NewPlayer(string name)
@@ -136,7 +143,7 @@ public static class GameWorld
     {
         ["Boar"] = Heightmap.Biome.Meadows, ["Greydwarf"] = Heightmap.Biome.BlackForest, ["Draugr"] = Heightmap.Biome.Swamp,
         ["Wolf"] = Heightmap.Biome.Mountain, ["Goblin"] = Heightmap.Biome.Plains, ["Seeker"] = Heightmap.Biome.Mistlands,
-        ["Charred_Melee"] = Heightmap.Biome.AshLands, ["Eikthyr"] = Heightmap.Biome.Meadows,
+        ["Charred_Melee"] = Heightmap.Biome.AshLands, ["Eikthyr"] = Heightmap.Biome.Meadows, ["Tick"] = Heightmap.Biome.Mistlands,
     };
 
     private static List<GameObject> _creatures;
@@ -146,7 +153,7 @@ public static class GameWorld
         if (_creatures != null) return _creatures;
         _creatures = new List<GameObject>();
         GameObject holder = Prefab("_Creatures");
-        foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f) })
+        foreach (var (name, health) in new[] { ("Boar", 10f), ("Greydwarf", 40f), ("Draugr", 100f), ("Wolf", 80f), ("Goblin", 175f), ("Seeker", 200f), ("Charred_Melee", 300f), ("Eikthyr", 500f), ("Tick", 30f) })
         {
             GameObject go = Prefab(name);
             go.AddComponent<ZNetView>();
@@ -180,10 +187,12 @@ public static class GameWorld
         yield return Item("MaceBronze", "Bronze mace", oneHanded, blunt: 35f, skill: Skills.SkillType.Clubs);
         yield return Item("AtgeirBronze", "Bronze atgeir", ItemDrop.ItemData.ItemType.TwoHandedWeapon, pierce: 35f, skill: Skills.SkillType.Polearms);
         yield return Item("KnifeFlint", "Flint knife", oneHanded, pierce: 10f, skill: Skills.SkillType.Knives);
-        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, skill: Skills.SkillType.Axes);
+        yield return Item("AxeIron", "Iron axe", oneHanded, slash: 50f, skill: Skills.SkillType.Axes);
+        yield return Item("AxeStone", "Stone axe", oneHanded, slash: 12f, block: 10f, skill: Skills.SkillType.Axes);
         yield return Item("Bow", "Crude bow", ItemDrop.ItemData.ItemType.Bow, pierce: 22f, skill: Skills.SkillType.Bows);
         yield return Item("BowDraugrFang", "Draugr fang", ItemDrop.ItemData.ItemType.Bow, pierce: 47f, skill: Skills.SkillType.Bows);
         yield return Item("StaffFireball", "Staff of embers", ItemDrop.ItemData.ItemType.TwoHandedWeapon, fire: 60f, skill: Skills.SkillType.ElementalMagic);
+        yield return Item("THSwordSlayer", "Slayer", ItemDrop.ItemData.ItemType.TwoHandedWeapon, slash: 120f);
         // Weapons whose own effects (particles and a light under "attach") the plug-in copies as donors.
         yield return Effects(Item("SwordDyrnwyn", "Dyrnwyn", oneHanded, slash: 150f), "flames", new Color(1f, 0.45f, 0.1f));
         yield return Effects(Item("SwordGold_FrostFire", "Frostfire sword", oneHanded, slash: 160f), "Clouds", new Color(0.5f, 0.8f, 1f));
@@ -195,7 +204,7 @@ public static class GameWorld
         yield return Item("HelmetBronze", "Bronze helmet", ItemDrop.ItemData.ItemType.Helmet, armor: 8f);
         yield return Item("ArmorBronzeChest", "Bronze plate cuirass", ItemDrop.ItemData.ItemType.Chest, armor: 8f);
         yield return Item("ArmorBronzeLegs", "Bronze plate leggings", ItemDrop.ItemData.ItemType.Legs, armor: 8f);
-        yield return Item("ArmorLeatherChest", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, armor: 2f);
+        yield return Item("ArmorLeatherChest", "Leather tunic", ItemDrop.ItemData.ItemType.Chest, armor: 2f, block: 2f);
         yield return Item("ArmorPaddedCuirass", "Padded cuirass", ItemDrop.ItemData.ItemType.Chest, armor: 28f);
         yield return Item("CapeDeerHide", "Deer hide cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
         yield return Item("CapeLox", "Lox cape", ItemDrop.ItemData.ItemType.Shoulder, armor: 1f);
@@ -238,7 +247,7 @@ public static class GameWorld
     /// <summary>The elemental status effects; each starts with a sound prefab and a visual effect prefab.</summary>
     private static List<StatusEffect> StatusEffects() => _statusEffects ??= new[]
     {
-        ("Burning", new Color(1f, 0.5f, 0.1f)), ("Frost", new Color(0.6f, 0.85f, 1f)), ("Lightning", new Color(0.7f, 0.75f, 1f)), ("Poison", new Color(0.4f, 0.8f, 0.2f)),
+        ("Burning", new Color(1f, 0.5f, 0.1f)), ("Frost", new Color(0.6f, 0.85f, 1f)), ("Lightning", new Color(0.7f, 0.75f, 1f)), ("Poison", new Color(0.4f, 0.8f, 0.2f)), ("Spirit", new Color(0.9f, 0.9f, 0.7f)),
     }.Select(e =>
     {
         var se = ScriptableObject.CreateInstance<StatusEffect>();
