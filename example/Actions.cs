@@ -34,7 +34,7 @@ public static class Actions
         switch (verb)
         {
             case "quit": return false;
-            case "key": EngineHost.PressKey(Enum.Parse<KeyCode>(arg, true)); break;
+            case "key": if (Enum.TryParse(arg, true, out KeyCode key)) EngineHost.PressKey(key); else Print("no key " + arg); break;
             case "wait": EngineHost.Frames(Math.Max(1, int.TryParse(arg, out int n) ? n : 50)); return true;
             case "screen": Print(Screen()); break;
             case "click": Print(Click(arg) ? "clicked " + arg : "no button " + arg); break;
