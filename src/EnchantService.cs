@@ -471,7 +471,7 @@ public static class EnchantService
         return true;
     }
 
-    private static string Roman(int value)
+    internal static string Roman(int value)
     {
         switch (value)
         {

@@ -24,7 +24,6 @@ namespace SeidrEnchanting
         private static readonly Color ButtonColor = new Color(0.2f, 0.17f, 0.13f, 1f);
         private static readonly Color OkColor = new Color(0.3f, 0.9f, 0.45f);
         private static readonly Color FailColor = new Color(1f, 0.35f, 0.25f);
-        private static readonly string[] Numerals = { "I", "II", "III", "IV", "V" };
 
         public static ForgePanel Instance { get; private set; }
 
@@ -463,7 +462,7 @@ namespace SeidrEnchanting
             bool ru = Settings.Russian.Value;
             SeidrData data = SeidrData.Load(_item, false);
             Line(ItemHead(data), Ink, 18f, 28f);
-            Line(T($"Потолок аффиксов: тир {Roman(EnchantService.UpgradeCap(data))} · замок: {EnchantService.LockCost} пыли", $"Affix cap: tier {Roman(EnchantService.UpgradeCap(data))} · lock: {EnchantService.LockCost} dust"), Muted);
+            Line(T($"Потолок аффиксов: тир {EnchantService.Roman(EnchantService.UpgradeCap(data))} · замок: {EnchantService.LockCost} пыли", $"Affix cap: tier {EnchantService.Roman(EnchantService.UpgradeCap(data))} · lock: {EnchantService.LockCost} dust"), Muted);
             bool any = false;
             for (int i = 0; i < data.Slots.Length; i++)
             {
@@ -704,7 +703,7 @@ namespace SeidrEnchanting
                 return "<color=#8A8F98>" + T("— пусто —", "— empty —") + "</color>";
             AffixDef def = Affixes.Def(affix.Id);
             string color = def != null ? UiKit.Hex(Affixes.RarityColor(def.Rarity)) : "#D4AF37";
-            return $"<color={color}>● {Affixes.Name(affix)} {Roman(affix.Tier)}</color>" + (locked ? " <color=#FFD37A>◆</color>" : "")
+            return $"<color={color}>● {Affixes.Name(affix)} {EnchantService.Roman(affix.Tier)}</color>" + (locked ? " <color=#FFD37A>◆</color>" : "")
                 + $" <color=#8A8F98>{Affixes.Describe(affix)}</color>";
         }
 
@@ -717,8 +716,6 @@ namespace SeidrEnchanting
                 return Affixes.FormatRange(def.Stats[0].Stat, min * def.Stats[0].Weight, max * def.Stats[0].Weight, Affixes.IsPercent(def.Stats[0].Stat), Settings.Russian.Value);
             return "+" + Affixes.FormatRangeValue(min * def.ProcWeight, max * def.ProcWeight, def.ProcPercent);
         }
-
-        private static string Roman(int tier) => tier >= 1 && tier <= Numerals.Length ? Numerals[tier - 1] : tier.ToString();
 
         private TMP_Text Text(string text, float x, float w, float h, Color color, float size = 15f)
         {
