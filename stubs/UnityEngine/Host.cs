@@ -22,6 +22,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> s_queuedDown = new();
 
         public static int LiveObjectCount => GameObject.s_all.Count;
+        public static int RunningCoroutines => Coroutine.s_running.Count;
 
         // One frame: Start (once), FixedUpdate, Update, coroutines, LateUpdate, end-of-frame coroutines, destroys.
         public static void Frame()
