@@ -191,6 +191,7 @@ namespace SeidrEnchanting
         private void Select(ItemDrop.ItemData item)
         {
             _item = item;
+            CloseOverlay();
             Refresh();
         }
 
@@ -445,7 +446,7 @@ namespace SeidrEnchanting
                     continue;
                 }
                 AffixDef def = _spinPool[(step + i * 7) % _spinPool.Length];
-                _spinLines[i].text = $"<color={UiKit.Hex(Affixes.RarityColor(def.Rarity))}>● {(Settings.Russian.Value ? def.Ru : def.En)}</color>";
+                _spinLines[i].text = $"<color={TooltipPatch.ColorHex(Affixes.RarityColor(def.Rarity))}>● {(Settings.Russian.Value ? def.Ru : def.En)}</color>";
             }
         }
 
@@ -481,7 +482,7 @@ namespace SeidrEnchanting
                 _y += 42f;
                 string rarity = def != null ? Affixes.RarityName(def.Rarity, ru) : "?";
                 string kinds = def != null && def.Kinds != WeaponKind.All ? " · " + Affixes.KindExamples(def.Kinds, ru) : "";
-                Line($"   {rarity} · {T("качество", "quality")} <color={UiKit.Hex(Affixes.RollQualityColor(affix))}>{Affixes.RollQualityText(affix)}</color> · {T("диапазон", "range")} {Range(def, affix.Tier)}{kinds}", Muted, 13f, 24f);
+                Line($"   {rarity} · {T("качество", "quality")} <color={TooltipPatch.ColorHex(Affixes.RollQualityColor(affix))}>{Affixes.RollQualityText(affix)}</color> · {T("диапазон", "range")} {Range(def, affix.Tier)}{kinds}", Muted, 13f, 24f);
             }
             if (!any)
                 Line(T("Аффиксов пока нет: первый открывается на +3.", "No affixes yet: the first opens at +3."), Muted);
@@ -702,7 +703,7 @@ namespace SeidrEnchanting
             if (affix == null)
                 return "<color=#8A8F98>" + T("— пусто —", "— empty —") + "</color>";
             AffixDef def = Affixes.Def(affix.Id);
-            string color = def != null ? UiKit.Hex(Affixes.RarityColor(def.Rarity)) : "#D4AF37";
+            string color = def != null ? TooltipPatch.ColorHex(Affixes.RarityColor(def.Rarity)) : "#D4AF37";
             return $"<color={color}>● {Affixes.Name(affix)} {EnchantService.Roman(affix.Tier)}</color>" + (locked ? " <color=#FFD37A>◆</color>" : "")
                 + $" <color=#8A8F98>{Affixes.Describe(affix)}</color>";
         }

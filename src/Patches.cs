@@ -211,7 +211,7 @@ internal static class TooltipPatch
         __result += info.ToString();
     }
 
-    private static string ColorHex(Color color)
+    internal static string ColorHex(Color color)
     {
         return "#" + ColorUtility.ToHtmlStringRGB(color);
     }

@@ -38,6 +38,7 @@ public static class SeidrAudio
                 Play(_success, 0.75f);
                 break;
             case EnchantOutcome.SafeFail:
+            case EnchantOutcome.BlessedFail:
                 Play(_safeFail, 0.70f);
                 break;
             case EnchantOutcome.Downgrade:

@@ -18,8 +18,6 @@ internal static class UiKit
         return Localization.instance != null ? Localization.instance.Localize(token) : token;
     }
 
-    internal static string Hex(Color color) => "#" + ColorUtility.ToHtmlStringRGB(color);
-
     /// <summary>
     /// The companion UI's body font first, then the TextMeshPro default, then any loaded font.
     /// </summary>

@@ -153,6 +153,58 @@ public sealed class ForgeTests
     }
 
     [Fact]
+    public void EnchantFailuresShowTheirOutcomeMessageAndSound()
+    {
+        try
+        {
+            Assert.Equal(("Safe level.", 19, "seidr_safe_fail"), Fail(false, safety: 20, destroy: false));
+            Assert.Equal(("Level dropped to +18.", 18, "seidr_fail"), Fail(false, safety: 3, destroy: false));
+            Assert.Equal(("The blessing held.", 19, "seidr_safe_fail"), Fail(true, safety: 3, destroy: true));
+            Assert.Equal(("Iron sword was destroyed.", -1, "seidr_destroy"), Fail(false, safety: 3, destroy: true));
+        }
+        finally
+        {
+            Settings.SafetyLevel.Value = 3;
+            Settings.DestroyOnFailure.Value = false;
+            Forge.Reset();
+            if (Forge.Sword == null) Game.Run("/give SwordIron");
+        }
+    }
+
+    /// <summary>One enchant at +19 that fails (seeded); the message part, the level after it (-1: gone) and the sound.</summary>
+    private static (string, int, string) Fail(bool blessed, int safety, bool destroy)
+    {
+        Forge.Reset();
+        Settings.SafetyLevel.Value = safety;
+        Settings.DestroyOnFailure.Value = destroy;
+        Forge.Enchanted(19);
+        Game.Run(blessed ? "seidr blessed D 1" : "seidr scroll D 1");
+        Forge.Open("Enchant", "[D] Iron sword");
+        int before = UnityEngine.EngineHost.Played.Count;
+        UnityEngine.Random.InitState(5);
+        Game.Run(blessed ? "/click With blessed scroll D" : "/click Enchant with scroll D");
+        string screen = Game.Run("/screen");
+        Assert.True(screen.Contains("FAIL"), screen);
+        string message = new[] { "Safe level.", "Level dropped to +18.", "The blessing held.", "Iron sword was destroyed." }.Single(screen.Contains);
+        return (message, Forge.Sword == null ? -1 : SeidrData.Load(Forge.Sword, false).Level, UnityEngine.EngineHost.Played.Skip(before).Single().Clip.name);
+    }
+
+    [Fact]
+    public void PickingAnotherItemClosesTheRoulette()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            Game.Run("seidr dust 100");
+            Forge.Open("Reroll", "[D] Iron sword");
+            Game.Run("/click Reroll #1");
+            Game.Run("/click [E] Bronze sword");
+            Assert.DoesNotContain("Reroll roulette", Game.Run("/screen"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
     public void EnchantNeedsAScrollOfTheItemsTier()
     {
         try

@@ -26,11 +26,14 @@ public sealed class LoadTests
         string tiers = Path.Combine(dir, "BepInEx", "config", "SeidrEnchanting", "ItemTiers.txt");
         Assert.Contains("SwordIron", File.ReadAllText(tiers));
         File.WriteAllText(tiers, File.ReadAllText(tiers).Replace("SwordIron, ", "") + "\nB: SwordIron\n");
-        Assert.True(File.Exists(Path.Combine(dir, "BepInEx", "config", "SeidrEnchanting", "AdditionalItems.txt")));
+        string extra = Path.Combine(dir, "BepInEx", "config", "SeidrEnchanting", "AdditionalItems.txt");
+        File.AppendAllText(extra, "\nArmorBronzeChest = A, cape\n");
 
-        string second = Game.Example(dir, "seidr tier\n/quit\n");
+        string second = Game.Example(dir, "seidr tier\n/equip ArmorBronzeChest\nseidr item\n/quit\n");
         Assert.Contains("Кузня: U", second);
         Assert.Contains("SwordIron: tier B", second);
+        Assert.Contains("  Tier: A (Mistlands)", second);
+        Assert.Contains("  Category: Cloak, affix pool: CLOAK", second);
     }
 
     [Fact]
