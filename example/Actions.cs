@@ -13,12 +13,19 @@ public static class Actions
 {
     public const string Help = "/key K, /screen, /click TEXT, /inv, /give PREFAB [N], /equip ITEM, /unequip ITEM, /tip ITEM, /drop ITEM, /hover ITEM, " +
                                "/hit CREATURE, /kill CREATURE, /takehit CREATURE, /block on|off, /crouch on|off, /craft ITEM, /upgrade ITEM, " +
-                               "/join, /stats, /fx [ITEM|Player2], /peer, /affix ITEM ID, /near CREATURE, /uitab ID, /uihud ID, /uitip ITEM, /wait N, /quit";
+                               "/join, /stats, /fx [ITEM|Player2], /peer, /affix ITEM ID, /near CREATURE, /uitab ID, /uihud ID, /uitip ITEM, /vesload PREFAB N, /wait N, /quit";
 
-    /// <summary>Runs one typed line and a frame after it; false when the player quits.</summary>
+    /// <summary>Runs one typed line and a frame after it, then names each sound played meanwhile; false when the player quits.</summary>
     public static bool Run(string line)
     {
-        line = line.Trim();
+        int played = EngineHost.Played.Count;
+        bool going = Act(line.Trim());
+        foreach (EngineHost.PlayedSound sound in EngineHost.Played.Skip(played).ToList()) Print("sound " + sound.Clip.name);
+        return going;
+    }
+
+    private static bool Act(string line)
+    {
         if (line.Length == 0) return true;
         if (!line.StartsWith("/"))
         {
@@ -61,6 +68,7 @@ public static class Actions
             case "uitab": Print(SeneaL.API.CharacterTabs.Open(arg) ? "opened tab " + arg : "no tab " + arg); break;
             case "uihud": Print(SeneaL.API.HudElements.Press(arg) ? "pressed " + arg : "no HUD element " + arg); break;
             case "uitip": Print(WithItem(arg, i => { var tip = SeneaLUI.Inv.Tips.ForItem(i); return Plain(tip.Title) + "\n" + Plain(tip.Body); })); break;
+            case "vesload": Print(VesLoad(arg)); break;
             default: Print("Actions: " + Help); break;
         }
         EngineHost.Frame();
@@ -103,7 +111,8 @@ public static class Actions
             for (int i = 0; i < t.childCount; i++) Walk(t.GetChild(i));
         }
         Walk(Hud.instance.transform);
-        return lines.Count == 0 ? "(nothing open)" : string.Join("\n", lines);
+        return (lines.Count == 0 ? "(nothing open)" : string.Join("\n", lines)) + $"\ninput: player {GameWorld.Player.TakeInput()}, " +
+               $"controller {GameWorld.Player.GetComponent<PlayerController>().TakeInput()}; cursor {ZCursor.LockState}, {(ZCursor.Visible ? "shown" : "hidden")}";
     }
 
     /// <summary>Clicks the first shown button whose text starts with <paramref name="label"/>.</summary>
@@ -298,9 +307,30 @@ public static class Actions
             other.GetInventory().AddItem(copy);
             other.EquipItem(copy);
         }
-        string published = GameWorld.Player.GetComponent<ZNetView>().GetZDO().GetString("seidr.equip");
-        other.GetComponent<ZNetView>().GetZDO().Set("seidr.equip", published);
-        return $"{other.name} wears {other.GetInventory().GetEquippedItems().Count} items; seidr.equip = {published}";
+        var package = new ZPackage();
+        GameWorld.Player.GetComponent<ZNetView>().GetZDO().Serialize(package);
+        other.GetComponent<ZNetView>().GetZDO().Deserialize(new ZPackage(package.GetArray()));
+        return $"{other.name} wears {other.GetInventory().GetEquippedItems().Count} items and got the player's ZDO ({package.GetArray().Length} bytes)";
+    }
+
+    /// <summary>The player logs in with a character saved while the older enchanting plug-in was installed: the saved
+    /// inventory holds PREFAB with that plug-in's level N, and the game loads it (nothing is worn after a load).</summary>
+    public static string VesLoad(string arg)
+    {
+        string[] words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        GameObject prefab = words.Length == 2 ? ObjectDB.instance.GetItemPrefab(words[0]) : null;
+        if (prefab == null) return "usage: /vesload PREFAB N";
+        Player player = GameWorld.Player;
+        Inventory inventory = player.GetInventory();
+        player.UnequipAllItems();
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_customData["ValheimEnchantmentSystem.Level"] = words[1];
+        inventory.AddItem(item);
+        var save = new ZPackage();
+        inventory.Save(save);
+        inventory.Load(new ZPackage(save.GetArray()));
+        return $"loaded the saved inventory: {inventory.GetAllItems().Count} items, {Name(item)} with the older plug-in's level {words[1]}";
     }
 
     /// <summary>One line for each effect the object carries, its item instances and back items too: the object's path, its kind, colour and emission.</summary>

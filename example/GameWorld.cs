@@ -54,13 +54,13 @@ public static class GameWorld
         Workbench.m_level = 2;
         Build<ObjectDB>("ObjectDB", db =>
         {
-            db.m_items.AddRange(Items());
+            db.m_items.AddRange(_items ??= Items().ToList());
             db.m_recipes.Add(Recipe(db, "SwordIron", 1, ("Iron", 20), ("Wood", 2)));
             db.m_StatusEffects.AddRange(StatusEffects());
         });
         Build<ZNetScene>("_NetScene", scene =>
         {
-            scene.m_prefabs.AddRange(ObjectDB.instance.m_items);
+            scene.m_prefabs.AddRange(_items);
             scene.m_prefabs.AddRange(CreaturePrefabs());
             scene.m_prefabs.AddRange(StatusEffects().SelectMany(se => se.m_startEffects.m_effectPrefabs.Select(e => e.m_prefab)));
         });
@@ -170,6 +170,8 @@ public static class GameWorld
         }
         return _creatures;
     }
+
+    private static List<GameObject> _items;
 
     private static IEnumerable<GameObject> Items()
     {

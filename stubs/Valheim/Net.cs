@@ -118,6 +118,27 @@ public partial class ZDO
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => Get(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
 
+    /// <summary>The values as the network hands them to another client.</summary>
+    public void Serialize(ZPackage pkg)
+    {
+        pkg.Write(m_values.Count);
+        foreach (KeyValuePair<int, object> pair in m_values)
+        {
+            pkg.Write(pair.Key);
+            pkg.Write(pair.Value.GetType().FullName);
+            pkg.WriteObject(pair.Value);
+        }
+    }
+
+    public void Deserialize(ZPackage pkg)
+    {
+        for (int count = pkg.ReadInt(); count > 0; count--)
+        {
+            int hash = pkg.ReadInt();
+            m_values[hash] = pkg.ReadObject(Type.GetType(pkg.ReadString()));
+        }
+    }
+
     private T Get<T>(int hash, T defaultValue)
     {
         return m_values.TryGetValue(hash, out object value) && value is T typed ? typed : defaultValue;

@@ -210,11 +210,8 @@ public sealed class EconomyTests
         Inventory inventory = GameWorld.Player.GetInventory();
         bool setting = Settings.AllowVesImport.Value;
         Settings.AllowVesImport.Value = import;
-        GameObject prefab = ObjectDB.instance.GetItemPrefab("SwordSilver");
-        ItemDrop.ItemData sword = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
-        sword.m_dropPrefab = prefab;
-        sword.m_customData["ValheimEnchantmentSystem.Level"] = "5";
-        inventory.AddItem(sword);
+        Game.Run("/vesload SwordSilver 5");
+        ItemDrop.ItemData sword = Actions.FindItem("SwordSilver");
         try
         {
             // The worn set is published every 0.6 s; publishing reads each worn item's data.

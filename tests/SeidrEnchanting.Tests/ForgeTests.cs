@@ -17,11 +17,14 @@ public sealed class ForgeTests
         {
             Game.Run("/key Y");
             Assert.True(ForgePanel.IsOpen);
-            Assert.False(GameWorld.Player.TakeInput());
-            Assert.Contains("[Enchant]\n[Reroll]\n[Affixes]\n[Salvage]\n[Summary]", Game.Run("/screen"));
+            string screen = Game.Run("/screen");
+            Assert.Contains("[Enchant]\n[Reroll]\n[Affixes]\n[Salvage]\n[Summary]", screen);
+            Assert.Contains("input: player False, controller False; cursor None, shown", screen);
             Game.Run("/key Y");
             Assert.False(ForgePanel.IsOpen);
-            Assert.DoesNotContain("Seidr Forge", Game.Run("/screen"));
+            screen = Game.Run("/screen");
+            Assert.DoesNotContain("Seidr Forge", screen);
+            Assert.Contains("input: player True, controller True; cursor Locked, hidden", screen);
             Game.Run("seidr ui");
             Assert.True(ForgePanel.IsOpen);
         }
@@ -49,7 +52,7 @@ public sealed class ForgeTests
     }
 
     [Fact]
-    public void RerollTabRerollsAnAffixForDustAndShowsTheRoulette()
+    public void RerollTabRerollsAnAffixForDustAndShowsTheRouletteUntilAcceptedOrLeft()
     {
         try
         {
@@ -60,6 +63,9 @@ public sealed class ForgeTests
             Assert.Contains("Reroll roulette", Game.Run("/screen"));
             Assert.Equal(100 - EnchantService.RerollCost, Forge.Dust);
             Game.Run("/click Accept");
+            Assert.DoesNotContain("Reroll roulette", Game.Run("/screen"));
+            Game.Run("/click Reroll #1");
+            Game.Run("/click [E] Bronze sword");
             Assert.DoesNotContain("Reroll roulette", Game.Run("/screen"));
         }
         finally { Forge.Reset(); }
@@ -187,21 +193,6 @@ public sealed class ForgeTests
         Assert.True(screen.Contains("FAIL"), screen);
         string message = new[] { "Safe level.", "Level dropped to +18.", "The blessing held.", "Iron sword was destroyed." }.Single(screen.Contains);
         return (message, Forge.Sword == null ? -1 : SeidrData.Load(Forge.Sword, false).Level, UnityEngine.EngineHost.Played.Skip(before).Single().Clip.name);
-    }
-
-    [Fact]
-    public void PickingAnotherItemClosesTheRoulette()
-    {
-        try
-        {
-            Forge.Enchanted(6);
-            Game.Run("seidr dust 100");
-            Forge.Open("Reroll", "[D] Iron sword");
-            Game.Run("/click Reroll #1");
-            Game.Run("/click [E] Bronze sword");
-            Assert.DoesNotContain("Reroll roulette", Game.Run("/screen"));
-        }
-        finally { Forge.Reset(); }
     }
 
     [Fact]

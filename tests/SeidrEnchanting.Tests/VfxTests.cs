@@ -92,7 +92,8 @@ public sealed class VfxTests
             Assert.DoesNotContain("SeidrEquipVfx", Game.Run("/fx Player2"));
             Game.Run("/equip Silver sword");
             Game.Run("/wait " + Refresh);
-            Assert.StartsWith("Player2 wears 1 items; seidr.equip = 10:2:0:", Game.Run("/peer"));
+            Assert.StartsWith("Player2 wears 1 items and got the player's ZDO", Game.Run("/peer"));
+            Assert.StartsWith("10:2:0:", GameWorld.Other.GetComponent<ZNetView>().GetZDO().GetString("seidr.equip"));
             Game.Run("/wait " + Refresh);
             string fx = Game.Run("/fx Player2");
             Assert.Contains("Player2/RightHand/SwordSilver: SeidrEquipVfx", fx);
@@ -100,7 +101,8 @@ public sealed class VfxTests
 
             Game.Run("seidr clear");
             Game.Run("/wait " + Refresh);
-            Assert.StartsWith("Player2 wears 1 items; seidr.equip = 0:", Game.Run("/peer"));
+            Assert.StartsWith("Player2 wears 1 items and got the player's ZDO", Game.Run("/peer"));
+            Assert.StartsWith("0:", GameWorld.Other.GetComponent<ZNetView>().GetZDO().GetString("seidr.equip"));
             Game.Run("/wait " + Refresh);
             Assert.DoesNotContain("SeidrEquipVfx", Game.Run("/fx Player2"));
         }
