@@ -309,8 +309,9 @@ public static class Actions
         }
         var package = new ZPackage();
         GameWorld.Player.GetComponent<ZNetView>().GetZDO().Serialize(package);
-        other.GetComponent<ZNetView>().GetZDO().Deserialize(new ZPackage(package.GetArray()));
-        return $"{other.name} wears {other.GetInventory().GetEquippedItems().Count} items and got the player's ZDO ({package.GetArray().Length} bytes)";
+        byte[] sent = package.GetArray();
+        other.GetComponent<ZNetView>().GetZDO().Deserialize(new ZPackage(sent));
+        return $"{other.name} wears {other.GetInventory().GetEquippedItems().Count} items and got the player's ZDO ({sent.Length} bytes)";
     }
 
     /// <summary>The player logs in with a character saved while the older enchanting plug-in was installed: the saved
