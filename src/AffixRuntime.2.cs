@@ -310,8 +310,13 @@ internal static class AffixRuntime
             return;
         }
         BreakState state = Breaks.GetOrCreateValue(target);
-        // The stronger break wins and is capped at 80 percent; a weaker one never lowers the
-        // current value, though it can extend how long it lasts.
+        // An expired break no longer counts.
+        if (state.Expires <= Time.time)
+        {
+            state.Pct = 0f;
+        }
+        // The stronger active break wins and is capped at 80 percent; a weaker one never lowers
+        // the current value, though it can extend how long it lasts.
         state.Pct = Mathf.Clamp(Mathf.Max(state.Pct, percent), 0f, 80f);
         // Duration is at least one second. For example, with no break active, a 0.5 s request
         // lasts one second from now.
@@ -1047,11 +1052,15 @@ internal static class AffixRuntime
         }
         bool dodging = player.InDodge();
         // Riposte arms only on the frame a dodge starts, not every frame of it. It has no chance
-        // or cooldown, and its percentage never goes down between uses.
+        // or cooldown, and an armed percentage never goes down before it is used.
         if (dodging && !state.WasDodging)
         {
             foreach (ProcRoll roll in Get(player, AffixProc.Riposte))
             {
+                if (state.RiposteUntil <= now)
+                {
+                    state.RipostePct = 0f;
+                }
                 state.RiposteUntil = now + 3f;
                 state.RipostePct = Mathf.Max(state.RipostePct, roll.Magnitude);
             }
@@ -1082,9 +1091,13 @@ internal static class AffixRuntime
             if (Ready(player, roll))
             {
                 PlayerState state = State(player);
+                if (state.ChargeUntil <= now)
+                {
+                    state.ChargePct = 0f;
+                }
                 state.ChargeUntil = now + 8f;
-                // Charge keeps the largest magnitude seen; a later, weaker block only refreshes
-                // the timer.
+                // An armed charge keeps the largest magnitude; a later, weaker block only
+                // refreshes the timer.
                 state.ChargePct = Mathf.Max(state.ChargePct, roll.Magnitude);
             }
         }

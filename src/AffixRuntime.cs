@@ -215,7 +215,9 @@ namespace SeidrEnchanting
         {
             if (target == null || percent <= 0f) return;
             BreakState state = Breaks.GetOrCreateValue(target);
-            // Keeps the strongest break seen, capped at 80%. A weaker break never lowers it.
+            // An expired break no longer counts.
+            if (state.Expires <= Time.time) state.Pct = 0f;
+            // Keeps the strongest active break, capped at 80%. A weaker break never lowers it.
             state.Pct = Mathf.Clamp(Mathf.Max(state.Pct, percent), 0f, 80f);
             // The expiry is only ever extended, never shortened, and lasts at least one second.
             state.Expires = Mathf.Max(state.Expires, Time.time + Mathf.Max(1f, duration));
@@ -1033,7 +1035,8 @@ namespace SeidrEnchanting
                 foreach (ProcRoll roll in Get(player, AffixProc.Riposte))
                 {
                     // Riposte uses no chance or cooldown. Every new dodge arms it for three
-                    // seconds, and the stronger percentage is kept.
+                    // seconds, and the stronger percentage of an armed charge is kept.
+                    if (state.RiposteUntil <= now) state.RipostePct = 0f;
                     state.RiposteUntil = now + 3f;
                     state.RipostePct = Mathf.Max(state.RipostePct, roll.Magnitude);
                 }
@@ -1074,6 +1077,7 @@ namespace SeidrEnchanting
                 if (!Ready(player, roll)) continue;
                 PlayerState st = State(player);
                 // Arms a charge for eight seconds. The next valid offensive hit consumes it.
+                if (st.ChargeUntil <= now) st.ChargePct = 0f;
                 st.ChargeUntil = now + 8f;
                 st.ChargePct = Mathf.Max(st.ChargePct, roll.Magnitude);
             }

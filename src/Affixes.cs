@@ -148,12 +148,14 @@ namespace SeidrEnchanting
             {
                 return 0f;
             }
-            // Returns 0 at the bottom of the range and 1 at the top. The value is clamped first,
-            // so values outside the range read as 0 or 1. Example with power 1: a tier 2 stat def
-            // spans 8–12, and a value of 10 gives 0.5. A zero-width range counts as full quality.
+            // Returns 0 at the bottom of the range and 1 at the top. The stored value is scaled by
+            // AffixPower like the range, then clamped, so values outside the range read as 0 or 1.
+            // Example with power 1: a tier 2 stat def spans 8–12, and a value of 10 gives 0.5. A
+            // zero-width range counts as full quality.
             float min, max;
             RollRange(def, affix.Tier, out min, out max);
-            return max <= min ? 1f : (Math.Max(min, Math.Min(max, affix.Value)) - min) / (max - min);
+            float value = affix.Value * (Settings.AffixPower != null ? Settings.AffixPower.Value : 1f);
+            return max <= min ? 1f : (Math.Max(min, Math.Min(max, value)) - min) / (max - min);
         }
 
         public static string RollQualityText(Affix affix)

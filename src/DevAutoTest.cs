@@ -282,7 +282,7 @@ namespace SeidrEnchanting
 
                     if (DevFlags.Has("-seidr-shot"))
                     {
-                        string shotDir = "F:\\SSD\\steamapps\\common\\Valheim\\BepInEx\\SeidrShots";
+                        string shotDir = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
                         System.IO.Directory.CreateDirectory(shotDir);
 
                         // Earlier audits equip their own AxeStone and leather chest. This puts the

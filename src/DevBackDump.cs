@@ -15,7 +15,7 @@ namespace SeidrEnchanting;
 /// </summary>
 internal static class DevBackDump
 {
-    private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
     /// <summary>
     /// Each field is looked up once by name. One that is not found stays null, and every use below

@@ -11,7 +11,7 @@ namespace SeidrEnchanting;
 /// </summary>
 internal static class DevBackShot
 {
-    private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
     /// <summary>
     /// Side of the square snapshot in pixels, shared by the render texture, the readback texture
     /// and the read rectangle.

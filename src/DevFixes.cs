@@ -230,10 +230,11 @@ internal static class DevFixes
                 $"faction={ch.GetFaction()} враждебен игроку={enemy}");
         }
 
-        // Both ticks are removed at the end, whether or not taming worked.
+        // Both ticks are removed at the end, whether or not taming worked, through the scene so
+        // their records go too.
         foreach (GameObject obj in spawned)
         {
-            if (obj != null) Object.Destroy(obj);
+            if (obj != null) ZNetScene.instance.Destroy(obj);
         }
         Plugin.Log.LogInfo("[Fixes] done");
     }

@@ -6,7 +6,7 @@ namespace SeidrEnchanting;
 
 internal static class DevLootShot
 {
-    private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
     public static IEnumerator Run()
     {

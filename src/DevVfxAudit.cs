@@ -13,7 +13,7 @@ namespace SeidrEnchanting;
 /// </summary>
 internal static class DevVfxAudit
 {
-    private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
     public static IEnumerator Run()
     {

@@ -7,10 +7,10 @@ using UnityEngine;
 namespace SeidrEnchanting;
 
 /// <summary>One-shot dump of the resolved particle data of all scene prefabs,
-/// with donor families listed separately. Only output: F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots\vfx-dump.txt</summary>
+/// with donor families listed separately. Only output: BepInEx/SeidrShots/vfx-dump.txt</summary>
 internal static class DevVfxDump
 {
-    private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
     public static IEnumerator Run()
     {

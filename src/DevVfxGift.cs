@@ -228,8 +228,8 @@ namespace SeidrEnchanting
             while (data.AddAffixIfNeeded(item)) { }
             data.Save(item);
 
-            player.GetInventory().AddItem(item);
-            return true;
+            // A weapon the inventory could not take is not counted as given.
+            return player.GetInventory().AddItem(item);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace SeidrEnchanting;
 /// </summary>
 internal static class DevVfxShot
 {
-    private const string OutDir = "F:\\SSD\\steamapps\\common\\Valheim\\BepInEx\\SeidrShots";
+    private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
     private const int Size = 640;
 
     private readonly struct Case

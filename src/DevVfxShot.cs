@@ -11,7 +11,7 @@ namespace SeidrEnchanting
     /// </summary>
     internal static class DevVfxShot
     {
-        private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+        private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
         private const int Size = 640;
 
         /// <summary>
@@ -266,11 +266,21 @@ namespace SeidrEnchanting
             root.transform.position = new Vector3(0f, 300f, 0f);
             // The copy keeps its local pose under the root. The rename drops the "(Clone)" suffix
             // that the "attach/SeidrDonorVfx" lookup would not match.
-            GameObject attach = Object.Instantiate(srcAttach.gameObject, root.transform, false);
-            attach.name = "attach";
-            // Activated in case the prefab keeps its attach inactive.
-            attach.SetActive(true);
-            SeidrEquipVfx.Attach(root, item, -1f);
+            GameObject attach;
+            try
+            {
+                attach = Object.Instantiate(srcAttach.gameObject, root.transform, false);
+                attach.name = "attach";
+                // Activated in case the prefab keeps its attach inactive.
+                attach.SetActive(true);
+                SeidrEquipVfx.Attach(root, item, -1f);
+            }
+            catch
+            {
+                // A build that throws leaves no copy at the shared position for later shots.
+                Object.Destroy(root);
+                throw;
+            }
             // A missing SeidrEquipVfx component counts as failure, and the root is destroyed
             // before returning.
             if (root.GetComponent<SeidrEquipVfx>() == null) { Plugin.Log.LogWarning($"[Shot] {c.Name}: VFX не построен"); Object.Destroy(root); return null; }

@@ -13,7 +13,7 @@ namespace SeidrEnchanting
     /// </summary>
     internal static class DevVfxStress
     {
-        private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+        private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
         /// <summary>
         /// One stand setup. Length is the blade length in the mesh's own units, and Scale and Euler
@@ -45,7 +45,7 @@ namespace SeidrEnchanting
             new Case("мод 1700 ед. ужат", 1700f, Vector3.one * 0.001f, Vector3.zero),
             new Case("мод 1700 ед. без ужатия", 1700f, Vector3.one, Vector3.zero),
             new Case("мод 20 ед. растянут", 20f, Vector3.one * 0.1f, Vector3.zero),
-            new Case("миллиметры 1700, неоднородный", 1700f, new Vector3(0.001f, 0.001f, 0.001f), Vector3.zero),
+            new Case("миллиметры 1700, неоднородный", 1700f, new Vector3(0.002f, 0.0005f, 0.001f), Vector3.zero),
             new Case("миллиметры 1700, поворот 90", 1700f, Vector3.one * 0.001f, new Vector3(90f, 0f, 0f)),
             new Case("гигант 170000 ед.", 170000f, Vector3.one * 0.00001f, Vector3.zero),
             new Case("крошка 0.02 ед.", 0.02f, Vector3.one * 100f, Vector3.zero),
@@ -107,9 +107,9 @@ namespace SeidrEnchanting
 
                 // Stays -1 in the report when Attach created no SeidrDonorVfx node under attach.
                 int systems = -1;
-                // Scale.magnitude of a uniform scale s is s·√3. For example, 1700 × |(0.001,
-                // 0.001, 0.001)| ≈ 2.944.
-                float len = c.Length * Mathf.Abs(c.Scale.magnitude);
+                // The blade runs along Z, so its world length takes the Z scale. For example,
+                // 1700 × 0.001 = 1.7.
+                float len = c.Length * Mathf.Abs(c.Scale.z);
                 try
                 {
                     // A throwing case is logged and its rig destroyed, so the remaining cases
@@ -119,6 +119,8 @@ namespace SeidrEnchanting
                 catch (System.Exception e)
                 {
                     log.AppendLine(c.Name + ": ошибка " + e.Message);
+                    Object.Destroy(mf.sharedMesh);
+                    if (mr.sharedMaterial != null) Object.Destroy(mr.sharedMaterial);
                     Object.Destroy(rig);
                     continue;
                 }
@@ -143,8 +145,10 @@ namespace SeidrEnchanting
                     + "мир≈" + len.ToString("0.###") + " м, поворот="
                     + c.Euler.x.ToString("0.#") + "/" + c.Euler.y.ToString("0.#"));
 
-                // Destroy takes effect at the end of the frame. Yielding lets this rig go before
-                // the next case builds its own.
+                // Destroy takes effect at the end of the frame. Yielding lets this rig, its mesh and
+                // its material go before the next case builds its own.
+                Object.Destroy(mf.sharedMesh);
+                if (mr.sharedMaterial != null) Object.Destroy(mr.sharedMaterial);
                 Object.Destroy(rig);
                 yield return null;
             }

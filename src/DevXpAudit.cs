@@ -11,7 +11,7 @@ namespace SeidrEnchanting
     /// </summary>
     internal static class DevXpAudit
     {
-        private const string OutDir = @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots";
+        private static string OutDir => Path.Combine(BepInEx.Paths.BepInExRootPath, "SeidrShots");
 
         public static IEnumerator Run()
         {

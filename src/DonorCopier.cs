@@ -161,7 +161,6 @@ internal static class DonorCopier
             if (Vector3.Dot(emitted, along) < 0f)
                 along = -along;
             baseRotation = Quaternion.FromToRotation(emitted, along) * baseRotation;
-            mirrorable = false;
         }
         var mirrored = Quaternion.AngleAxis(180f,
             container.TransformDirection(axis)) * baseRotation;

@@ -335,7 +335,7 @@ namespace SeidrEnchanting
             }
 
             // Unknown skill - fall back to the name, then to the item type.
-            if (name.Contains("axe") || name.Contains("sword") || name.Contains("топор") || name.Contains("меч")) return WeaponKind.Slash;
+            if ((name.Contains("axe") && !name.Contains("pickaxe")) || name.Contains("sword") || name.Contains("топор") || name.Contains("меч")) return WeaponKind.Slash;
             if (name.Contains("knife") || name.Contains("spear") || name.Contains("atgeir") || name.Contains("pickaxe")
                 || name.Contains("нож") || name.Contains("копь") || name.Contains("кирк")) return WeaponKind.Pierce;
             if (name.Contains("club") || name.Contains("mace") || name.Contains("sledge") || name.Contains("fist")

@@ -43,7 +43,7 @@ public static class ItemFactory
         }
         if (_created)
         {
-            // Prefabs from the previous build are dropped from the lists here but not destroyed.
+            // Prefabs from the previous build are taken out of the lists and destroyed here.
             Reset();
         }
 
@@ -379,6 +379,14 @@ public static class ItemFactory
 
     private static void Reset()
     {
+        // The old clones leave the item and network lists and are destroyed, so only the new ones
+        // stand under their names.
+        foreach (GameObject prefab in AllPrefabs)
+        {
+            ObjectDB.instance?.m_items.Remove(prefab);
+            ZNetScene.instance?.m_prefabs.Remove(prefab);
+            UnityEngine.Object.Destroy(prefab);
+        }
         _created = false;
         _language = null;
         _dustPrefab = null;

@@ -46,7 +46,8 @@ namespace SeidrEnchanting
                 return;
             }
 
-            // Reset empties AllPrefabs and ScrollPrefabs so the new clones take their places.
+            // Reset destroys the old clones and empties AllPrefabs and ScrollPrefabs so the new
+            // clones take their places.
             if (_created)
             {
                 Reset();
@@ -451,6 +452,14 @@ namespace SeidrEnchanting
 
         private static void Reset()
         {
+            // The old clones leave the item and network lists and are destroyed, so only the new
+            // ones stand under their names.
+            foreach (GameObject prefab in AllPrefabs)
+            {
+                ObjectDB.instance?.m_items.Remove(prefab);
+                ZNetScene.instance?.m_prefabs.Remove(prefab);
+                UnityEngine.Object.Destroy(prefab);
+            }
             _created = false;
             _language = null;
             _dustPrefab = null;

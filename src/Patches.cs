@@ -137,8 +137,8 @@ internal static class TooltipPatch
         int cap = data.UnlockedAffixSlots;
 
         int nextLevel = data.Level + 1;
-        // Level 20 is treated as the maximum. Past it, a max-level line replaces the chance.
-        if (nextLevel <= 20)
+        // Past the configured maximum level, a max-level line replaces the chance.
+        if (nextLevel <= Settings.MaxLevel.Value)
         {
             // The shown chance takes the fail streak into account but not the blessed bonus.
             float shownChance = EnchantService.SuccessChance(nextLevel, data.FailStreak, false);

@@ -197,10 +197,10 @@ public sealed class SeidrData
             Level = imported;
             int slots = Affixes.SlotsForLevel(Level);
             AffixPool pool = Affixes.PoolFor(item);
-            // Imported items get fresh random affixes for every unlocked slot; the other add-on's
-            // own bonuses are not carried over.
+            // Imported items get fresh random affixes for every unlocked slot, each unlike those
+            // already rolled; the other add-on's own bonuses are not carried over.
             for (int i = 0; i < slots && i < Slots.Length; i++)
-                Slots[i] = Affixes.RollForLevel(Level, pool, 1);
+                Slots[i] = Affixes.RollForLevel(Level, pool, Slots, 1);
             Imported = true;
             // The imported marker keeps Imported true on later loads.
             item.m_customData[KeyImported] = "1";

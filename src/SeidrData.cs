@@ -37,13 +37,13 @@ namespace SeidrEnchanting
         }
 
         /// <summary>
-        /// Slot arrays are copied element by element. The Affix objects themselves are the same
-        /// references as in the source.
+        /// Slot arrays are copied element by element, each Affix as its own copy, so a change to a
+        /// loaded affix never reaches the cached snapshot.
         /// </summary>
         private static SeidrData Clone(SeidrData source)
         {
             var d = new SeidrData { Level = source.Level, FailStreak = source.FailStreak, Imported = source.Imported };
-            Array.Copy(source.Slots, d.Slots, d.Slots.Length);
+            for (int i = 0; i < d.Slots.Length; i++) d.Slots[i] = source.Slots[i]?.Clone();
             Array.Copy(source.Locks, d.Locks, d.Locks.Length);
             return d;
         }
@@ -239,9 +239,9 @@ namespace SeidrEnchanting
                 Level = lvl;
                 int slots = Affixes.SlotsForLevel(Level);
                 var pool = Affixes.PoolFor(item);
-                // Fresh affixes overwrite every unlocked slot; imported traits are not carried
-                // over.
-                for (int i = 0; i < slots && i < Slots.Length; i++) Slots[i] = Affixes.RollForLevel(Level, pool, 1, Affixes.KindFor(item), true);
+                // Fresh affixes overwrite every unlocked slot, each unlike those already rolled;
+                // imported traits are not carried over.
+                for (int i = 0; i < slots && i < Slots.Length; i++) Slots[i] = Affixes.RollForLevel(Level, pool, Slots, 1, Affixes.KindFor(item), true);
                 Imported = true;
                 // The dictionary is written only right before returning. Changing it and then
                 // advancing the enumerator would throw.

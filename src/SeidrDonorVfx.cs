@@ -150,10 +150,10 @@ namespace SeidrEnchanting
                 emission.rateOverTimeMultiplier *= level * densityF;
                 var main = systems[i].main;
                 main.startSizeMultiplier *= sizeF;
-                // The size is the mean start size times the multiplier, turned into world units by
-                // sizeScale. Example: 0.2 × 1.5 × 1 = 0.3 against a cap of 0.15 halves the
-                // multiplier, from 1.5 to 0.75.
-                float size = Mean(main.startSize) * main.startSizeMultiplier * sizeScale;
+                // The size is the mean start size, which already carries the multiplier, turned
+                // into world units by sizeScale. Example: 0.3 × 1 = 0.3 against a cap of 0.15
+                // halves the multiplier.
+                float size = Mean(main.startSize) * sizeScale;
                 if (size > maxSize && size > 1e-6f)
                 {
                     main.startSizeMultiplier *= maxSize / size;
@@ -202,7 +202,7 @@ namespace SeidrEnchanting
                     continue;
                 }
                 var main = system.main;
-                float speed = Mean(main.startSpeed) * main.startSpeedMultiplier;
+                float speed = Mean(main.startSpeed);
                 float life = Mean(main.startLifetime);
                 // An infinite or zero lifetime gives no path length, so the speed is left as is.
                 if (!float.IsInfinity(life) && speed > 0f && life > 0f)

@@ -81,9 +81,8 @@ namespace SeidrEnchanting
             int affixSlots = data.UnlockedAffixSlots;
 
             int nextLevel = data.Level + 1;
-            // 20 is a fixed cap here; no chance is shown past +20 even if MaxLevel in the config
-            // is lower.
-            if (nextLevel <= 20)
+            // No chance is shown past the configured maximum level.
+            if (nextLevel <= Settings.MaxLevel.Value)
             {
                 float chance = EnchantService.SuccessChance(nextLevel, data.FailStreak);
                 sb.Append(ru ? $"\n<color=#8A8F98>Шанс +{nextLevel}: {EnchantService.FormatChance(chance)}</color>"

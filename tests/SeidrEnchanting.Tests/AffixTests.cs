@@ -277,6 +277,36 @@ public sealed class AffixTests : IDisposable
     }
 
     [Fact]
+    public void UsedBlockChargeAndRiposteArmAgainAtTheNewStrength()
+    {
+        Wear("ShieldBronzeBuckler", "kinetic_charge_shield");
+        Wear("SwordIron", "riposte_dodge");
+        var dodging = AccessTools.FieldRefAccess<Player, bool>("m_inDodge");
+        float[] Arm(float power)
+        {
+            Settings.AffixPower.Value = power;
+            AffixRuntime.Invalidate(P);
+            AffixRuntime.ResetCooldowns(P);
+            Game.Run("/block on");
+            UnityEngine.Random.InitState(Fires);
+            Game.Run("/takehit Eikthyr");
+            Game.Run("/block off");
+            dodging(P) = true;
+            Game.Run("/wait 2");
+            dodging(P) = false;
+            Game.Run("/wait 2");
+            float[] armed = { AffixRuntime.State(P).ChargePct, AffixRuntime.State(P).RipostePct };
+            Game.Run("/hit Eikthyr"); // the next strike uses both
+            return armed;
+        }
+        float[] strong = Arm(2f), weak = Arm(1f);
+        Assert.True(strong[0] > 0f && strong[1] > 0f);
+        Assert.Equal(strong[0] / 2f, weak[0], 2);
+        Assert.Equal(strong[1] / 2f, weak[1], 2);
+        Actions.Creature("Eikthyr").SetHealth(Actions.Creature("Eikthyr").GetMaxHealth());
+    }
+
+    [Fact]
     public void ArmourBreakLowersTheTargetsArmourUntilItExpires()
     {
         Wear("SwordIron", "shattering_blow");
@@ -292,11 +322,21 @@ public sealed class AffixTests : IDisposable
 
         UnityEngine.Random.InitState(Fires);
         Game.Run("/hit Draugr");
-        Assert.True(draugr.GetBodyArmor() < armour);
+        float strong = armour - draugr.GetBodyArmor();
+        Assert.True(strong > 0f);
         Game.Run("/wait 300"); // 6 s of the 8
         Assert.True(draugr.GetBodyArmor() < armour);
         Game.Run("/wait 150");
         Assert.Equal(armour, draugr.GetBodyArmor());
+
+        // A weaker break after the strong one expired breaks only as much as it gives.
+        Settings.AffixPower.Value = 0.5f;
+        AffixRuntime.Invalidate(P);
+        AffixRuntime.ResetCooldowns(P);
+        draugr.SetHealth(draugr.GetMaxHealth());
+        UnityEngine.Random.InitState(Fires);
+        Game.Run("/hit Draugr");
+        Assert.Equal(strong / 2f, armour - draugr.GetBodyArmor(), 2);
 
         ((Humanoid)draugr).UnequipItem(helmet);
         inventory.RemoveItem(helmet);

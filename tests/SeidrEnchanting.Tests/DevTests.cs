@@ -7,8 +7,8 @@ namespace SeidrEnchanting.Tests;
 /// <summary>The dev switches: each run from the game's command line through the example's start, in its own process.</summary>
 public sealed class DevTests
 {
-    /// <summary>The folder the routines name (a Windows path), under the example's current directory here.</summary>
-    private static string Shots(string dir) => Path.Combine(dir, @"F:\SSD\steamapps\common\Valheim\BepInEx\SeidrShots");
+    /// <summary>The folder the routines write to, in the game folder.</summary>
+    private static string Shots(string dir) => Path.Combine(dir, "BepInEx", "SeidrShots");
 
     /// <summary>Each of the '|'-separated <paramref name="lines"/> is in <paramref name="output"/>, in that order.</summary>
     private static void InOrder(string output, string lines)

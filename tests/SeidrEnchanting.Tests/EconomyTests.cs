@@ -235,6 +235,25 @@ public sealed class EconomyTests
         }
     }
 
+    [Fact]
+    public void ImportedItemGetsNoAffixTwice()
+    {
+        Inventory inventory = GameWorld.Player.GetInventory();
+        for (int seed = 1; seed <= 10; seed++)
+        {
+            UnityEngine.Random.InitState(seed);
+            Game.Run("/vesload SwordSilver 20");
+            ItemDrop.ItemData sword = Actions.FindItem("SwordSilver");
+            try
+            {
+                List<string> ids = SeidrData.Load(sword).Slots.Where(a => a != null).Select(a => a.Id).ToList();
+                Assert.Equal(Affixes.SlotsForLevel(20), ids.Count);
+                Assert.Equal(ids.Count, ids.Distinct().Count());
+            }
+            finally { inventory.RemoveItem(sword); }
+        }
+    }
+
     /// <summary>Kills a fresh <paramref name="creature"/> (by the example's action unless <paramref name="kill"/> is given) and returns what it
     /// dropped, then clears the drops away; the creature the world had stays.</summary>
     private static List<ItemDrop> Kill(string creature, Action<Character> setup = null, Action<Character> kill = null)

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using SeidrEnchanting.Example;
 using Xunit;
 
@@ -90,6 +91,43 @@ public sealed class ForgeTests
             Assert.True(data.Locks[0]);
             Assert.Equal(200 - cost - EnchantService.LockCost, Forge.Dust);
             Assert.Contains("[Unlock #1]", Game.Run("/screen"));
+        }
+        finally { Forge.Reset(); }
+    }
+
+    [Fact]
+    public void AffixQualityReadsTheSameAtAnotherAffixPower()
+    {
+        float power = Settings.AffixPower.Value;
+        try
+        {
+            Forge.Enchanted(6);
+            Forge.Open("Affixes", "[D] Iron sword");
+            string Quality() => string.Join(", ", Regex.Matches(Game.Run("/screen"), @"quality \S+").Select(m => m.Value));
+            string normal = Quality();
+            Assert.Matches(@"quality [1-9]\d?%", normal);
+            Settings.AffixPower.Value = 2f;
+            Game.Run("/click [D] Iron sword");
+            Assert.Equal(normal, Quality());
+        }
+        finally
+        {
+            Settings.AffixPower.Value = power;
+            Forge.Reset();
+        }
+    }
+
+    [Fact]
+    public void ALoadedCopyChangedWithoutSavingLeavesTheItemAsStored()
+    {
+        try
+        {
+            Forge.Enchanted(6);
+            string stored = string.Join(",", SeidrData.Load(Forge.Sword, false).Slots);
+            SeidrData copy = SeidrData.Load(Forge.Sword, false);
+            copy.Level = 20;
+            Assert.True(copy.TryUpgradeRandomAffix());
+            Assert.Equal(stored, string.Join(",", SeidrData.Load(Forge.Sword, false).Slots));
         }
         finally { Forge.Reset(); }
     }

@@ -34,6 +34,20 @@ public sealed class VfxTests
         finally { Remove(sword); }
     }
 
+    [Fact]
+    public void LeaningDonorFanGetsAMirroredTwinAtEachPlace()
+    {
+        ItemDrop.ItemData sword = Enchanted("SwordSilver", 10, "rooting_strike");
+        try
+        {
+            Game.Run("/equip Silver sword");
+            Game.Run("/wait " + Refresh);
+            int spores = Game.Run("/fx").Split('\n').Count(l => l.Contains("SeidrDonorVfx/Spores(Clone)") && l.Contains(": particles"));
+            Assert.True(spores >= 2 && spores % 2 == 0, $"{spores} placements");
+        }
+        finally { Remove(sword); }
+    }
+
     [Theory]
     [InlineData(true, false, "ember_blade", "Player/RightHand/SwordSilver/SeidrStatus_Burning/particles: particles, colour (1, 0.5, 0.1, 1)")]
     [InlineData(false, false, "ember_blade", "Player/RightHand/SwordSilver/SeidrFire: particles")]
