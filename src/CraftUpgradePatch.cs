@@ -29,7 +29,7 @@ internal static class CraftUpgradePatch
         // The field is looked up by name. If it is absent, this returns null and no enchantment is
         // carried.
         if (UpgradeItemField == null || gui == null) return null;
-        if (UpgradeItemField.GetValue(gui) is ItemDrop.ItemData custom) return custom;
+        if (UpgradeItemField.GetValue(gui) is ItemDrop.ItemData item) return item;
         return null;
     }
 

@@ -60,9 +60,9 @@ internal static class ItemNameDisplayPatch
         int level = SeidrName.LevelOf(item);
         if (level <= 0) return;
 
-        Transform topicholder = FindTopic(tooltip.transform);
-        if (topicholder == null) return;
-        TMPro.TMP_Text topic = topicholder.GetComponent<TMPro.TMP_Text>();
+        Transform topicHolder = FindTopic(tooltip.transform);
+        if (topicHolder == null) return;
+        TMPro.TMP_Text topic = topicHolder.GetComponent<TMPro.TMP_Text>();
         if (topic == null) return;
 
         string name = Localization.instance != null

@@ -99,17 +99,17 @@ internal static class TooltipPatch
             return;
         }
 
-        bool isonduty = ItemTiers.TryGet(item, out ScrollTier tier);
+        bool hasTier = ItemTiers.TryGet(item, out ScrollTier tier);
         SeidrData data = SeidrData.Load(item, false);
         // Items with neither a tier nor Seidr data keep the game's tooltip unchanged.
-        if (!data.HasAny && !isonduty)
+        if (!data.HasAny && !hasTier)
         {
             return;
         }
 
         StringBuilder info = new StringBuilder();
 
-        if (isonduty)
+        if (hasTier)
         {
             info.Append($"\n<color={Scrolls.Color(tier)}>◆ {(ru ? "Тир" : "Tier")} {Scrolls.Letter(tier)} · {Scrolls.BiomeName(tier)}</color>");
             info.Append(ru
@@ -134,7 +134,7 @@ internal static class TooltipPatch
 
         string status = ru ? "ЗАТОЧЕН" : "ENCHANTED";
         info.Append($"\n\n<color=#D4AF37>— {status} +{data.Level} —</color>");
-        int cap = data.UnlockedAffixSlots;
+        int unlockedSlots = data.UnlockedAffixSlots;
 
         int nextLevel = data.Level + 1;
         // Past the configured maximum level, a max-level line replaces the chance.
@@ -151,7 +151,7 @@ internal static class TooltipPatch
             info.Append(ru ? "\n<color=#8A8F98>Максимальный уровень</color>" : "\n<color=#8A8F98>Maximum level</color>");
         }
 
-        if (cap > 0)
+        if (unlockedSlots > 0)
         {
             info.Append(ru ? "\n<color=#A9B0BB>Аффиксы:</color>" : "\n<color=#A9B0BB>Affixes:</color>");
             // Empty slots are skipped. Locks is indexed in step with Slots, so it must be at least

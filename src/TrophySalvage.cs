@@ -127,16 +127,16 @@ namespace SeidrEnchanting
         private static int FallbackYield(ItemDrop.ItemData item)
         {
             // Use vendor value as a weak difficulty signal.
-            int v = item.m_shared != null ? Mathf.Max(0, item.m_shared.m_value) : 0;
+            int vendorValue = item.m_shared != null ? Mathf.Max(0, item.m_shared.m_value) : 0;
             // Vendor value over 20, rounded and capped at 24. A value of 150 gives 7.5, which
             // Mathf.RoundToInt rounds to 8.
-            int baseYield = Mathf.Clamp(Mathf.RoundToInt(v / 20f), 0, 24);
+            int baseYield = Mathf.Clamp(Mathf.RoundToInt(vendorValue / 20f), 0, 24);
 
             // The item's scroll tier bumps yield too.
-            if (ItemTiers.TryGet(item, out var t))
+            if (ItemTiers.TryGet(item, out var tier))
             {
                 int tierBonus;
-                switch (t)
+                switch (tier)
                 {
                     case ScrollTier.D:     tierBonus = 6;  break;
                     case ScrollTier.C:     tierBonus = 9;  break;
