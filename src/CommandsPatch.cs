@@ -44,7 +44,7 @@ namespace SeidrEnchanting
                     {
                         // Tier defaults to E. Every later argument is tried as a number and the
                         // last valid one wins, clamped to 1..50; other text is ignored.
-                        string who = args.Length > 2 ? args[2] : "E";
+                        string tierArg = args.Length > 2 ? args[2] : "E";
                         int count = 1;
                         for (int i = 3; i < args.Length; i++)
                             if (int.TryParse(args[i].ToLowerInvariant(), out int p)) count = Mathf.Clamp(p, 1, 50);
@@ -52,7 +52,7 @@ namespace SeidrEnchanting
                         // For all, each tier gets count scrolls granted one at a time, and total
                         // counts only grants that succeeded, so it can be below count times the
                         // number of tiers.
-                        if (who.Equals("all", System.StringComparison.OrdinalIgnoreCase))
+                        if (tierArg.Equals("all", System.StringComparison.OrdinalIgnoreCase))
                         {
                             int total = 0;
                             foreach (ScrollTier tier in Scrolls.All)
@@ -62,7 +62,7 @@ namespace SeidrEnchanting
                         }
                         else
                         {
-                            ScrollTier tier = Scrolls.TierFrom(who);
+                            ScrollTier tier = Scrolls.TierFrom(tierArg);
                             // A false result is reported as an unregistered prefab.
                             if (ItemFactory.GiveScroll(player, new ScrollInfo(tier, false), count))
                                 Print(T(
@@ -73,13 +73,13 @@ namespace SeidrEnchanting
                     }
                     else if (sub == "blessed")
                     {
-                        string who = args.Length > 2 ? args[2] : "E";
+                        string tierArg = args.Length > 2 ? args[2] : "E";
                         int count = 1;
                         // Same parsing as scroll: the last valid number wins, clamped to 1..50.
                         for (int i = 3; i < args.Length; i++)
                             if (int.TryParse(args[i], out int p)) count = Mathf.Clamp(p, 1, 50);
 
-                        if (who.Equals("all", System.StringComparison.OrdinalIgnoreCase))
+                        if (tierArg.Equals("all", System.StringComparison.OrdinalIgnoreCase))
                         {
                             int total = 0;
                             foreach (ScrollTier tier in Scrolls.All)
@@ -89,7 +89,7 @@ namespace SeidrEnchanting
                         }
                         else
                         {
-                            ScrollTier tier = Scrolls.TierFrom(who);
+                            ScrollTier tier = Scrolls.TierFrom(tierArg);
                             ScrollInfo info = new ScrollInfo(tier, true);
                             if (ItemFactory.GiveScroll(player, info, count))
                                 Print(T("Выдано: " + Scrolls.DisplayName(info) + " x" + count + ".",
@@ -216,7 +216,7 @@ namespace SeidrEnchanting
                     {
                         // Tier defaults to E. Later tokens can come in any order: blessed sets the
                         // flag, and the last valid number sets count, clamped to 1..20.
-                        string who = args.Length > 2 ? args[2] : "E";
+                        string tierArg = args.Length > 2 ? args[2] : "E";
                         int count = 1;
                         bool blessed = false;
                         for (int i = 3; i < args.Length; i++)
@@ -226,7 +226,7 @@ namespace SeidrEnchanting
                             else if (int.TryParse(token, out int p)) count = Mathf.Clamp(p, 1, 20);
                         }
 
-                        ScrollTier tier = Scrolls.TierFrom(who);
+                        ScrollTier tier = Scrolls.TierFrom(tierArg);
                         ScrollInfo info = new ScrollInfo(tier, blessed);
                         int dropped = 0;
                         for (int i = 0; i < count; i++)
