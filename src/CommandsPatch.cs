@@ -139,7 +139,7 @@ namespace SeidrEnchanting
                     }
                     else if (sub == "tiers")
                     {
-                        Print(T("Тиры (у всех предел +" + 20 + "):", "Tiers (cap +" + 20 + " for all):"));
+                        Print(T("Тиры (у всех предел +" + Scrolls.MaxLevel + "):", "Tiers (cap +" + Scrolls.MaxLevel + " for all):"));
                         for (int i = 0; i < Scrolls.All.Length; i++)
                         {
                             ScrollTier tier = Scrolls.All[i];

@@ -428,7 +428,7 @@ public static class EnchantService
             return false;
         }
         // The level-based cap and the hard ceiling of tier 5 must both allow the upgrade.
-        return affix.Tier < UpgradeCap(data) && affix.Tier < 5;
+        return affix.Tier < UpgradeCap(data) && affix.Tier < Affixes.MaxTier;
     }
 
     public static bool TryUpgradeAffix(Player player, ItemData item, int slot, out int dust, out string message)
@@ -454,7 +454,7 @@ public static class EnchantService
         }
         ItemFactory.RemoveDust(player.GetInventory(), dust);
         var oldTier = affix.Tier;
-        affix.Tier = System.Math.Min(5, affix.Tier + 1);
+        affix.Tier = System.Math.Min(Affixes.MaxTier, affix.Tier + 1);
         var def = Affixes.Def(affix.Id);
         if (def != null)
         {

@@ -192,7 +192,7 @@ internal static class TooltipPatch
         {
             Affix? affixOn = data.Slots[i];
             // A slot can be upgraded only while its tier is below both the level cap and 5.
-            if (affixOn == null || affixOn.Tier >= affixCap || affixOn.Tier >= 5)
+            if (affixOn == null || affixOn.Tier >= affixCap || affixOn.Tier >= Affixes.MaxTier)
             {
                 continue;
             }
