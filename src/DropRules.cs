@@ -14,10 +14,9 @@ internal static class DropRules
 
     public static float BlessedChance(int stars, bool boss)
     {
-        var baseValue = Settings.BlessedChance;
         // A boss gets a flat +3 whatever its stars; otherwise 2 stars give +1.
         var bonus = boss ? 3f : Mathf.Clamp(stars, 0, 2) * 0.5f;
-        return Mathf.Clamp(baseValue + bonus, 0f, 100f);
+        return Mathf.Clamp(Settings.BlessedChance + bonus, 0f, 100f);
     }
 
     public static float ScrollDropChance(int stars, int worldLevel)
