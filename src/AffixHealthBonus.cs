@@ -78,15 +78,15 @@ internal static class AffixHealthBonus
 
         // This ratio was recorded at the previous sync, before the new maximum. For example, 0.5
         // with a new max of 135 writes 67.5, clamped to at least 1.
-        float number = state.AppliedRatio;
+        float ratio = state.AppliedRatio;
         float max = MaxFor(v, b);
         player.SetMaxHealth(max, false);
 
         // A ratio of 0 means health was zero at the last sync, so current health is not rewritten.
-        if (number > 0f)
+        if (ratio > 0f)
         {
             // Сохраняем прежнюю долю здоровья от нового максимума
-            float wanted = Mathf.Clamp(number * max, 1f, max);
+            float wanted = Mathf.Clamp(ratio * max, 1f, max);
             WriteHealth(player, wanted);
         }
         Remember(state, b, v, player);

@@ -818,12 +818,12 @@ namespace SeidrEnchanting
                 foreach (ProcRoll roll in Get(player, AffixProc.Deflect))
                 {
                     if (!Ready(player, roll)) continue;
-                    Character attacker0 = hit.GetAttacker();
+                    Character attacker = hit.GetAttacker();
                     // The attacker is read before Negate in case clearing the hit affects it.
                     Negate(hit);
-                    if (attacker0 != null && attacker0 != player)
+                    if (attacker != null && attacker != player)
                     {
-                        Strike(attacker0, player, roll.Magnitude, HitData.DamageType.Lightning, SEMan.s_statusEffectLightning, attacker0.GetCenterPoint(), Vector3.zero);
+                        Strike(attacker, player, roll.Magnitude, HitData.DamageType.Lightning, SEMan.s_statusEffectLightning, attacker.GetCenterPoint(), Vector3.zero);
                     }
 
                     return;

@@ -558,13 +558,13 @@ namespace SeidrEnchanting
                 return rolled;
             }
 
-            AffixDef[] pool2 = ForPool(pool, kind);
+            AffixDef[] poolDefs = ForPool(pool, kind);
             List<AffixDef> free = new List<AffixDef>();
-            for (int i = 0; i < pool2.Length; i++)
+            for (int i = 0; i < poolDefs.Length; i++)
             {
-                if (!used.Contains(pool2[i].Id))
+                if (!used.Contains(poolDefs[i].Id))
                 {
-                    free.Add(pool2[i]);
+                    free.Add(poolDefs[i]);
                 }
             }
             if (free.Count == 0)
@@ -996,14 +996,14 @@ namespace SeidrEnchanting
                     schools[school]++;
                 }
             }
-            string[] pretty = { "режущая", "колющая", "дробящая", "стрелковая", "магическая" };
-            string[] plain = { "slashing", "piercing", "blunt", "missile", "magic" };
+            string[] namesRu = { "режущая", "колющая", "дробящая", "стрелковая", "магическая" };
+            string[] namesEn = { "slashing", "piercing", "blunt", "missile", "magic" };
             for (int i = 0; i < schools.Length; i++)
             {
                 if (schools[i] >= SynergyThreshold)
                 {
                     float bonus = schools[i] >= 5 ? 12f : (schools[i] >= 4 ? 8f : 5f);
-                    string name = ru ? pretty[i] : plain[i];
+                    string name = ru ? namesRu[i] : namesEn[i];
                     return ru
                         ? string.Format("Синергия: {0} школа +{1:0}% урона", name, bonus)
                         : string.Format("Synergy: {0} school +{1:0}% damage", name, bonus);

@@ -202,11 +202,11 @@ namespace SeidrEnchanting
         public bool TryUpgradeRandomAffix()
         {
             int targetTier = Affixes.TierForLevel(Math.Max(1, Level));
-            var pool = new List<int>();
-            for (int i = 0; i < Slots.Length; i++) if (Slots[i] != null && Slots[i].Tier < targetTier) pool.Add(i);
-            if (pool.Count == 0) return false;
+            var candidates = new List<int>();
+            for (int i = 0; i < Slots.Length; i++) if (Slots[i] != null && Slots[i].Tier < targetTier) candidates.Add(i);
+            if (candidates.Count == 0) return false;
             // The integer Range excludes its maximum, so every candidate index can be picked.
-            int idx = pool[UnityEngine.Random.Range(0, pool.Count)];
+            int idx = candidates[UnityEngine.Random.Range(0, candidates.Count)];
             Slots[idx].Tier++;
             var def = Affixes.Def(Slots[idx].Id);
             if (def != null)
