@@ -80,7 +80,7 @@ namespace SeidrEnchanting
         public Affix(string id, int tier, float value)
         {
             // Tier is clamped to 1..5, so 7 becomes 5 and 0 becomes 1.
-            Id = id; Tier = Math.Max(1, Math.Min(5, tier)); Value = value;
+            Id = id; Tier = Math.Max(1, Math.Min(Affixes.MaxTier, tier)); Value = value;
         }
 
         public Affix Clone() => new Affix(Id, Tier, Value);

@@ -566,7 +566,7 @@ namespace SeidrEnchanting
             foreach (ProcRoll roll in Get(player, AffixProc.EarthSlam))
             {
                 if (!Ready(player, roll)) continue;
-                Aoe(player, point, 5f, roll.Magnitude, HitData.DamageType.Blunt, 0);
+                Aoe(player, point, SlamRadius, roll.Magnitude, HitData.DamageType.Blunt, 0);
             }
 
             foreach (ProcRoll roll in Get(player, AffixProc.Combust))

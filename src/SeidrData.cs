@@ -154,8 +154,8 @@ namespace SeidrEnchanting
         /// <summary>
         /// Fixed at six. Locks is parallel to Slots by index.
         /// </summary>
-        public readonly Affix[] Slots = new Affix[6];
-        public readonly bool[]  Locks = new bool[6];
+        public readonly Affix[] Slots = new Affix[Affixes.MaxSlots];
+        public readonly bool[]  Locks = new bool[Affixes.MaxSlots];
         public int  Level;
         public int  FailStreak;
         public bool Imported;
