@@ -292,10 +292,10 @@ namespace SeidrEnchanting
             Character.GetCharactersInRange(point, radius, Buffer);
             for (int i = 0; i < Buffer.Count; i++)
             {
-                Character hit = Buffer[i];
+                Character target = Buffer[i];
                 // Players and tamed creatures are skipped, which also spares the summoned vermin.
-                if (hit == null || hit == source || hit.IsDead() || hit.IsPlayer() || hit.IsTamed()) continue;
-                Strike(hit, source, amount, type, statusHash, hit.GetCenterPoint(), Vector3.zero);
+                if (target == null || target == source || target.IsDead() || target.IsPlayer() || target.IsTamed()) continue;
+                Strike(target, source, amount, type, statusHash, target.GetCenterPoint(), Vector3.zero);
             }
 
             Buffer.Clear();
@@ -317,15 +317,15 @@ namespace SeidrEnchanting
             Character.GetCharactersInRange(point, radius, Buffer);
             for (int i = 0; i < Buffer.Count; i++)
             {
-                Character hit = Buffer[i];
-                if (hit == null || hit == source || hit.IsDead() || hit.IsPlayer() || hit.IsTamed()) continue;
-                Vector3 diff = hit.GetCenterPoint() - source.transform.position;
+                Character target = Buffer[i];
+                if (target == null || target == source || target.IsDead() || target.IsPlayer() || target.IsTamed()) continue;
+                Vector3 diff = target.GetCenterPoint() - source.transform.position;
                 diff.y = 0f;
                 // Targets almost on top of the source have no meaningful direction and are
                 // skipped.
                 if (diff.sqrMagnitude < 0.01f) continue;
                 if (Vector3.Dot(flat, diff.normalized) < half) continue;
-                Strike(hit, source, amount, type, 0, hit.GetCenterPoint(), Vector3.zero);
+                Strike(target, source, amount, type, 0, target.GetCenterPoint(), Vector3.zero);
             }
 
             Buffer.Clear();
