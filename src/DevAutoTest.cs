@@ -1270,8 +1270,8 @@ namespace SeidrEnchanting
             player.EquipItem(weapon, true);
             player.EquipItem(armor, true);
 
-            SetLevelOnly(weapon, 3);
-            SetLevelOnly(armor, 3);
+            SetLevelOnly(weapon, ProbeLevel);
+            SetLevelOnly(armor, ProbeLevel);
 
             List<string> results = new List<string>();
 
@@ -1344,13 +1344,13 @@ namespace SeidrEnchanting
             player.GetInventory().AddItem(weapon);
             player.EquipItem(weapon, true);
 
-            SetLevelOnly(weapon, 3);
+            SetLevelOnly(weapon, ProbeLevel);
             float max = player.GetMaxHealth();
             player.SetHealth(Mathf.Max(1f, max * 0.4f));
             float before = player.GetHealth();
 
             SeidrData data = SeidrData.Load(weapon, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             // The regen affix is written after the HP reading, so before is taken with no affix in
             // place.
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.Regen).Id, 1, 300f);
@@ -1365,12 +1365,12 @@ namespace SeidrEnchanting
             Plugin.Log.LogInfo(string.Format("[Dev] live реген HP: {0:0.#} -> {1:0.#} ", before, after) +
                                "(" + (after > before + 1f ? "работает" : "НЕ РАБОТАЕТ") + ")");
 
-            SetLevelOnly(weapon, 3);
+            SetLevelOnly(weapon, ProbeLevel);
             player.SetHealth(Mathf.Max(1f, max * 0.4f));
             float beforePct = player.GetHealth();
 
             SeidrData data2 = SeidrData.Load(weapon, true);
-            data2.Level = 3;
+            data2.Level = ProbeLevel;
             data2.Slots[0] = new Affix(Affixes.Probe(AffixStat.HealthRegenPct).Id, 1, 500f);
             data2.Save(weapon);
 
@@ -1391,21 +1391,21 @@ namespace SeidrEnchanting
             if (player == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             // Food is refreshed after every change of affixes, so each max value is read after the
             // refresh.
             RefreshFood(player);
             float noItem = ReadMax(player, stat);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(stat).Id, 1, value);
             data.Save(item);
 
             RefreshFood(player);
             float before = ReadMax(player, stat);
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             RefreshFood(player);
 
             results.Add(string.Format("{0}: {1:0.#} -> {2:0.#} ", label, noItem, before) +
@@ -1429,19 +1429,19 @@ namespace SeidrEnchanting
             if (player == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             RefreshFood(player);
             float beforePct = player.GetMaxHealth();
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.FoodRegenPct).Id, 1, 100f);
             data.Save(item);
 
             RefreshFood(player);
             float afterPct = player.GetMaxHealth();
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             RefreshFood(player);
 
             results.Add(string.Format("еда (+100%): {0:0.#} -> {1:0.#} ", beforePct, afterPct) +
@@ -1458,7 +1458,7 @@ namespace SeidrEnchanting
             if (player == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             AffixHealthBonus.Sync(player);
             float noItemHp = player.GetHealth();
             float noItemMax = player.GetMaxHealth();
@@ -1471,7 +1471,7 @@ namespace SeidrEnchanting
             float beforeFrac = beforeHp / Mathf.Max(1f, beforeMax);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.Health).Id, 1, 100f);
             data.Save(item);
 
@@ -1484,7 +1484,7 @@ namespace SeidrEnchanting
             bool fracSame = Mathf.Abs(afterFrac - beforeFrac) < 0.05f;
             bool ok = maxUp && fracSame;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             AffixHealthBonus.Sync(player);
             // HP goes back to the first reading, capped at the current max.
             player.SetHealth(Mathf.Min(noItemHp, player.GetMaxHealth()));
@@ -1504,7 +1504,7 @@ namespace SeidrEnchanting
             if (prefix == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             object[] noItem = new object[] { Player.m_localPlayer, 100f };
             // MethodInfo.Invoke writes by-ref arguments back into the array. So noItem[1] and
             // before[1] hold what the prefix left there. If the parameter were by value, both
@@ -1512,14 +1512,14 @@ namespace SeidrEnchanting
             prefix.Invoke(null, noItem);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.StaggerResistPct).Id, 1, 50f);
             data.Save(item);
 
             object[] before = new object[] { Player.m_localPlayer, 100f };
             prefix.Invoke(null, before);
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             results.Add(string.Format("сопр. оглушению: {0:0.##} -> {1:0.##} ", noItem[1], before[1]) +
                         "(" + ((float)before[1] < (float)noItem[1] - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1567,13 +1567,13 @@ namespace SeidrEnchanting
             if (player == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             HitData noItem = make();
             AffixRuntime.ProcessDefensive(player, noItem);
             float before = read(noItem);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(stat).Id, 1, value);
             data.Save(item);
 
@@ -1581,7 +1581,7 @@ namespace SeidrEnchanting
             AffixRuntime.ProcessDefensive(player, afterHit);
             float after = read(afterHit);
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             bool works = lower ? after < before - 0.01f : after > before + 0.01f;
             results.Add(string.Format("{0}: {1:0.##} -> {2:0.##}", label, before, after) + " (" +
@@ -1732,11 +1732,11 @@ namespace SeidrEnchanting
             if (pre == null || post == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             float original = player.m_jumpForce;
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.JumpHeightPct).Id, 1, 50f);
             data.Save(item);
 
@@ -1744,7 +1744,7 @@ namespace SeidrEnchanting
             pre.Invoke(null, call);
             float boosted = player.m_jumpForce;
             post.Invoke(null, new object[] { player, original });
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             results.Add(string.Format("прыжок: {0:0.##} -> {1:0.##} ", original, boosted) +
                         "(" + (boosted > original + 0.001f ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1759,18 +1759,18 @@ namespace SeidrEnchanting
             if (pre == null || post == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             float original = player.m_swimSpeed;
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.SwimSpeedPct).Id, 1, 50f);
             data.Save(item);
 
             pre.Invoke(null, new object[] { player, original });
             float boosted = player.m_swimSpeed;
             post.Invoke(null, new object[] { player, original });
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             results.Add(string.Format("плавание: {0:0.##} -> {1:0.##} ", original, boosted) +
                         "(" + (boosted > original + 0.001f ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1784,18 +1784,18 @@ namespace SeidrEnchanting
             if (prefix == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             object[] noItem = new object[] { Player.m_localPlayer, 100f };
             prefix.Invoke(null, noItem);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.FoodDurationPct).Id, 1, 50f);
             data.Save(item);
 
             object[] boosted = new object[] { Player.m_localPlayer, 100f };
             prefix.Invoke(null, boosted);
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             results.Add(string.Format("сытость: {0:0.##} -> {1:0.##} ", noItem[1], boosted[1]) +
                         "(" + ((float)boosted[1] < (float)noItem[1] - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1809,17 +1809,17 @@ namespace SeidrEnchanting
             if (player == null)
                 return;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             float noItem = AffixRuntime.ApplyStealth(player, 1f);
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.StealthPct).Id, 1, 50f);
             data.Save(item);
 
             float before = AffixRuntime.ApplyStealth(player, 1f);
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             results.Add(string.Format("скрытность: {0:0.##} -> {1:0.##} ", noItem, before) +
                         "(" + (before < noItem - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
         }
@@ -1878,16 +1878,16 @@ namespace SeidrEnchanting
             // rises by more than 0.001.
             Player player = Player.m_localPlayer;
 
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             float before = read(StatCalc.SumEquipped(player));
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(stat).Id, 1, 50f);
             data.Save(item);
 
             float after = read(StatCalc.SumEquipped(player));
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
 
             results.Add(string.Format("{0}: {1:0.###} -> {2:0.###} ", label, before, after) +
                         "(" + (after > before + 0.001f ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1907,16 +1907,16 @@ namespace SeidrEnchanting
             // Generic before/after probe: level 3 with no affix, then one affix of the given value
             // in slot 0. lower picks whether a drop or a rise of more than 0.001 passes. The item
             // is left at level 3 with no affixes.
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             float original = read();
 
             SeidrData data = SeidrData.Load(item, true);
-            data.Level = 3;
+            data.Level = ProbeLevel;
             data.Slots[0] = new Affix(Affixes.Probe(stat).Id, 1, value);
             data.Save(item);
 
             float afterSet = read();
-            SetLevelOnly(item, 3);
+            SetLevelOnly(item, ProbeLevel);
             bool works = lower ? afterSet < original - 0.001f : afterSet > original + 0.001f;
             results.Add(string.Format("{0}: {1:0.##} -> {2:0.##} ", label, original, afterSet) +
                         "(" + (works ? "работает" : "НЕ РАБОТАЕТ") + ")");
@@ -1998,7 +1998,7 @@ namespace SeidrEnchanting
             {
                 // Exact, case-sensitive match on the owner id. Patches that other mods put on the
                 // same method do not count.
-                if (string.Equals(p.owner, "calreza.seidr.enchanting", StringComparison.Ordinal))
+                if (string.Equals(p.owner, Plugin.Guid, StringComparison.Ordinal))
                     return true;
             }
             return false;

@@ -151,7 +151,7 @@ internal static class DevVfxDump
         string material = rend != null && rend.sharedMaterial != null ? rend.sharedMaterial.name : "-";
         // Start rotation is converted from radians to degrees, and n is the live particle count at
         // dump time.
-        return $"{prefabName} | {ps.gameObject.name} | {shape.shapeType} | d={d:F2} | v={speed:F2} | t={life:F2} | s={size:F3} | n={ps.particleCount} | rate={emission.rateOverTimeMultiplier:F1} | sim={main.simulationSpace} | mesh={mesh} | rot={Mean(main.startRotation) * 57.29578f:F0} | {rendText} | {velText} | {noiseText} | {sheetText} | {trailText} | mat={material} | comp={componentNames} | kids={children}";
+        return $"{prefabName} | {ps.gameObject.name} | {shape.shapeType} | d={d:F2} | v={speed:F2} | t={life:F2} | s={size:F3} | n={ps.particleCount} | rate={emission.rateOverTimeMultiplier:F1} | sim={main.simulationSpace} | mesh={mesh} | rot={Mean(main.startRotation) * Mathf.Rad2Deg:F0} | {rendText} | {velText} | {noiseText} | {sheetText} | {trailText} | mat={material} | comp={componentNames} | kids={children}";
     }
 
     /// <summary>
