@@ -214,9 +214,9 @@ namespace SeidrEnchanting
 
             if (drop != null && drop.m_dropPrefab != null)
             {
-                ScrollTier tierD;
+                ScrollTier found;
                 // Items without a known tier are logged as E.
-                ScrollTier tier = ItemTiers.TryGet(drop, out tierD) ? tierD : ScrollTier.E;
+                ScrollTier tier = ItemTiers.TryGet(drop, out found) ? found : ScrollTier.E;
                 Plugin.Log.LogInfo("[Dev] test: тир выброшенного предмета " + Scrolls.Letter(tier));
             }
 
@@ -393,7 +393,7 @@ namespace SeidrEnchanting
                 "heavy_stagger", "piercing_strike", "rooting_strike", "pushback_wave"
             };
 
-            int checked_ = 0;
+            int checkedCount = 0;
             foreach (string name in ItemCatalog.BuiltInNames)
             {
                 if (!name.StartsWith("PT_", StringComparison.OrdinalIgnoreCase))
@@ -420,11 +420,11 @@ namespace SeidrEnchanting
                         extra++;
                 }
 
-                checked_++;
+                checkedCount++;
                 Plugin.Log.LogInfo("[Pools] " + name + ": вид=" + Affixes.KindName(kind) + ", " +
                                    string.Format("аффиксов={0}, лишних={1}", pool.Length, extra));
             }
-            Plugin.Log.LogInfo(string.Format("[Pools] проверено предметов PoV: {0}", checked_));
+            Plugin.Log.LogInfo(string.Format("[Pools] проверено предметов PoV: {0}", checkedCount));
         }
 
         private static void SaveScreenshot(string path)
@@ -554,9 +554,9 @@ namespace SeidrEnchanting
                 // Yield is checked on a clone, not on the boar prefab's own item data.
                 ItemDrop.ItemData boarItem = boarDrop.m_itemData.Clone();
                 boarItem.m_dropPrefab = boar;
-                int yield_;
-                bool isTrophy = TrophySalvage.TryGetYield(boarItem, out yield_);
-                Plugin.Log.LogInfo(string.Format("[Dev] trophy: TrophyBoar yield={0}, ok={1}", yield_, isTrophy));
+                int dustYield;
+                bool isTrophy = TrophySalvage.TryGetYield(boarItem, out dustYield);
+                Plugin.Log.LogInfo(string.Format("[Dev] trophy: TrophyBoar yield={0}, ok={1}", dustYield, isTrophy));
             }
             else
             {
@@ -935,16 +935,16 @@ namespace SeidrEnchanting
 
             // Keeps the weapon-pool affix with the lowest Rarity value. On equal values, the first
             // one in Affixes.All stays.
-            AffixDef mythicWeapon = null;
+            AffixDef lowestRarity = null;
             for (int i = 0; i < Affixes.All.Length; i++)
             {
                 AffixDef candidate = Affixes.All[i];
                 if ((candidate.Pool & AffixPool.Weapon) == 0)
                     continue;
-                if (mythicWeapon == null || candidate.Rarity < mythicWeapon.Rarity)
-                    mythicWeapon = candidate;
+                if (lowestRarity == null || candidate.Rarity < lowestRarity.Rarity)
+                    lowestRarity = candidate;
             }
-            if (mythicWeapon == null)
+            if (lowestRarity == null)
                 return;
 
             List<string> prices = new List<string>();
@@ -955,7 +955,7 @@ namespace SeidrEnchanting
                 for (int i = 0; i < data.Slots.Length; i++)
                     data.Slots[i] = null;
                 data.Level = 20;
-                data.Slots[0] = new Affix(mythicWeapon.Id, tier, 1f);
+                data.Slots[0] = new Affix(lowestRarity.Id, tier, 1f);
                 data.Save(weapon);
 
                 Affix affix = data.Slots[0];
@@ -966,7 +966,7 @@ namespace SeidrEnchanting
             for (int i = 0; i < reset.Slots.Length; i++)
                 reset.Slots[i] = null;
             reset.Level = 20;
-            reset.Slots[0] = new Affix(mythicWeapon.Id, 1, 1f);
+            reset.Slots[0] = new Affix(lowestRarity.Id, 1, 1f);
             reset.Save(weapon);
 
             // 2000 dust is given before the paid upgrade. dustBefore and dustAfter are logged so
@@ -991,7 +991,7 @@ namespace SeidrEnchanting
             for (int i = 0; i < capped.Slots.Length; i++)
                 capped.Slots[i] = null;
             capped.Level = 4;
-            capped.Slots[0] = new Affix(mythicWeapon.Id, 2, 1f);
+            capped.Slots[0] = new Affix(lowestRarity.Id, 2, 1f);
             capped.Save(weapon);
             // At level 4 a tier II affix must not be upgradable. blocked is true when CanUpgrade
             // refuses.
@@ -1021,8 +1021,8 @@ namespace SeidrEnchanting
             // Simulates a quality upgrade: affixes on a quality 2 item must reach a fresh quality
             // 3 clone through Extract and Apply unchanged.
             ObjectDB db = ObjectDB.instance;
-            GameObject ironPrefab = db != null ? db.GetItemPrefab("AxeStone") : null;
-            if (ironPrefab == null)
+            GameObject axePrefab = db != null ? db.GetItemPrefab("AxeStone") : null;
+            if (axePrefab == null)
             {
                 Plugin.Log.LogWarning("[Dev] craft upgrade: нет префаба AxeStone");
                 return;
@@ -1037,8 +1037,8 @@ namespace SeidrEnchanting
             int slotsBefore = CountAffixes(sourceData);
             string filledBefore = Affixes.Serialize(sourceData.Slots);
 
-            ItemDrop.ItemData freshResult = ironPrefab.GetComponent<ItemDrop>().m_itemData.Clone();
-            freshResult.m_dropPrefab = ironPrefab;
+            ItemDrop.ItemData freshResult = axePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
+            freshResult.m_dropPrefab = axePrefab;
             freshResult.m_quality = 3;
             // Custom data starts empty, so anything on the result afterwards came from Apply and
             // not from the clone.
@@ -1080,7 +1080,7 @@ namespace SeidrEnchanting
             // one tier 1 health affix before pricing.
             List<string> tierPrices = new List<string>();
             string[] byTier = new string[] { "AxeStone", "AxeIron", "SwordSilver", "SwordBlackmetal", "SwordMistwalker", "SwordNiedhogg" };
-            int priceE = 0;
+            int previousPrice = 0;
             bool monotonic = true;
             for (int i = 0; i < byTier.Length; i++)
             {
@@ -1098,12 +1098,12 @@ namespace SeidrEnchanting
                 string letter = ItemTiers.TryGet(weapon, out tier) ? Scrolls.Letter(tier) : "?";
                 tierPrices.Add(byTier[i] + " (" + letter + ") +10 = " + price);
 
-                // priceE holds the previous price. A first or zero price is not compared against.
+                // previousPrice holds the previous price. A first or zero price is not compared against.
                 // A missing prefab is skipped, and the next price is compared across the gap.
                 // Example: 40, 55, 50 turns monotonic false.
-                if (priceE > 0 && price < priceE)
+                if (previousPrice > 0 && price < previousPrice)
                     monotonic = false;
-                priceE = price;
+                previousPrice = price;
             }
             Plugin.Log.LogInfo("[Dev] разбор: " + string.Join(", ", tierPrices) +
                                "; рост по биомам=" + (monotonic ? "да" : "НЕТ"));
@@ -1125,10 +1125,10 @@ namespace SeidrEnchanting
                 int bare = 0;
                 if (fresh != null)
                 {
-                    SeidrData d2 = SeidrData.Load(fresh, true);
-                    d2.Level = 20;
-                    d2.Slots[0] = new Affix(Affixes.Probe(AffixStat.Health).Id, 1, 10f);
-                    d2.Save(fresh);
+                    SeidrData bareData = SeidrData.Load(fresh, true);
+                    bareData.Level = 20;
+                    bareData.Slots[0] = new Affix(Affixes.Probe(AffixStat.Health).Id, 1, 10f);
+                    bareData.Save(fresh);
                     bare = EnchantService.SalvageValue(fresh);
                 }
                 // Needs a non-zero bare price and at least 20 more for the upgraded item. With
@@ -1385,7 +1385,7 @@ namespace SeidrEnchanting
         private static void ProbeFood(ItemDrop.ItemData item, AffixStat stat, float value, string label, List<string> results)
         {
             // Reads the max value with no affix and with one, refreshing food each time. The
-            // variable before holds the value with the affix. Passes when it rose by more than
+            // variable boosted holds the value with the affix. Passes when it rose by more than
             // 0.5.
             Player player = Player.m_localPlayer;
             if (player == null)
@@ -1403,13 +1403,13 @@ namespace SeidrEnchanting
             data.Save(item);
 
             RefreshFood(player);
-            float before = ReadMax(player, stat);
+            float boosted = ReadMax(player, stat);
 
             SetLevelOnly(item, ProbeLevel);
             RefreshFood(player);
 
-            results.Add(string.Format("{0}: {1:0.#} -> {2:0.#} ", label, noItem, before) +
-                        "(" + (before > noItem + 0.5f ? "работает" : "НЕ РАБОТАЕТ") + ")");
+            results.Add(string.Format("{0}: {1:0.#} -> {2:0.#} ", label, noItem, boosted) +
+                        "(" + (boosted > noItem + 0.5f ? "работает" : "НЕ РАБОТАЕТ") + ")");
         }
 
         private static float ReadMax(Player player, AffixStat stat)
@@ -1507,7 +1507,7 @@ namespace SeidrEnchanting
             SetLevelOnly(item, ProbeLevel);
             object[] noItem = new object[] { Player.m_localPlayer, 100f };
             // MethodInfo.Invoke writes by-ref arguments back into the array. So noItem[1] and
-            // before[1] hold what the prefix left there. If the parameter were by value, both
+            // boosted[1] hold what the prefix left there. If the parameter were by value, both
             // would still read 100.
             prefix.Invoke(null, noItem);
 
@@ -1516,13 +1516,13 @@ namespace SeidrEnchanting
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.StaggerResistPct).Id, 1, 50f);
             data.Save(item);
 
-            object[] before = new object[] { Player.m_localPlayer, 100f };
-            prefix.Invoke(null, before);
+            object[] boosted = new object[] { Player.m_localPlayer, 100f };
+            prefix.Invoke(null, boosted);
 
             SetLevelOnly(item, ProbeLevel);
 
-            results.Add(string.Format("сопр. оглушению: {0:0.##} -> {1:0.##} ", noItem[1], before[1]) +
-                        "(" + ((float)before[1] < (float)noItem[1] - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
+            results.Add(string.Format("сопр. оглушению: {0:0.##} -> {1:0.##} ", noItem[1], boosted[1]) +
+                        "(" + ((float)boosted[1] < (float)noItem[1] - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
         }
 
         // Защиты проверяются на одном и том же HitData без аффикса и с ним.
@@ -1817,11 +1817,11 @@ namespace SeidrEnchanting
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.StealthPct).Id, 1, 50f);
             data.Save(item);
 
-            float before = AffixRuntime.ApplyStealth(player, 1f);
+            float boosted = AffixRuntime.ApplyStealth(player, 1f);
 
             SetLevelOnly(item, ProbeLevel);
-            results.Add(string.Format("скрытность: {0:0.##} -> {1:0.##} ", noItem, before) +
-                        "(" + (before < noItem - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
+            results.Add(string.Format("скрытность: {0:0.##} -> {1:0.##} ", noItem, boosted) +
+                        "(" + (boosted < noItem - 0.01f ? "работает" : "НЕ РАБОТАЕТ") + ")");
         }
 
         // Атакующие бонусы по условию: один и тот же аффикс проходит с подставленной целью.
