@@ -70,10 +70,10 @@ namespace SeidrEnchanting
             }
 
             Plugin.Log.LogInfo("[Dev] autostart: OnCharacterStart");
-            string char_ = DevFlags.Value("-seidr-character");
+            string character = DevFlags.Value("-seidr-character");
             // Without the flag, whichever profile the menu already selected is used.
-            if (!string.IsNullOrEmpty(char_) && SelectCharacter(startup, char_))
-                Plugin.Log.LogInfo("[Dev] autostart: selected character " + char_);
+            if (!string.IsNullOrEmpty(character) && SelectCharacter(startup, character))
+                Plugin.Log.LogInfo("[Dev] autostart: selected character " + character);
             yield return null;
             startup.OnCharacterStart();
             yield return new WaitForSecondsRealtime(1.5f);

@@ -84,7 +84,7 @@ internal static class DevVfxAudit
                 // listed but not counted as bad.
                 if (systems > 40) bad++;
                 if (systems > 20)
-                    rows.Add($"[Audit] МНОГО {prefab.name} ({L(shared.m_name)}): " +
+                    rows.Add($"[Audit] МНОГО {prefab.name} ({Localize(shared.m_name)}): " +
                         $"систем={systems}, типы={shared.m_itemType}/{shared.m_skillType}");
             }
             UnityEngine.Object.Destroy(holder);
@@ -110,7 +110,7 @@ internal static class DevVfxAudit
     /// <summary>
     /// Falls back to the raw name when localization is not ready or throws.
     /// </summary>
-    private static string L(string name)
+    private static string Localize(string name)
     {
         try { return Localization.instance != null ? Localization.instance.Localize(name) : name; }
         catch { return name; }

@@ -99,11 +99,11 @@ namespace SeidrEnchanting
                 Player.m_localPlayer.GetInventory().RemoveAll();
                 // The two-handed battleaxe is equipped first. Equipping the axe afterwards takes
                 // the hands, and the battleaxe is then moved to the back below.
-                ItemDrop.ItemData dark = MakeEnchanted("Battleaxe", 10, "frostbite_strike");
-                if (dark != null && EnsureAdd(dark))
+                ItemDrop.ItemData frost = MakeEnchanted("Battleaxe", 10, "frostbite_strike");
+                if (frost != null && EnsureAdd(frost))
                 {
-                    Player.m_localPlayer.EquipItem(dark);
-                    Plugin.Log.LogInfo($"[Shot] за спиной: {dark.m_shared.m_name}, двуручное={dark.m_shared.m_itemType}");
+                    Player.m_localPlayer.EquipItem(frost);
+                    Plugin.Log.LogInfo($"[Shot] за спиной: {frost.m_shared.m_name}, двуручное={frost.m_shared.m_itemType}");
                 }
                 ItemDrop.ItemData fire = MakeEnchanted("AxeBronze", 12, "hellfire_burn");
                 if (fire != null && EnsureAdd(fire))
@@ -111,17 +111,17 @@ namespace SeidrEnchanting
                     Player.m_localPlayer.EquipItem(fire);
                     Plugin.Log.LogInfo($"[Shot] в руках: {fire.m_shared.m_name}, в слоте={Player.m_localPlayer.GetInventory().ContainsItem(fire)}");
                 }
-                if (dark != null && fire != null)
+                if (frost != null && fire != null)
                 {
                     // The field is found by name through reflection; if it is missing, ?. skips
                     // the write.
-                    AccessTools.Field(typeof(Humanoid), "m_hiddenRightItem")?.SetValue(Player.m_localPlayer, dark);
+                    AccessTools.Field(typeof(Humanoid), "m_hiddenRightItem")?.SetValue(Player.m_localPlayer, frost);
                     VisEquipment vis = Player.m_localPlayer.GetComponent<VisEquipment>();
-                    if (vis != null && dark.m_dropPrefab != null)
+                    if (vis != null && frost.m_dropPrefab != null)
                     {
                         // VisEquipment is given the stable hash of the prefab name plus the
                         // quality, not the item itself.
-                        vis.SetRightBackItem(dark.m_dropPrefab.name.GetStableHashCode(), dark.m_quality);
+                        vis.SetRightBackItem(frost.m_dropPrefab.name.GetStableHashCode(), frost.m_quality);
                     }
                 }
                 LogEquipState();
