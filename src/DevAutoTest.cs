@@ -1740,8 +1740,7 @@ namespace SeidrEnchanting
             data.Slots[0] = new Affix(Affixes.Probe(AffixStat.JumpHeightPct).Id, 1, 50f);
             data.Save(item);
 
-            object[] call = new object[] { player, original };
-            pre.Invoke(null, call);
+            pre.Invoke(null, new object[] { player, original });
             float boosted = player.m_jumpForce;
             post.Invoke(null, new object[] { player, original });
             SetLevelOnly(item, ProbeLevel);
