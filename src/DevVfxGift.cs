@@ -87,13 +87,13 @@ namespace SeidrEnchanting
             // Four spare slots on top of one per weapon.
             EnsureInventorySpace(player, prefabs.Count + 4);
 
-            int look = 0;
+            int lookIndex = 0;
             int gave = 0;
             StringBuilder log = new StringBuilder();
             for (int i = 0; i < prefabs.Count; i++)
             {
-                Look l = Looks[look % Looks.Length];
-                look++;
+                Look l = Looks[lookIndex % Looks.Length];
+                lookIndex++;
                 if (GiveWeapon(player, prefabs[i], l))
                 {
                     gave++;
