@@ -47,22 +47,22 @@ internal static class LootPatch
             return;
         }
 
-        // Creature level 1 gives class 0, level 2 gives class 1, and level 3 or higher gives class
-        // 2.
-        int biomeClass = Mathf.Clamp(__instance.GetLevel() - 1, 0, 2);
+        // Creature level 1 gives 0 stars, level 2 gives 1 star, and level 3 or higher gives 2
+        // stars.
+        int stars = Mathf.Clamp(__instance.GetLevel() - 1, 0, 2);
         int worldLevel = Mathf.Max(0, Game.m_worldLevel);
 
-        if (UnityEngine.Random.Range(0f, 100f) < DropRules.ScrollDropChance(biomeClass, worldLevel))
+        if (UnityEngine.Random.Range(0f, 100f) < DropRules.ScrollDropChance(stars, worldLevel))
         {
             DropScrolls(__instance, tier,
-                DropRules.ScrollCount(biomeClass),
-                DropRules.BlessedChance(biomeClass, false));
+                DropRules.ScrollCount(stars),
+                DropRules.BlessedChance(stars, false));
         }
 
-        if (UnityEngine.Random.Range(0f, 100f) < DropRules.DustDropChance(biomeClass, tier))
+        if (UnityEngine.Random.Range(0f, 100f) < DropRules.DustDropChance(stars, tier))
         {
-            // This is 1 + class + 0..2, so class 0 drops 1–3 dust and class 2 drops 3–5.
-            DropDust(__instance, 1 + biomeClass + UnityEngine.Random.Range(0, 3));
+            // This is 1 + stars + 0..2, so 0 stars drop 1–3 dust and 2 stars drop 3–5.
+            DropDust(__instance, 1 + stars + UnityEngine.Random.Range(0, 3));
         }
     }
 
