@@ -374,8 +374,8 @@ namespace SeidrEnchanting
             drop.m_itemData.m_quality = 1;
             drop.m_itemData.m_customData = new Dictionary<string, string>
             {
-                { "seidr.scroll", info.ToString() },
-                { "seidr.scroll.v", "3" }
+                { Scrolls.MarkerKey, info.ToString() },
+                { Scrolls.VersionKey, Scrolls.CurrentVersion }
             };
             drop.m_itemData.m_dropPrefab = prefab;
 

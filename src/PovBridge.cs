@@ -151,7 +151,7 @@ namespace SeidrEnchanting
             foreach (var name in AffixRuntime.AllVerminPrefabs())
             {
                 if (!string.IsNullOrEmpty(name))
-                    Valheiman.Api.Creatures.LeaveAlone(name, "calreza.seidr.enchanting");
+                    Valheiman.Api.Creatures.LeaveAlone(name, Plugin.Guid);
             }
         }
 
@@ -159,7 +159,7 @@ namespace SeidrEnchanting
         {
             if (!HasRaw("grant"))
                 return false;
-            return Valheiman.Api.Grant.TreeXp(amount, XpKind.Craft, "calreza.seidr.enchanting");
+            return Valheiman.Api.Grant.TreeXp(amount, XpKind.Craft, Plugin.Guid);
         }
 
         private static bool HasForeignAffixesRaw(ItemDrop.ItemData item)
@@ -279,7 +279,7 @@ namespace SeidrEnchanting
                 case Valheiman.Api.Rarity.Rare: basis = 5; break;
                 default: return 0;
             }
-            return Mathf.Clamp(basis + Settings.PovLootBonus, 1, 20);
+            return Mathf.Clamp(basis + Settings.PovLootBonus, 1, Scrolls.MaxLevel);
         }
     }
 }

@@ -208,7 +208,7 @@ namespace SeidrEnchanting
         private static Dictionary<ScrollTier, string[]> BuildBlessedExtras()
         {
             // Prefab name of the runic dust, which is added to every blessed recipe.
-            const string d = "SeidrRunicDust";
+            const string d = ItemFactory.DustPrefabName;
             var m = new Dictionary<ScrollTier, string[]>();
             m[ScrollTier.E]     = new[] { d + ":15",  "Amber:3",     "TrophyGreydwarfBrute:1" };
             m[ScrollTier.D]     = new[] { d + ":25",  "Chain:2",     "TrophyAbomination:1" };

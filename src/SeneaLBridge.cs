@@ -109,8 +109,8 @@ namespace SeidrEnchanting
             if (HasRaw("tabs") && open != null)
             {
                 var tab = SeneaL.API.CharacterTabs.Add(
-                    "calreza.seidr.enchanting",
-                    "forge",
+                    Plugin.Guid,
+                    TabId,
                     () => Title(),
                     open);
                 if (tab != null)
@@ -130,8 +130,8 @@ namespace SeidrEnchanting
             if (HasRaw("hud") && launcher != null)
             {
                 _launcher = SeneaL.API.HudElements.Add(
-                    "calreza.seidr.enchanting",
-                    "forge",
+                    Plugin.Guid,
+                    LauncherId,
                     Title(),
                     launcher);
             }
