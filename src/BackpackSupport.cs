@@ -53,13 +53,12 @@ namespace SeidrEnchanting
                 _isLoaded = api.GetMethod("IsLoaded", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null);
                 _isBackpack = api.GetMethod("IsBackpack", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ItemDrop.ItemData) }, null);
 
-                bool loaded = false;
                 _hasApi = false;
                 if (_isLoaded != null && _isBackpack != null)
                 {
                     object r = _isLoaded.Invoke(null, null);
                     // Only a boolean true from IsLoaded turns the integration on.
-                    if (r is bool b) { loaded = b; _hasApi = b; }
+                    if (r is bool b) _hasApi = b;
                 }
 
                 Plugin.Log.LogInfo(_hasApi

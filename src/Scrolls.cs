@@ -203,7 +203,7 @@ public static class Scrolls
         // A bare value such as "C" gives one part, and the token is that part; a prefixed value
         // such as "blessed:C" takes the token from the second part.
         string[] p = raw.Split(':');
-        string token = p.Length == 1 ? p[0] : p[0];
+        string token = p[0];
         if (p.Length > 1 && (p[0] == "armor" || p[0] == "weapon" || p[0] == "blessed"))
             token = p[1];
 
