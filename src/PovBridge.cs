@@ -177,8 +177,8 @@ namespace SeidrEnchanting
             var all = Valheiman.Api.Items.Affixes(item);
             if (all == null || all.Count == 0)
                 return "";
-            var show = Valheiman.Api.Items.RarityNameColor(Valheiman.Api.Items.RarityOf(item));
-            string tint = "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(show);
+            var rarityColor = Valheiman.Api.Items.RarityNameColor(Valheiman.Api.Items.RarityOf(item));
+            string tint = "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(rarityColor);
             var sb = new StringBuilder();
             // Null entries are skipped. Each bonus goes on its own line, tinted with the item's
             // rarity colour.
