@@ -400,15 +400,15 @@ namespace SeidrEnchanting
 
                 // The first '=' or ':' splits the line, so a prefab name cannot contain either. A
                 // result of -1 (no separator) or 0 (nothing before it) is rejected alike.
-                int eq = line.IndexOfAny(new[] { '=', ':' });
-                if (eq <= 0)
+                int separator = line.IndexOfAny(new[] { '=', ':' });
+                if (separator <= 0)
                 {
                     Warn(i + 1, "нет разделителя '=' или ':'");
                     continue;
                 }
 
-                string name = line.Substring(0, eq).Trim();
-                string value = line.Substring(eq + 1).Trim();
+                string name = line.Substring(0, separator).Trim();
+                string value = line.Substring(separator + 1).Trim();
                 if (name.Length == 0 || value.Length == 0)
                 {
                     Warn(i + 1, "пустое имя предмета или значение");

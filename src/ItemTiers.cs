@@ -94,10 +94,10 @@ namespace SeidrEnchanting
             foreach (var go in db.m_items)
             {
                 if (go == null) continue;
-                var id = go.GetComponent<ItemDrop>();
-                if (id == null || id.m_itemData == null || id.m_itemData.m_shared == null) continue;
+                var drop = go.GetComponent<ItemDrop>();
+                if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
                 // If several prefabs share one SharedData instance, the last one in m_items wins.
-                SharedNames[id.m_itemData.m_shared] = go.name;
+                SharedNames[drop.m_itemData.m_shared] = go.name;
             }
         }
 
@@ -165,18 +165,18 @@ namespace SeidrEnchanting
 
                 // Either ':' or '=' separates the tier from the list; the first of them on the
                 // line wins.
-                int colon = line.IndexOfAny(new[] { ':', '=' });
+                int separator = line.IndexOfAny(new[] { ':', '=' });
                 // Also rejects a line starting with the separator, which has no tier key.
-                if (colon <= 0) continue;
+                if (separator <= 0) continue;
 
-                string key = line.Substring(0, colon).Trim();
+                string key = line.Substring(0, separator).Trim();
                 // Lines with an unknown tier key are skipped silently rather than mapped to a
                 // default tier.
                 if (!IsTierToken(key)) continue;
 
                 ScrollTier tier = Scrolls.TierFrom(key);
 
-                string list = line.Substring(colon + 1);
+                string list = line.Substring(separator + 1);
                 // Trailing "#" comments are cut from the list; "//" is not treated as a comment
                 // here.
                 int comment = list.IndexOf('#');
