@@ -26,10 +26,10 @@ internal static class NetConfigPatch
         if (_registered != rpc)
         {
             _registered = rpc;
-            rpc.Register<float, float, bool>(RpcName, (_, dropChance, blessed, enabled) =>
+            rpc.Register<float, float, bool>(RpcName, (_, dropChance, blessedChance, enabled) =>
             {
                 Settings.RemoteDropChance = dropChance;
-                Settings.RemoteBlessedChance = blessed;
+                Settings.RemoteBlessedChance = blessedChance;
                 // This is stored as 1 or 0.
                 Settings.RemoteDropsEnabled = enabled ? 1 : 0;
             });
