@@ -151,7 +151,7 @@ namespace SeidrEnchanting
             foreach (var name in AffixRuntime.AllVerminPrefabs())
             {
                 if (!string.IsNullOrEmpty(name))
-                    Valheiman.Api.Creatures.LeaveAlone(name, "calreza.seidr.enchanting");
+                    Valheiman.Api.Creatures.LeaveAlone(name, Plugin.Guid);
             }
         }
 
@@ -159,7 +159,7 @@ namespace SeidrEnchanting
         {
             if (!HasRaw("grant"))
                 return false;
-            return Valheiman.Api.Grant.TreeXp(amount, XpKind.Craft, "calreza.seidr.enchanting");
+            return Valheiman.Api.Grant.TreeXp(amount, XpKind.Craft, Plugin.Guid);
         }
 
         private static bool HasForeignAffixesRaw(ItemDrop.ItemData item)
@@ -177,8 +177,8 @@ namespace SeidrEnchanting
             var all = Valheiman.Api.Items.Affixes(item);
             if (all == null || all.Count == 0)
                 return "";
-            var show = Valheiman.Api.Items.RarityNameColor(Valheiman.Api.Items.RarityOf(item));
-            string tint = "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(show);
+            var rarityColor = Valheiman.Api.Items.RarityNameColor(Valheiman.Api.Items.RarityOf(item));
+            string tint = "#" + UnityEngine.ColorUtility.ToHtmlStringRGB(rarityColor);
             var sb = new StringBuilder();
             // Null entries are skipped. Each bonus goes on its own line, tinted with the item's
             // rarity colour.
@@ -279,7 +279,7 @@ namespace SeidrEnchanting
                 case Valheiman.Api.Rarity.Rare: basis = 5; break;
                 default: return 0;
             }
-            return Mathf.Clamp(basis + Settings.PovLootBonus, 1, 20);
+            return Mathf.Clamp(basis + Settings.PovLootBonus, 1, Scrolls.MaxLevel);
         }
     }
 }
