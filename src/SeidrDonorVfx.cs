@@ -121,7 +121,7 @@ namespace SeidrEnchanting
                     continue;
                 }
                 DonorCopier.Copy(donor.Parts[i], donor.Model, container.transform, fit,
-                    targetMesh, rateBoost, ringRate, ringLife, look == "Storming");
+                    targetMesh, rateBoost, ringRate, ringLife, look == DonorLooks.Lightning);
             }
 
             // The level maps 0..1 to 0.72..1.18, and values outside 0..1 are clamped. Example: 0.5
@@ -274,7 +274,7 @@ namespace SeidrEnchanting
 
         public static void LogAvailability()
         {
-            var looks = new[] { "Dyrnwyn", "Frostfire", "Storming", "Primal", "Bleeding" };
+            var looks = new[] { DonorLooks.Fire, DonorLooks.Frost, DonorLooks.Lightning, DonorLooks.Nature, DonorLooks.Blood };
             for (int i = 0; i < looks.Length; i++)
             {
                 bool ready = IsAvailable(looks[i]);

@@ -69,7 +69,7 @@ namespace SeidrEnchanting
                     fit);
             }
 
-            if (look == "Storming")
+            if (look == DonorLooks.Lightning)
             {
                 BuildArcs(container, profile, fit, surface, blade, level);
             }
@@ -77,27 +77,27 @@ namespace SeidrEnchanting
 
         private static Profile For(string look)
         {
-            if (look == "Dyrnwyn")
+            if (look == DonorLooks.Fire)
             {
                 return Fire;
             }
 
-            if (look == "Frostfire")
+            if (look == DonorLooks.Frost)
             {
                 return Frost;
             }
 
-            if (look == "Storming")
+            if (look == DonorLooks.Lightning)
             {
                 return Lightning;
             }
 
-            if (look == "Primal")
+            if (look == DonorLooks.Nature)
             {
                 return Nature;
             }
 
-            if (look == "Bleeding")
+            if (look == DonorLooks.Blood)
             {
                 return Blood;
             }

@@ -159,7 +159,7 @@ namespace SeidrEnchanting
             // Intensity is the level over a fixed 20, clamped to 0..1. Level 10 gives 0.5, and
             // level 20 or higher gives 1. Dropped-item lights scale against Settings.MaxLevel
             // instead, so the two can differ.
-            var intensity = Mathf.Clamp01(_level / (float)Mathf.Max(1, 20));
+            var intensity = Mathf.Clamp01(_level / (float)Mathf.Max(1, Scrolls.MaxLevel));
             var baseColor = Art.Hex(Scrolls.Color(_tier));
             // Only 38% of the tinted tier colour is mixed in, so every aura stays mostly the soft
             // gold.
