@@ -161,14 +161,14 @@ namespace SeidrEnchanting
             {
                 material.SetTexture(
                     "_MainTex",
-                    texture != null ? (Texture)texture : Texture2D.whiteTexture);
+                    texture != null ? texture : Texture2D.whiteTexture);
             }
 
             if (material.HasProperty("_BaseMap"))
             {
                 material.SetTexture(
                     "_BaseMap",
-                    texture != null ? (Texture)texture : Texture2D.whiteTexture);
+                    texture != null ? texture : Texture2D.whiteTexture);
             }
 
             if (material.HasProperty("_BaseColor"))
@@ -263,7 +263,7 @@ namespace SeidrEnchanting
             }
 
             Renderer renderer =
-                host.GetComponentInChildren<MeshRenderer>(true) as Renderer;
+                host.GetComponentInChildren<MeshRenderer>(true);
 
             if (renderer == null)
             {
