@@ -17,7 +17,7 @@ internal static class DonorCopier
         var copy = UnityEngine.Object.Instantiate(part.gameObject, container, false).transform;
 
         var inverseModel = donorModel.worldToLocalMatrix;
-        var carry = Quaternion.Inverse(donorModel.rotation);
+        var unrotate = Quaternion.Inverse(donorModel.rotation);
         var remap = Quaternion.LookRotation(ToUnity(fit.Rotate(new DonorV3(0, 0, 1))),
             ToUnity(fit.Rotate(new DonorV3(0, 1, 0))));
 
@@ -39,7 +39,7 @@ internal static class DonorCopier
                 ToUnity(fit.Point(new DonorV3(inModel.x, inModel.y, inModel.z))));
             // The donor model's rotation is removed first, then donor axes are turned onto the
             // fitted axes, then the result is put into the container's frame.
-            copies[i].rotation = container.rotation * remap * (carry * donors[i].rotation);
+            copies[i].rotation = container.rotation * remap * (unrotate * donors[i].rotation);
         }
 
         var donorSystems = part.GetComponentsInChildren<ParticleSystem>(true);
@@ -77,7 +77,7 @@ internal static class DonorCopier
             }
             else
             {
-                Stretch(copySystems[j], carry * donorSystems[j].transform.rotation, fit);
+                Stretch(copySystems[j], unrotate * donorSystems[j].transform.rotation, fit);
             }
 
             // Lightning fog is silenced: no steady rate and no burst particles.

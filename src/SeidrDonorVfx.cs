@@ -442,7 +442,7 @@ namespace SeidrEnchanting
         {
             frame = null;
             main = null;
-            var spine = new List<DonorV3>();
+            var corners = new List<DonorV3>();
             DonorV3[] axes = null;
             double[] mainSize = null;
             double mainLength = -1.0;
@@ -467,7 +467,7 @@ namespace SeidrEnchanting
                         new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f,
                             (i & 4) == 0 ? -1f : 1f));
                     var w = relative.MultiplyPoint3x4(p);
-                    spine.Add(new DonorV3(w.x, w.y, w.z));
+                    corners.Add(new DonorV3(w.x, w.y, w.z));
                 }
                 var meshAxes = new DonorV3[3];
                 var size = new double[3];
@@ -494,7 +494,7 @@ namespace SeidrEnchanting
             {
                 return false;
             }
-            frame = new DonorFrame(axes, mainSize, DonorWeaponKinds.HeadSign(kind), spine);
+            frame = new DonorFrame(axes, mainSize, DonorWeaponKinds.HeadSign(kind), corners);
             return true;
         }
 

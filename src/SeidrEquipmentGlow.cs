@@ -229,11 +229,11 @@ namespace SeidrEnchanting
             SeidrEquipVfx.AttachSynthetic(probe, fx[0].Level, fx[0].Tier, fx[0].Armor,
                 fx[0].Fire, fx[0].Frost, fx[0].Lightning, fx[0].Poison, -1f);
             // Passing true also counts children that are inactive.
-            int probeRings = probe.GetComponentsInChildren<SeidrEquipVfx>(true).Length;
+            int probeVfx = probe.GetComponentsInChildren<SeidrEquipVfx>(true).Length;
             UnityEngine.Object.Destroy(probe);
             Plugin.Log.LogInfo("[Dev] equip sync: payload=" + (string.IsNullOrEmpty(payload) ? "пусто" : payload));
             Plugin.Log.LogInfo($"[Dev] equip sync: слотов с заточкой {activeSlots}, локальных VFX {localVfx}, " +
-                               $"синтетических на пробе {probeRings}");
+                               $"синтетических на пробе {probeVfx}");
         }
 
         private static string ReadPayload(Player player)

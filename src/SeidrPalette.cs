@@ -17,9 +17,9 @@ namespace SeidrEnchanting
         {
             Color.RGBToHSV(baseColor, out float h, out float s, out float v);
 
-            const float Angular = 1.9f;
+            const float SaturationScale = 1.9f;
 
-            s = Mathf.Clamp01(s * Angular + 0.18f);
+            s = Mathf.Clamp01(s * SaturationScale + 0.18f);
             v = Mathf.Clamp01(v * 0.9f);
 
             Color tinted = Color.HSVToRGB(h, s, v);
