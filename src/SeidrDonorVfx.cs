@@ -121,7 +121,7 @@ namespace SeidrEnchanting
                     continue;
                 }
                 DonorCopier.Copy(donor.Parts[i], donor.Model, container.transform, fit,
-                    targetMesh, rateBoost, ringRate, ringLife, look == "Storming");
+                    targetMesh, rateBoost, ringRate, ringLife, look == DonorLooks.Lightning);
             }
 
             // The level maps 0..1 to 0.72..1.18, and values outside 0..1 are clamped. Example: 0.5
@@ -274,7 +274,7 @@ namespace SeidrEnchanting
 
         public static void LogAvailability()
         {
-            var looks = new[] { "Dyrnwyn", "Frostfire", "Storming", "Primal", "Bleeding" };
+            var looks = new[] { DonorLooks.Fire, DonorLooks.Frost, DonorLooks.Lightning, DonorLooks.Nature, DonorLooks.Blood };
             for (int i = 0; i < looks.Length; i++)
             {
                 bool ready = IsAvailable(looks[i]);
@@ -442,7 +442,7 @@ namespace SeidrEnchanting
         {
             frame = null;
             main = null;
-            var spine = new List<DonorV3>();
+            var corners = new List<DonorV3>();
             DonorV3[] axes = null;
             double[] mainSize = null;
             double mainLength = -1.0;
@@ -467,7 +467,7 @@ namespace SeidrEnchanting
                         new Vector3((i & 1) == 0 ? -1f : 1f, (i & 2) == 0 ? -1f : 1f,
                             (i & 4) == 0 ? -1f : 1f));
                     var w = relative.MultiplyPoint3x4(p);
-                    spine.Add(new DonorV3(w.x, w.y, w.z));
+                    corners.Add(new DonorV3(w.x, w.y, w.z));
                 }
                 var meshAxes = new DonorV3[3];
                 var size = new double[3];
@@ -494,7 +494,7 @@ namespace SeidrEnchanting
             {
                 return false;
             }
-            frame = new DonorFrame(axes, mainSize, DonorWeaponKinds.HeadSign(kind), spine);
+            frame = new DonorFrame(axes, mainSize, DonorWeaponKinds.HeadSign(kind), corners);
             return true;
         }
 
