@@ -872,34 +872,34 @@ namespace SeidrEnchanting
 
             Bonuses defend = StatCalc.SumEquipped(player);
             // Damage reduction is capped at 80%. Example: 50% stat → 0.4 → hit scaled by 0.6.
-            float DamageReductionFactor = Mathf.Clamp01(defend.DamageReductionPct / 100f) * 0.8f;
-            if (DamageReductionFactor > 0f) Scale(hit, 1f - DamageReductionFactor);
+            float damageReductionFactor = Mathf.Clamp01(defend.DamageReductionPct / 100f) * 0.8f;
+            if (damageReductionFactor > 0f) Scale(hit, 1f - damageReductionFactor);
 		    
 		    // Each elemental resistance is capped at 90% of its own element, applied after the
 		    // general reduction.
-		    float FireFactor = Mathf.Clamp01(defend.FireResistPct / 100f) * 0.9f;
-            float FrostFactor = Mathf.Clamp01(defend.FrostResistPct / 100f) * 0.9f;
-            float LightningFactor = Mathf.Clamp01(defend.LightningResistPct / 100f) * 0.9f;
-            float PoisonFactor = Mathf.Clamp01(defend.PoisonResistPct / 100f) * 0.9f;
-            hit.m_damage.m_fire *= 1f - FireFactor;
-            hit.m_damage.m_frost *= 1f - FrostFactor;
-            hit.m_damage.m_lightning *= 1f - LightningFactor;
-            hit.m_damage.m_poison *= 1f - PoisonFactor;
+		    float fireFactor = Mathf.Clamp01(defend.FireResistPct / 100f) * 0.9f;
+            float frostFactor = Mathf.Clamp01(defend.FrostResistPct / 100f) * 0.9f;
+            float lightningFactor = Mathf.Clamp01(defend.LightningResistPct / 100f) * 0.9f;
+            float poisonFactor = Mathf.Clamp01(defend.PoisonResistPct / 100f) * 0.9f;
+            hit.m_damage.m_fire *= 1f - fireFactor;
+            hit.m_damage.m_frost *= 1f - frostFactor;
+            hit.m_damage.m_lightning *= 1f - lightningFactor;
+            hit.m_damage.m_poison *= 1f - poisonFactor;
             
-            float KnockbackResist = Mathf.Clamp01(defend.KnockbackResistPct / 100f) * 0.9f;
+            float knockbackResist = Mathf.Clamp01(defend.KnockbackResistPct / 100f) * 0.9f;
             // Knockback resistance only shrinks push force. Scale never touches push force.
-            if (KnockbackResist > 0f) hit.m_pushForce *= 1f - KnockbackResist;
+            if (knockbackResist > 0f) hit.m_pushForce *= 1f - knockbackResist;
             
             if (hit.m_hitType == HitData.HitType.Fall) 
             {
-            	float FallReduction = Mathf.Clamp01(defend.FallDamageReductionPct / 100f) * 0.9f;
-            	if (FallReduction > 0f) Scale(hit, 1f - FallReduction);
+            	float fallReduction = Mathf.Clamp01(defend.FallDamageReductionPct / 100f) * 0.9f;
+            	if (fallReduction > 0f) Scale(hit, 1f - fallReduction);
             } 
             
             else if (IsExplosion(hit.m_hitType)) 
             {
-            	float ExplosionReduction = Mathf.Clamp01(defend.ExplosionResistPct / 100f) * 0.9f;
-		    	if (ExplosionReduction > 0f) Scale(hit, 1f - ExplosionReduction);
+            	float explosionReduction = Mathf.Clamp01(defend.ExplosionResistPct / 100f) * 0.9f;
+		    	if (explosionReduction > 0f) Scale(hit, 1f - explosionReduction);
             }
 
             // Drowning is cancelled last, after every other reduction has already run.
