@@ -109,7 +109,7 @@ namespace SeidrEnchanting
                     }
                 }
             }
-            return string.Join(ru ? " · " : " · ", parts.ToArray());
+            return string.Join(" · ", parts.ToArray());
         }
 
         /// <summary>
