@@ -123,11 +123,11 @@ namespace SeidrEnchanting
                         if (item == null) return;
                         // Only these five keys are removed; any other custom data stays on the
                         // item.
-                        item.m_customData.Remove("seidr.level");
-                        item.m_customData.Remove("seidr.affixes");
-                        item.m_customData.Remove("seidr.locks");
-                        item.m_customData.Remove("seidr.runes");
-                        item.m_customData.Remove("seidr.fail");
+                        item.m_customData.Remove(SeidrData.KeyLevel);
+                        item.m_customData.Remove(SeidrData.KeyAffixes);
+                        item.m_customData.Remove(SeidrData.KeyLocks);
+                        item.m_customData.Remove(Runes.DataKey);
+                        item.m_customData.Remove(SeidrData.KeyFail);
                         EnchantService.Refresh(player.GetInventory());
                         Print(T("Данные зачарования удалены.", "Enchanting data removed."));
                     }

@@ -8,9 +8,9 @@ using UnityEngine;
 namespace SeidrEnchanting;
 
 [BepInPlugin(Guid, DisplayName, Version)]
-[BepInDependency("treextr.pathofvalheiman", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("seneaL.valheim.api", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("vapok.mods.adventurebackpacks", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(PovBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(SeneaLBridge.Guid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(BackpackSupport.Guid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {
     public const string Guid = "calreza.seidr.enchanting";
