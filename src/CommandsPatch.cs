@@ -189,13 +189,13 @@ namespace SeidrEnchanting
                         string prefab = ItemTiers.PrefabName(item) ?? "?";
                         // m_shared may be null here, and the type then prints as ?.
                         string type = item.m_shared != null ? item.m_shared.m_itemType.ToString() : "?";
-                        bool hasTier = ItemTiers.TryGet(item, out ScrollTier iTier);
+                        bool hasTier = ItemTiers.TryGet(item, out ScrollTier itemTier);
                         ItemCategory category = ItemCatalog.CategoryOf(item);
                         AffixPool pool = Affixes.PoolFor(item);
 
                         Print(T("Предмет: " + prefab, "Item: " + prefab));
                         Print("  ItemType: " + type);
-                        Print(T("  Тир: " + (hasTier ? Scrolls.Letter(iTier) + " (" + Scrolls.BiomeName(iTier) + ")" : "не определён"), "  Tier: " + (hasTier ? Scrolls.Letter(iTier) + " (" + Scrolls.BiomeName(iTier) + ")" : "unknown")));
+                        Print(T("  Тир: " + (hasTier ? Scrolls.Letter(itemTier) + " (" + Scrolls.BiomeName(itemTier) + ")" : "не определён"), "  Tier: " + (hasTier ? Scrolls.Letter(itemTier) + " (" + Scrolls.BiomeName(itemTier) + ")" : "unknown")));
                         Print(T("  Категория: " + category + ", пул аффиксов: " + Affixes.PoolName(pool), "  Category: " + category + ", affix pool: " + Affixes.PoolName(pool)));
                         // Weapon kind is shown only for items in the weapon pool.
                         if (pool == AffixPool.Weapon)
