@@ -123,11 +123,11 @@ namespace SeidrEnchanting
                         if (item == null) return;
                         // Only these five keys are removed; any other custom data stays on the
                         // item.
-                        item.m_customData.Remove("seidr.level");
-                        item.m_customData.Remove("seidr.affixes");
-                        item.m_customData.Remove("seidr.locks");
-                        item.m_customData.Remove("seidr.runes");
-                        item.m_customData.Remove("seidr.fail");
+                        item.m_customData.Remove(SeidrData.KeyLevel);
+                        item.m_customData.Remove(SeidrData.KeyAffixes);
+                        item.m_customData.Remove(SeidrData.KeyLocks);
+                        item.m_customData.Remove(Runes.DataKey);
+                        item.m_customData.Remove(SeidrData.KeyFail);
                         EnchantService.Refresh(player.GetInventory());
                         Print(T("Данные зачарования удалены.", "Enchanting data removed."));
                     }
@@ -189,13 +189,13 @@ namespace SeidrEnchanting
                         string prefab = ItemTiers.PrefabName(item) ?? "?";
                         // m_shared may be null here, and the type then prints as ?.
                         string type = item.m_shared != null ? item.m_shared.m_itemType.ToString() : "?";
-                        bool hasTier = ItemTiers.TryGet(item, out ScrollTier iTier);
+                        bool hasTier = ItemTiers.TryGet(item, out ScrollTier itemTier);
                         ItemCategory category = ItemCatalog.CategoryOf(item);
                         AffixPool pool = Affixes.PoolFor(item);
 
                         Print(T("Предмет: " + prefab, "Item: " + prefab));
                         Print("  ItemType: " + type);
-                        Print(T("  Тир: " + (hasTier ? Scrolls.Letter(iTier) + " (" + Scrolls.BiomeName(iTier) + ")" : "не определён"), "  Tier: " + (hasTier ? Scrolls.Letter(iTier) + " (" + Scrolls.BiomeName(iTier) + ")" : "unknown")));
+                        Print(T("  Тир: " + (hasTier ? Scrolls.Letter(itemTier) + " (" + Scrolls.BiomeName(itemTier) + ")" : "не определён"), "  Tier: " + (hasTier ? Scrolls.Letter(itemTier) + " (" + Scrolls.BiomeName(itemTier) + ")" : "unknown")));
                         Print(T("  Категория: " + category + ", пул аффиксов: " + Affixes.PoolName(pool), "  Category: " + category + ", affix pool: " + Affixes.PoolName(pool)));
                         // Weapon kind is shown only for items in the weapon pool.
                         if (pool == AffixPool.Weapon)
