@@ -313,15 +313,15 @@ namespace SeidrEnchanting
                 new ConfigDescription(
                     D("До этого уровня предмет не уничтожается и не теряет уровень.",
                       "Up to this level an item is never destroyed and never loses a level."),
-                    new AcceptableValueRange<int>(0, 20)));
+                    new AcceptableValueRange<int>(0, Scrolls.MaxLevel)));
             DestroyOnFailure = cfg.Bind("Enchanting", "DestroyOnFailure", false,
                 D("При провале уничтожать предмет. Иначе — понижение уровня на 1.",
                   "Destroy the item on failure. Otherwise it drops one level."));
             // At least 1, so there is always one level to reach.
-            MaxLevel = cfg.Bind("Enchanting", "MaxLevel", 20,
+            MaxLevel = cfg.Bind("Enchanting", "MaxLevel", Scrolls.MaxLevel,
                 new ConfigDescription(
                     D("Максимальный уровень зачарования.", "Maximum enchanting level."),
-                    new AcceptableValueRange<int>(1, 20)));
+                    new AcceptableValueRange<int>(1, Scrolls.MaxLevel)));
             PityEnabled = cfg.Bind("Enchanting", "PityEnabled", true,
                 D("Каждая неудача немного повышает шанс следующей попытки.",
                   "Every failure slightly raises the chance of the next attempt."));
@@ -329,7 +329,7 @@ namespace SeidrEnchanting
                 new ConfigDescription(
                     D("Прибавка к шансу за каждую неудачу, %.", "Chance gained per failure, %."),
                     new AcceptableValueRange<float>(0f, 20f)));
-            BlessedBonus = cfg.Bind("Enchanting", "BlessedBonus", 25f,
+            BlessedBonus = cfg.Bind("Enchanting", "BlessedBonus", EnchantService.DefaultBlessedBonus,
                 new ConfigDescription(
                     D("Прибавка благословлённого свитка к шансу успеха, п.п. "
                       + "Благословлённый свиток больше не гарантирует успех.",
