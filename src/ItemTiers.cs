@@ -59,8 +59,8 @@ namespace SeidrEnchanting
             return false;
         }
 
-        // Lookup order: item catalog -> tier map (file and built-in defaults) ->
-        // mod item registration -> heuristics for other mods' gear.
+        // Lookup order: item catalog (with the mod item registrations) -> tier map (file and
+        // built-in defaults) -> heuristics for other mods' gear.
         static bool TryResolve(string prefab, out ScrollTier tier)
         {
             // The catalogue overrides both the file and the built-in table; editing the file has
@@ -138,7 +138,7 @@ namespace SeidrEnchanting
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
 
                 // The file is written only when absent, and its content comes from Map, so it
-                // already includes defaults and anything ModItems.Register added at this point.
+                // holds the defaults; ModItems.Register adds to the item catalogue, not to Map.
                 if (!File.Exists(path))
                 {
                     // Written as UTF-8 without a byte-order mark, so the Cyrillic header survives
@@ -307,8 +307,8 @@ namespace SeidrEnchanting
             Add(ScrollTier.SPlus, "SwordCheat", "SledgeCheat", "HelmetFishingHat",
                 "ArmorDeepNorthHeavyChest", "ArmorDeepNorthHeavylegs", "HelmetDNHeavy");
 
-            // Runs after the vanilla table so mod registrations can overwrite a vanilla entry with
-            // the same name.
+            // Mod registrations go to the item catalogue, which TryResolve reads before this
+            // table, so they win over a vanilla entry with the same name.
             ModItems.Register();
         }
 
