@@ -167,14 +167,14 @@ internal static class DonorCopier
 
         // One placement per returned fraction; how many depends on the blade's length in metres
         // and on how far the ring drifts.
-        var offsets = DonorFit.RingFractions(bladeMetres, Drift(ring), 0.4, 0.08, 0.95);
+        var fractions = DonorFit.RingFractions(bladeMetres, Drift(ring), 0.4, 0.08, 0.95);
 
         var group = new List<Transform>();
-        for (int i = 0; i < offsets.Count; i++)
+        for (int i = 0; i < fractions.Count; i++)
         {
             // Positions are relative to the ring's own fraction: with centerT 0.5, a fraction of
             // 0.8 and a length of 0.9 give +0.27 units along the axis.
-            var point = container.TransformPoint(offset + axis * (float)((offsets[i] - centerT) * bladeLength));
+            var point = container.TransformPoint(offset + axis * (float)((fractions[i] - centerT) * bladeLength));
             // The first placement reuses the ring itself. With no fractions the ring stays where
             // it was and its shape is not centred.
             var target = i == 0 ? mainTransform

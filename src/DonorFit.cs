@@ -498,9 +498,9 @@ namespace SeidrEnchanting {
             if (string.IsNullOrEmpty(emitterName)) {
                 return "";
             }
-            int clone = emitterName.LastIndexOf(" (", StringComparison.Ordinal);
-            return clone > 0 && emitterName.EndsWith(")", StringComparison.Ordinal)
-                ? emitterName.Substring(0, clone)
+            int suffix = emitterName.LastIndexOf(" (", StringComparison.Ordinal);
+            return suffix > 0 && emitterName.EndsWith(")", StringComparison.Ordinal)
+                ? emitterName.Substring(0, suffix)
                 : emitterName;
         }
 
@@ -584,15 +584,15 @@ namespace SeidrEnchanting {
         /// стихийному бонусу.</summary>
         public static string PickLook(SeidrData data, Bonuses bonuses) {
             string fromAffix = null;
-            float pinnacle = 0f;
+            float highest = 0f;
             if (data != null && data.Slots != null) {
                 for (int i = 0; i < data.Slots.Length; i++) {
                     Affix affix = data.Slots[i];
                     string look;
                     // With >=, a later slot wins a tie, and an affix needs a value of at least 0
                     // to count. Affix ids match ignoring case.
-                    if (affix != null && AffixLooks.TryGetValue(affix.Id, out look) && affix.Value >= pinnacle) {
-                        pinnacle = affix.Value;
+                    if (affix != null && AffixLooks.TryGetValue(affix.Id, out look) && affix.Value >= highest) {
+                        highest = affix.Value;
                         fromAffix = look;
                     }
                 }

@@ -126,7 +126,7 @@ namespace SeidrEnchanting
 
             // The level maps 0..1 to 0.72..1.18, and values outside 0..1 are clamped. Example: 0.5
             // gives 0.95.
-            var level = Mathf.Lerp(0.72f, 1.18f, Mathf.Clamp01(levelFraction));
+            var levelF = Mathf.Lerp(0.72f, 1.18f, Mathf.Clamp01(levelFraction));
             var sizeF = DonorLooks.SizeFactor(look);
             var densityF = DonorLooks.DensityFactor(look);
             var lifeF = DonorLooks.LifeFactor(look);
@@ -147,7 +147,7 @@ namespace SeidrEnchanting
                     continue;
                 }
                 var emission = systems[i].emission;
-                emission.rateOverTimeMultiplier *= level * densityF;
+                emission.rateOverTimeMultiplier *= levelF * densityF;
                 var main = systems[i].main;
                 main.startSizeMultiplier *= sizeF;
                 // The size is the mean start size, which already carries the multiplier, turned
