@@ -214,10 +214,10 @@ namespace SeidrEnchanting
                 // Without a mesh, the box runs the blade length along the container's z axis. Its
                 // cross-section is 40% of the fit's size on axis 1, but at least 4% of the blade;
                 // blade 1.0 with size 0.01 gives 0.04.
-                float half = Mathf.Max(
+                float width = Mathf.Max(
                     (float)fit.Target.Size(1) * 0.4f,
                     blade * 0.04f);
-                shape.scale = new Vector3(half, half, blade);
+                shape.scale = new Vector3(width, width, blade);
             }
 
             shape.randomDirectionAmount = profile.Jitter;

@@ -127,18 +127,18 @@ namespace SeidrEnchanting
             var tier = ItemTiers.TryGet(item, out var found) ? found : default(ScrollTier);
             var bonuses = data.GetBonuses();
             // Every pool other than Weapon is shown with the rune aura.
-            var needArmor = Affixes.PoolFor(item) != AffixPool.Weapon;
+            var armor = Affixes.PoolFor(item) != AffixPool.Weapon;
 
             // Unchanged item, level, tier, kind and element bonuses return early so the running
             // particles are not reset every time this is polled.
-            if (_item == item && _level == data.Level && _tier == tier && _armor == needArmor &&
+            if (_item == item && _level == data.Level && _tier == tier && _armor == armor &&
                 Mathf.Abs(_fire - bonuses.Fire) <= 0.01f && Mathf.Abs(_frost - bonuses.Frost) <= 0.01f && Mathf.Abs(_lightning - bonuses.Lightning) <= 0.01f && Mathf.Abs(_poison - bonuses.Poison) <= 0.01f)
                 return;
 
             _item = item;
             _level = data.Level;
             _tier = tier;
-            _armor = needArmor;
+            _armor = armor;
             _fire = bonuses.Fire;
             _frost = bonuses.Frost;
             _lightning = bonuses.Lightning;
