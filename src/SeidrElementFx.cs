@@ -366,8 +366,7 @@ namespace SeidrEnchanting
                 // along the fit's length axis for its full size.
                 Vector3 axis = ToUnity(fit.Target.Unit(0)).normalized;
                 float size = (float)fit.Target.Size(0);
-                from = container.InverseTransformPoint(
-                    surface != null ? surface.transform.position : container.position);
+                from = container.InverseTransformPoint(container.position);
                 to = from + axis * size;
                 return;
             }
