@@ -904,15 +904,15 @@ namespace SeidrEnchanting
 
             // Three tier 3 affixes of value 10. The check needs only a non-empty synergy label;
             // the damage percent is logged for reading.
-            Affix[] fire = new Affix[]
+            Affix[] slash = new Affix[]
             {
                 new Affix("widowmaker", 3, 10f),
                 new Affix("ember_blade", 3, 10f),
                 new Affix("vampiric_edge", 3, 10f)
             };
             Bonuses stacked = new Bonuses();
-            Affixes.AddBonuses(fire, ref stacked);
-            string badge = Affixes.SynergyText(fire, true);
+            Affixes.AddBonuses(slash, ref stacked);
+            string badge = Affixes.SynergyText(slash, true);
             Plugin.Log.LogInfo(string.Format("[Dev] synergy audit: урон {0:0.#}%, ", stacked.DamagePct) +
                                "подпись «" + badge + "»");
             if (badge.Length == 0)
@@ -1035,7 +1035,7 @@ namespace SeidrEnchanting
             SeidrData sourceData = SeidrData.Load(source, false);
             int levelBefore = sourceData.Level;
             int slotsBefore = CountAffixes(sourceData);
-            string filledBefore = Affixes.Serialize(sourceData.Slots);
+            string serializedBefore = Affixes.Serialize(sourceData.Slots);
 
             ItemDrop.ItemData freshResult = axePrefab.GetComponent<ItemDrop>().m_itemData.Clone();
             freshResult.m_dropPrefab = axePrefab;
@@ -1053,7 +1053,7 @@ namespace SeidrEnchanting
             // serialized slots.
             bool preserved = resultData.Level == levelBefore &&
                              slotsAfter == slotsBefore &&
-                             Affixes.Serialize(resultData.Slots) == filledBefore;
+                             Affixes.Serialize(resultData.Slots) == serializedBefore;
 
             Plugin.Log.LogInfo(string.Format("[Dev] craft upgrade: +{0}/{1} аффиксов ", levelBefore, slotsBefore) +
                                string.Format("-> +{0}/{1}, качество 2->3, сохранено={2}",
@@ -1369,10 +1369,10 @@ namespace SeidrEnchanting
             player.SetHealth(Mathf.Max(1f, max * 0.4f));
             float beforePct = player.GetHealth();
 
-            SeidrData data2 = SeidrData.Load(weapon, true);
-            data2.Level = ProbeLevel;
-            data2.Slots[0] = new Affix(Affixes.Probe(AffixStat.HealthRegenPct).Id, 1, 500f);
-            data2.Save(weapon);
+            SeidrData pctData = SeidrData.Load(weapon, true);
+            pctData.Level = ProbeLevel;
+            pctData.Slots[0] = new Affix(Affixes.Probe(AffixStat.HealthRegenPct).Id, 1, 500f);
+            pctData.Save(weapon);
 
             yield return new WaitForSecondsRealtime(2f);
 

@@ -44,12 +44,12 @@ internal static class DevFixes
     private static void LogDropMath()
     {
         // Stars 0 to 2, with the scroll chance queried using 0 as its second argument. The boss
-        // line repeats tier 2 with the boss flag set.
-        for (int tier = 0; tier <= 2; tier++)
+        // line repeats 2 stars with the boss flag set.
+        for (int stars = 0; stars <= 2; stars++)
         {
-            Plugin.Log.LogInfo($"[Fixes] звёзд {tier}: свитков {DropRules.ScrollCount(tier)}, " +
-                $"шанс свитка {DropRules.ScrollDropChance(tier, 0):0.#}%, " +
-                $"благословлённых {DropRules.BlessedChance(tier, false):0.#}%");
+            Plugin.Log.LogInfo($"[Fixes] звёзд {stars}: свитков {DropRules.ScrollCount(stars)}, " +
+                $"шанс свитка {DropRules.ScrollDropChance(stars, 0):0.#}%, " +
+                $"благословлённых {DropRules.BlessedChance(stars, false):0.#}%");
         }
         Plugin.Log.LogInfo($"[Fixes] босс: свитков {DropRules.ScrollCount(2)}, " +
             $"благословлённых {DropRules.BlessedChance(2, true):0.#}%");
@@ -89,8 +89,8 @@ internal static class DevFixes
         // there are at most 11 calls.
         while (data.AddAffixIfNeeded(item) && guard++ < 10) { }
         data.Save(item);
-        int fullLevel = Count(data);
-        Plugin.Log.LogInfo($"[Fixes] +18: аффиксов {fullLevel} (слотов открыто {data.UnlockedAffixSlots})");
+        int affixCount = Count(data);
+        Plugin.Log.LogInfo($"[Fixes] +18: аффиксов {affixCount} (слотов открыто {data.UnlockedAffixSlots})");
 
         // Reloaded from the saved item, so the trim works on the stored +18 state.
         SeidrData lowered = SeidrData.Load(item, false);

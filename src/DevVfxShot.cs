@@ -301,15 +301,15 @@ namespace SeidrEnchanting
         private static Bounds LocalMeshBounds(Transform root)
         {
             Renderer[] rs = root.GetComponentsInChildren<Renderer>(true);
-            bool first = false;
+            bool found = false;
             Bounds wb = new Bounds(Vector3.zero, Vector3.zero);
             for (int i = 0; i < rs.Length; i++)
             {
                 if (!(rs[i] is MeshRenderer)) { continue; }
                 Bounds b = rs[i].bounds;
-                if (!first) { wb = b; first = true; } else { wb.Encapsulate(b); }
+                if (!found) { wb = b; found = true; } else { wb.Encapsulate(b); }
             }
-            if (!first) { wb = new Bounds(root.position, Vector3.one * 0.5f); }
+            if (!found) { wb = new Bounds(root.position, Vector3.one * 0.5f); }
             Vector3 lc = root.InverseTransformPoint(wb.center);
             Vector3 le = root.InverseTransformVector(wb.extents);
             // Converting a rotated box can flip signs, so the extents are made positive.
@@ -383,14 +383,14 @@ namespace SeidrEnchanting
         private static Bounds WorldMeshBounds(GameObject root)
         {
             Renderer[] rs = root.GetComponentsInChildren<Renderer>(true);
-            bool first = false;
+            bool found = false;
             // With no MeshRenderer, a 0.5 box at the root position is returned.
             Bounds b = new Bounds(root.transform.position, Vector3.one * 0.5f);
             for (int i = 0; i < rs.Length; i++)
             {
                 if (!(rs[i] is MeshRenderer)) { continue; }
                 Bounds rb = rs[i].bounds;
-                if (!first) { b = rb; first = true; } else { b.Encapsulate(rb); }
+                if (!found) { b = rb; found = true; } else { b.Encapsulate(rb); }
             }
             return b;
         }
