@@ -958,8 +958,7 @@ namespace SeidrEnchanting
                 data.Slots[0] = new Affix(lowestRarity.Id, tier, 1f);
                 data.Save(weapon);
 
-                Affix affix = data.Slots[0];
-                prices.Add(tier + "->" + (tier + 1) + ":" + EnchantService.UpgradeCost(affix));
+                prices.Add(tier + "->" + (tier + 1) + ":" + EnchantService.UpgradeCost(data.Slots[0]));
             }
 
             SeidrData reset = SeidrData.Load(weapon, true);

@@ -78,7 +78,6 @@ namespace SeidrEnchanting
                 // the next shot.
                 Object.Destroy(root);
                 yield return null;
-                root = null;
             }
 
             Plugin.Log.LogInfo("[Shot] готово");
