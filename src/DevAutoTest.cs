@@ -949,7 +949,7 @@ namespace SeidrEnchanting
 
             List<string> prices = new List<string>();
             // tier runs 1 to 4, giving the steps 1->2 up to 4->5.
-            for (int tier = 1; tier < 5; tier++)
+            for (int tier = 1; tier < Affixes.MaxTier; tier++)
             {
                 SeidrData data = SeidrData.Load(weapon, true);
                 for (int i = 0; i < data.Slots.Length; i++)
